@@ -1,0 +1,16 @@
+using BepInEx.Configuration;
+using EntityStates;
+using R2API;
+using RoR2;
+using RoR2.Projectile;
+using RoR2.Skills;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using GohanMod.Effects;
+using GohanMod.Networking;
+using GohanMod.Rendering;
+using GohanMod.States;
+
+namespace GohanMod.Modules
+{
+}

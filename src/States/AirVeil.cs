@@ -1,0 +1,10 @@
+using GohanMod.Components;
+using GohanMod.DebugTools;
+using GohanMod.Modules;
+using R2API;
+using RoR2;
+using UnityEngine;
+
+namespace GohanMod.States
+{
+}
