@@ -1,0 +1,8 @@
+using Xunit;
+
+namespace GohanMod.Tests
+{
+    public class BuildTests
+    {
+    }
+}
