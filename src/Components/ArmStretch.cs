@@ -65,6 +65,31 @@ namespace GohanMod.Components
         }
 
         /// <summary>
+        /// Starts one arm reaching for a world point: out over grow, held for hold, back over
+        /// recoil. A new reach restarts that arm's timeline.
+        /// </summary>
+        public void ReachFor(bool left, Vector3 worldPoint, float grow, float hold, float recoil)
+            => Begin(left, worldPoint, null, grow, hold, recoil);
+
+        /// <summary>
+        /// The same reach, with the hand following a moving transform (e.g. a grabbed body).
+        /// </summary>
+        public void ReachFor(bool left, Transform follow, float grow, float hold, float recoil)
+        {
+            // Without a transform there is nothing to reach for.
+            if (follow) Begin(left, follow.position, follow, grow, hold, recoil);
+        }
+
+        void Begin(bool left, Vector3 point, Transform follow, float grow, float hold, float recoil)
+        {
+            var a = arms[left ? 0 : 1];
+            a.age = 0; a.outTime = Mathf.Max(0, grow); a.hold = Mathf.Max(0, hold);
+            // A zero back time would divide by zero in Amount.
+            a.back = Mathf.Max(0.01f, recoil);
+            a.target = point; a.follow = follow; a.hasTarget = true;
+        }
+
+        /// <summary>
         /// Runs after the animator has posed the bones this frame.
         /// </summary>
         void LateUpdate() => ApplyNow(Time.deltaTime);

@@ -240,8 +240,8 @@ namespace GohanMod.Effects
             // Pooled meshes destroyed elsewhere compare as null and are skipped.
             while (meshPool.Count > 0)
             {
-                Mesh m = meshPool.Pop();
-                if (m) return m;
+                Mesh pooled = meshPool.Pop();
+                if (pooled) return pooled;
             }
             // hidden and never saved with the scene
             Mesh m = new Mesh { name = "DBZAfterimageGhost" };

@@ -4,15 +4,6 @@ using UnityEngine;
 
 namespace GohanMod.Effects
 {
-    public enum DBZBeamStyle
-    {
-        Auto,
-        Kamehameha,
-        GalickGun,
-        FinalFlash,
-        SpecialBeamCannon
-    }
-
     public class DBZBeamVisual : MonoBehaviour
     {
         private const int HelixPoints = 192;

@@ -60,8 +60,8 @@ namespace GohanMod.Modules
         {
             damage = 2.4f, alternateHands = false, cost = () => CostHakaiShot,
             projectile = () => FighterKit.KiBlastProjectile("BeerusFingerShot", new Color(1f, 0.55f, 0.2f),
-                speed: 150f, size: 3.5f, lifetime: 0.5f, core: Color.white,
-                glow: new Color(0.6f, 0.3f, 1f), projectileColor: new Color(1f, 0.55f, 0.2f))
+                speed: 150f, blastRadius: 3.5f, core: Color.white,
+                halo: new Color(0.6f, 0.3f, 1f))
         };
 
         // Small Spheres of Destruction: burst radius and enemy trigger distance.

@@ -77,7 +77,7 @@ namespace GohanMod.Modules
         public override void OnEnter()
         {
             base.OnEnter();
-            Lifesteal.Open(characterBody, 0.3f);
+            Lifesteal.Open(characterBody, 0.3f, 0f);
             // The tail idles in a long drain stab for the whole channel.
             TailSway.Strike(GetModelTransform(), TailSway.Move.Stab, 0.5f, CellFighter.MassAbsorption.duration);
         }

@@ -17,7 +17,6 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.UI;
 using GohanMod.Components;
 using GohanMod.Effects;
-using GohanMod.Modules.Survivors;
 using GohanMod.States;
 
 namespace GohanMod.Modules

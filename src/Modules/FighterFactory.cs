@@ -18,7 +18,6 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.UI;
 using GohanMod.Components;
 using GohanMod.Effects;
-using GohanMod.Modules.Survivors;
 using GohanMod.States;
 
 namespace GohanMod.Modules
@@ -179,7 +178,7 @@ namespace GohanMod.Modules
         /// MeleeSkillDef and everything else a plain SkillDef.
         /// </summary>
         public static SkillDef Make<TState>(FighterDef def, string key, string machine, Sprite icon,
-            InterruptPriority priority, ConfigEntry<float> kiCost, string[] keywords = null) where TState : EntityState
+            InterruptPriority priority, ConfigEntry<float> kiCost = null, params string[] keywords) where TState : EntityState
         {
             SkillDef sd;
             if (kiCost != null) { var k = ScriptableObject.CreateInstance<KiSkillDef>(); k.kiCost = kiCost; sd = k; }

@@ -1,6 +1,6 @@
 using GohanMod.Components;
 using GohanMod.States;
-using GohanMod.States.Beams;
+using static GohanMod.States.Beams;
 using RoR2;
 using UnityEngine;
 

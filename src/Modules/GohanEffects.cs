@@ -136,8 +136,8 @@ namespace GohanMod.Modules
         }
 
         public static ParticleSystem CreateParticles(Transform parent, string name, Material material, Color color,
-            float rate, float size, float lifetime, float speed, float radius, bool worldSpace = true,
-            ParticleSystemShapeType shape = ParticleSystemShapeType.Sphere, float gravity = 0f)
+            float rate, float size, float lifetime, float speed, float radius = 0f, bool world = true,
+            ParticleSystemShapeType shape = ParticleSystemShapeType.Sphere, float gravity = 0f, bool prewarm = false)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
@@ -157,8 +157,9 @@ namespace GohanMod.Modules
             main.startSize = new ParticleSystem.MinMaxCurve(size * 0.6f, size);
             main.startColor = color;
             main.gravityModifier = gravity;
-            main.simulationSpace = worldSpace ? ParticleSystemSimulationSpace.World : ParticleSystemSimulationSpace.Local;
+            main.simulationSpace = world ? ParticleSystemSimulationSpace.World : ParticleSystemSimulationSpace.Local;
             main.maxParticles = 400;
+            main.prewarm = prewarm;
             // Hierarchy scaling lets the parent's transform scale resize the particles as well.
             main.scalingMode = ParticleSystemScalingMode.Hierarchy;
 
@@ -209,12 +210,12 @@ namespace GohanMod.Modules
             root.transform.SetParent(parent, false);
 
             CreateParticles(root.transform, "Core", GlowMaterial, Color.Lerp(color, Color.white, 0.6f),
-                30f, size, 0.25f, 0f, 0.01f, worldSpace: false);
+                30f, size, 0.25f, 0f, 0.01f, world: false);
             CreateParticles(root.transform, "Glow", GlowMaterial, color,
-                25f, size * 2.2f, 0.35f, 0f, 0.05f, worldSpace: false);
+                25f, size * 2.2f, 0.35f, 0f, 0.05f, world: false);
             // Energy particles gathering toward the centre.
             var gather = CreateParticles(root.transform, "Gather", GlowMaterial, color,
-                40f, size * 0.35f, 0.35f, -size * 6f, size * 2.5f, worldSpace: false);
+                40f, size * 0.35f, 0.35f, -size * 6f, size * 2.5f, world: false);
             var transform = gather.main;
             // This replaces the random 60–100% range with one constant speed, so every particle
             // reaches the centre together. For example, size 0.5 gives -3 for all of them.

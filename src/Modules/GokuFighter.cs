@@ -2,7 +2,6 @@ using BepInEx.Configuration;
 using EntityStates;
 using GohanMod.Components;
 using GohanMod.States;
-using GohanMod.Utility;
 using R2API;
 using RoR2;
 using RoR2.Skills;

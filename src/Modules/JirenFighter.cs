@@ -184,7 +184,7 @@ namespace GohanMod.Modules
                 forms = new[]
                 {
                     GohanConfig.BaseForm("Base", new Color(0.8f, 0.88f, 1f), "Form_Base", 0.8f),
-                    FighterKit.Form(Key, 1, "Full Power", "Form_Base", new Color(1f, 0.35f, 0.12f), new Color(1f, 0.6f, 0.3f), hasAura: true, auraIntensity: 1.2f, moveSpeed: 10f, jump: 0.9f, energyTint: 0.6f, specialTint: 0.2f, spriteIntensity: 0.25f)
+                    FighterKit.Form(Key, 1, "Full Power", "Form_Base", new Color(1f, 0.35f, 0.12f), new Color(1f, 0.6f, 0.3f), true, 1.2f, 10f, 0.9f, 0.6f, 0.2f, 0.25f, 0f, 8)
                 },
                 entityStates = new[]
                 {
@@ -267,7 +267,7 @@ namespace GohanMod.Modules
             var kiBlast = FighterFactory.Make<JirenPressurePunch>(def, "KiBlast", "Weapon", GohanAssets.IconKiVolley, InterruptPriority.Skill, CostPressurePunch);
             // The KiBlast token text states 2 charges and 3 seconds. Keep that text in step with
             // these numbers.
-            FighterFactory.UseCharges(kiBlast, maxStocks: 2, rechargeSeconds: 3f);
+            FighterFactory.UseCharges(kiBlast, charges: 2, recharge: 3f);
             // 3. Pressure Punch Barrage: ki flurry
             var barrage = FighterFactory.Make<JirenPressureBarrage>(def, "GravityVolley", "Weapon", GohanAssets.IconDemonWave, InterruptPriority.Skill, CostPressureBarrage);
             // 4. Ki Charge (held)

@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using R2API;
 using UnityEngine;
-using GohanMod.Buffs;
-using GohanMod.Survivors;
-using GohanMod.States.Beams;
+using static GohanMod.States.Beams;
 
 namespace GohanMod.Modules
 {

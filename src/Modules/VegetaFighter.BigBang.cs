@@ -5,7 +5,6 @@ using RoR2;
 using RoR2.Skills;
 using UnityEngine;
 using GohanMod.Effects;
-using GohanMod.Networking;
 using GohanMod.States;
 
 namespace GohanMod.Modules

@@ -8,8 +8,6 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using GohanMod.Components;
 using GohanMod.Effects;
-using GohanMod.Networking;
-using GohanMod.Rendering;
 using GohanMod.States;
 
 namespace GohanMod.Modules

@@ -7,8 +7,6 @@ using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using GohanMod.Effects;
-using GohanMod.Networking;
-using GohanMod.Rendering;
 using GohanMod.States;
 
 namespace GohanMod.Modules

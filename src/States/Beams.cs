@@ -214,7 +214,7 @@ namespace GohanMod.States
             // Only the final burst uses the big explosion.
             GohanEffects.Spawn(i == bursts - 1
                 ? GohanEffects.BigExplosion : GohanEffects.BeamImpact,
-                point, Quaternion.identity, size, synced: true);
+                point, Quaternion.identity, size, transmit: true);
             GohanStateUtil.Shake(point, 0.3f, 0.25f);
             Effects.HitboxDebug.Sphere(point, size);
             // punches are tagged as Special damage

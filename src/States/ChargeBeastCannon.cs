@@ -40,7 +40,7 @@ namespace GohanMod.States
             base.Update();
             if (!ball) return;
             var aim = GetAimRay();
-            ball.transform.position = gohan ? gohan.GetHandPosition(cupped: true, aim) : aim.origin + aim.direction;
+            ball.transform.position = gohan ? gohan.GetHandPosition(right: true, aim) : aim.origin + aim.direction;
             // La bola CRECE con la carga — difusa y tenue al principio, plena al
             // disparar: lee la carga de un vistazo, como la vara.
             ball.transform.localScale = Vector3.one * (0.5f + age / ChargeTime);

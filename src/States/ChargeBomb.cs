@@ -60,7 +60,7 @@ namespace GohanMod.States
         private Vector3 BallPosition()
         {
             Ray aim = base.GetAimRay();
-            if (Profile.ballAnchor != Anchor.Hand && gohan)
+            if (Profile.ballAnchor != Anchor.Default && gohan)
             {
                 // An anchored ball is pushed out by 0.3 of its current scale, upward for Overhead
                 // and along aim otherwise; size 2.5 at half charge gives 0.3 × 1.45 = 0.435.
@@ -195,7 +195,7 @@ namespace GohanMod.States
             {
                 HurtBox mark = this.markTarget.ResolveHurtBox();
                 MarkBlast.Launch(base.characterBody, mark ? new[] { mark } : null,
-                    this.end, Profile.mark, radius, damage, radius / Mathf.Max(0.01f, Profile.radius));
+                    this.end, Profile.mark, radius, damage, radius / Mathf.Max(0.01f, Profile.radius), true);
             }
             else
             {

@@ -123,7 +123,7 @@ namespace GohanMod.States
             var anchor = p.originAnchor != Anchor.Default ? p.originAnchor
                        : p.laser != null ? p.laser.originAnchor : Anchor.Default;
             if (anchor != Anchor.Default && hand)
-                origin = Anchors.Position(hand, anchor, aim, onRight: !leftHand);
+                origin = Anchors.Position(hand, anchor, aim, right: !leftHand);
 
             // beams spawn their own visuals in Lasers.Fire
             if (p.laser == null)

@@ -109,7 +109,7 @@ namespace GohanMod.States
                 }
 
             // The fallback column exists only in Mark mode and only when no target was marked.
-            zone.useFallback = allowFallback && p.mode == MarkMode.Mark && zone.marks.Count == 0;
+            zone.useFallback = allowFallback && p.mode == MarkMode.TargetDetonation && zone.marks.Count == 0;
             zone.fallback = fallback;
             // With nothing to strike, the object is destroyed and null is returned, so callers
             // must accept null.
@@ -144,9 +144,9 @@ namespace GohanMod.States
                 if (Application.isBatchMode) continue;
                 if (p.mode == MarkMode.Telekinesis)
                     m.fx = Grip(body ? body.bestFitRadius : 1f);
-                else if (p.mode == MarkMode.Mark)
+                else if (p.mode == MarkMode.TargetDetonation)
                     m.fx = Telegraph();
-                if (m.fx) m.fx.transform.position = p.mode == MarkMode.Mark ? Base(Foot(m)) : Core(m);
+                if (m.fx) m.fx.transform.position = p.mode == MarkMode.TargetDetonation ? Base(Foot(m)) : Core(m);
             }
             if (useFallback && !Application.isBatchMode)
             {
@@ -214,7 +214,7 @@ namespace GohanMod.States
             foreach (Mark m in marks)
             {
                 // Once a mark is struck, its effect stops following the target.
-                if (m.fx && !m.done) m.fx.transform.position = p.mode == MarkMode.Mark ? Base(Foot(m)) : Core(m);
+                if (m.fx && !m.done) m.fx.transform.position = p.mode == MarkMode.TargetDetonation ? Base(Foot(m)) : Core(m);
                 if (m.dissolving && m.model)
                 {
                     m.dissolveAge += dt;
@@ -279,7 +279,7 @@ namespace GohanMod.States
                 GohanEffects.Spawn(GohanEffects.BigExplosion, foot + Vector3.up * Mathf.Min(height * 0.3f, radius), Quaternion.identity, radius * 0.6f);
             }
             // Shake strength is 0.15 of the radius, held between 0.6 and 2.5. Radius 10 gives 1.5.
-            GohanStateUtil.Shake(foot, Mathf.Clamp(radius * 0.15f, 0.6f, 2.5f));
+            GohanStateUtil.Shake(foot, Mathf.Clamp(radius * 0.15f, 0.6f, 2.5f), 0.5f);
             if (owner) Util.PlaySound("Play_loader_R_shock", owner.gameObject);
             // The hit sphere is a vertical capsule spanning the column — it covers every target, standing or flying.
             HitboxDebug.Capsule(foot, top, radius, HitboxDebug.BlastColor, 0.4f);

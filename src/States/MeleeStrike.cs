@@ -147,7 +147,7 @@ namespace GohanMod.States
                 extended = true;
                 var held = HeldProp.For(gameObject);
                 held.ExtendTo(staff.ExtendLength, StaffExtendOut,
-                              settle: staff.shape == StaffShape.Thrust ? 0.14f : 0.08f, back: 0.18f);
+                              hold: staff.shape == StaffShape.Thrust ? 0.14f : 0.08f, backTime: 0.18f);
                 if (staff.shape == StaffShape.Thrust) held.AlignTo(StrikeDirection(true));
             }
             // contact aligns arms toward target
@@ -284,7 +284,7 @@ namespace GohanMod.States
                     KiOrbPuff.Spawn(origin, flash, Mathf.Clamp(radius * 0.3f, 0.8f, 1.6f), radius);
                 if (p.finisherSpike > 0f)
                     Shockwave.Ground(origin, radius, p.finisherFlash ?? new Color(1f, 0.93f, 0.8f),
-                                     anchor: origin);
+                                     blastCenter: origin);
             }
 
             // Damage and hit feedback come from the authority only, and the visuals above do not
@@ -339,7 +339,7 @@ namespace GohanMod.States
             // The slam wave plays on every client at reach distance, before the authority check.
             if (step.shape == StaffShape.Slam)
                 Shockwave.Ground(body + dir * step.reach, step.tipRadius,
-                    p.finisherFlash ?? new Color(1f, 0.93f, 0.8f), anchor: body + dir * step.reach);
+                    p.finisherFlash ?? new Color(1f, 0.93f, 0.8f), blastCenter: body + dir * step.reach);
             if (!isAuthority) return;
 
             var origin = body;

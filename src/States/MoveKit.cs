@@ -116,7 +116,7 @@ namespace GohanMod.States
         }
 
         //Plays a pose on the gesture layer, else the fallback on its own layer.
-        public static void Pose(BaseState s, string pose, string fallback, string fallbackLayer = "Gesture, Override")
+        public static void Pose(BaseState s, string pose, string fallback = null, string fallbackLayer = "Gesture, Override")
         {
             // PlayCrossfade is non-public, so it is looked up by reflection on every call. If that
             // overload is absent, nothing plays.

@@ -7,7 +7,6 @@ using GohanMod.Modules;
 using R2API;
 using RoR2;
 using UnityEngine;
-using GohanKit = GohanMod.Modules.GohanAssets.Kit;
 
 namespace GohanMod.States
 {

@@ -209,8 +209,8 @@ namespace GohanMod.States
                                                       .Distinct().ToList())
                 if (passHit.Add(health))
                     Moves.Blast(this, characterBody, health.body ? health.body.corePosition : health.transform.position,
-                        2f, Profile.damage, 800f, Profile.source, keepUp: true, launch: Vector3.up * 600f,
-                        flashPrefab: GohanEffects.HeavyImpact, flashScale: 2f);
+                        2f, Profile.damage, 800f, Profile.source, bonus: Vector3.up * 600f,
+                        effect: GohanEffects.HeavyImpact, effectScale: 2f);
         }
 
         private void Strike()
@@ -250,8 +250,8 @@ namespace GohanMod.States
             // one.
             bool last = index == HitCount - 1;
             Moves.Blast(this, characterBody, strikePos, radius, EndDamage / HitCount,
-                1500f, Profile.source, keepUp: true,
-                launch: last ? launch : Vector3.zero, grip: Staggered && !last ? 0.5f : 1f, flashPrefab: flash, flashScale: scale);
+                1500f, Profile.source,
+                bonus: last ? launch : Vector3.zero, proc: Staggered && !last ? 0.5f : 1f, effect: flash, effectScale: scale);
         }
 
         /// <summary>The windup pose of a charge profile: power-up aura and flash.</summary>
@@ -271,8 +271,8 @@ namespace GohanMod.States
             aura = new GameObject("DBZRushWindupAura");
             aura.transform.SetParent(transform, false);
             aura.transform.localPosition = Vector3.up * 1f;
-            GohanEffects.CreateParticles(aura.transform, "Flame", GohanEffects.GlowMaterial, new Color(own.r, own.g, own.b, 0.9f), 140f, 0.5f, 0.45f, 2.5f, 0.9f, true, shape: ParticleSystemShapeType.Sphere, coneRadius: -1.2f);
-            GohanEffects.CreateParticles(aura.transform, "Embers", GohanEffects.GlowMaterial, new Color(accent.r, accent.g, accent.b, 0.9f), 50f, 0.2f, 0.6f, 3f, 0.8f, true, shape: ParticleSystemShapeType.Sphere, coneRadius: -2f);
+            GohanEffects.CreateParticles(aura.transform, "Flame", GohanEffects.GlowMaterial, new Color(own.r, own.g, own.b, 0.9f), 140f, 0.5f, 0.45f, 2.5f, 0.9f, true, shape: ParticleSystemShapeType.Sphere, gravity: -1.2f);
+            GohanEffects.CreateParticles(aura.transform, "Embers", GohanEffects.GlowMaterial, new Color(accent.r, accent.g, accent.b, 0.9f), 50f, 0.2f, 0.6f, 3f, 0.8f, true, shape: ParticleSystemShapeType.Sphere, gravity: -2f);
             GohanEffects.CreateLight(aura.transform, own, 8f, 3f);
         }
 
@@ -345,8 +345,8 @@ namespace GohanMod.States
             {
                 // At foot height, not core height, so the shockwave sits on the ground.
                 Vector3 at = center + (characterBody.footPosition - characterBody.corePosition);
-                Shockwave.PowerBurst(at, EndRadius, Profile.impactColor.a > 0f ? Profile.impactColor : Profile.color, 0.5f, aimPoint: center);
-                if (Profile.impactAccent.a > 0f) Shockwave.Ground(at, EndRadius, Profile.impactAccent, innerRadius: -1f, ground: false, popIntensity: 0.12f, aimPoint: center);
+                Shockwave.PowerBurst(at, EndRadius, Profile.impactColor.a > 0f ? Profile.impactColor : Profile.color, 0.5f, blastCenter: center);
+                if (Profile.impactAccent.a > 0f) Shockwave.Ground(at, EndRadius, Profile.impactAccent, blastCenter: center);
             }
             OnArrival(center);
         }

@@ -95,7 +95,7 @@ namespace GohanMod.States
             if (NetworkServer.active) characterBody.AddTimedBuff(RoR2.RoR2Content.Buffs.HiddenInvincibility, Profile.iframes);
             RoR2.Util.PlaySound("Play_huntress_shift_mini_blink", gameObject);
             Anim.Pose(this, Profile.chargeAnim);
-            GohanEffects.Spawn(GohanEffects.DashEffect, characterBody.corePosition);
+            GohanEffects.Spawn(GohanEffects.DashEffect, characterBody.corePosition, Quaternion.identity);
             ghosts.Begin(transform, GetModelTransform(), Profile.color, 0.45f);
             // No target in range: act out the strike forward instead of silently doing nothing.
             if (isAuthority && targets.Count == 0) Hop(null);
@@ -127,7 +127,7 @@ namespace GohanMod.States
                 at = aim.GetPoint(range);
             }
             TeleportHelper.TeleportBody(characterBody, at, false);
-            GohanEffects.Spawn(GohanEffects.DashEffect, at);
+            GohanEffects.Spawn(GohanEffects.DashEffect, at, Quaternion.identity);
             if (target && characterDirection)
             {
                 Vector3 face = target.transform.position - at;
@@ -138,7 +138,7 @@ namespace GohanMod.States
             {
                 RoR2.Util.PlaySound(GohanConfig.SoundPunchHeavy.Value, gameObject);
                 Moves.Blast(this, characterBody, target.transform.position, Profile.radius, Profile.damage,
-                            1000f, Profile.source, keepUp: true, launch: Vector3.up * 400f, flashPrefab: GohanEffects.HeavyImpact, flashScale: 2f);
+                            1000f, Profile.source, bonus: Vector3.up * 400f, effect: GohanEffects.HeavyImpact, effectScale: 2f);
             }
         }
 

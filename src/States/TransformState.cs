@@ -117,11 +117,11 @@ namespace GohanMod.States
             HitboxDebug.Sphere(characterBody.corePosition, radius);
             // Halo del cambio real.
             GohanEffects.Spawn(GohanEffects.TransformBurst, characterBody.footPosition,
-                Quaternion.identity, radius, burst: true);
+                Quaternion.identity, radius, transmit: true);
             // Y la detonación para las transformaciones cinemáticas.
             if (cinematic)
                 GohanEffects.Spawn(GohanEffects.BigExplosion, characterBody.corePosition,
-                    Quaternion.identity, radius * 0.6f, burst: true);
+                    Quaternion.identity, radius * 0.6f, transmit: true);
             new BlastAttack
             {
                 attacker = gameObject,

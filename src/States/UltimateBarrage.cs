@@ -105,9 +105,9 @@ namespace GohanMod.States
             // Lands 2 m short of the target, on the line from the body's core.
             Vector3 pos = target.transform.position - ((target.transform.position - characterBody.corePosition).normalized * 2f);
 
-            GohanEffects.Spawn(GohanEffects.DashEffect, characterBody.corePosition, Quaternion.identity, 1f, burst: true);
+            GohanEffects.Spawn(GohanEffects.DashEffect, characterBody.corePosition, Quaternion.identity, 1f, transmit: true);
             TeleportHelper.TeleportBody(characterBody, pos);
-            GohanEffects.Spawn(GohanEffects.HeavyImpact, target.transform.position, Quaternion.identity, 2f, burst: true);
+            GohanEffects.Spawn(GohanEffects.HeavyImpact, target.transform.position, Quaternion.identity, 2f, transmit: true);
             Util.PlaySound("Play_loader_m1_impact", gameObject);
             GohanStateUtil.Shake(pos, 0.4f, 0.2f, 25f);
 
@@ -134,8 +134,8 @@ namespace GohanMod.States
             // The body is moved back first, so the final blast is centred at the start point.
             TeleportHelper.TeleportBody(characterBody, startPosition);
             var onRoarFX = GohanEffects.TransformBurst;
-            GohanEffects.Spawn(onRoarFX, startPosition, Quaternion.identity, 20f, burst: true);
-            GohanEffects.Spawn(GohanEffects.BigExplosion, characterBody.corePosition, Quaternion.identity, 12f, burst: true);
+            GohanEffects.Spawn(onRoarFX, startPosition, Quaternion.identity, 20f, transmit: true);
+            GohanEffects.Spawn(GohanEffects.BigExplosion, characterBody.corePosition, Quaternion.identity, 12f, transmit: true);
             Util.PlaySound("Play_loader_R_shock", gameObject);
             GohanStateUtil.Shake(startPosition, 1.5f, 0.6f, 25f);
 

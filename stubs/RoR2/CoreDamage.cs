@@ -1,0 +1,241 @@
+// Stand-in for the game's damage data and global events: damage info, types, sources, reports and the damage/death events.
+using System;
+using UnityEngine;
+
+namespace RoR2
+{
+    [Flags]
+    public enum DamageType : uint
+    {
+        Generic = 0,
+        NonLethal = 1 << 0,
+        BypassArmor = 1 << 1,
+        ResetCooldownsOnKill = 1 << 2,
+        SlowOnHit = 1 << 3,
+        Stun1s = 1 << 5,
+        BypassBlock = 1 << 6,
+        IgniteOnHit = 1 << 7,
+        Freeze2s = 1 << 8,
+        Shock5s = 1 << 9,
+        BypassOneShotProtection = 1 << 10,
+        WeakOnHit = 1 << 11,
+        AOE = 1 << 12,
+        Silent = 1 << 13,
+        FallDamage = 1 << 14,
+        VoidDeath = 1 << 15
+    }
+
+    [Flags]
+    public enum DamageTypeExtended : ulong
+    {
+        Generic = 0
+    }
+
+    public enum DamageSource : byte
+    {
+        NoneSpecified = 0,
+        Primary = 1,
+        Secondary = 2,
+        Utility = 4,
+        Special = 8,
+        Equipment = 16,
+        Hazard = 32
+    }
+
+    [Serializable]
+    public struct DamageTypeCombo
+    {
+        public DamageType damageType;
+        public DamageTypeExtended damageTypeExtended;
+        public DamageSource damageSource;
+
+        public DamageTypeCombo(DamageType damageType, DamageTypeExtended damageTypeExtended, DamageSource damageSource)
+        {
+            this.damageType = damageType;
+            this.damageTypeExtended = damageTypeExtended;
+            this.damageSource = damageSource;
+        }
+
+        public static DamageTypeCombo Generic => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
+        public static DamageTypeCombo GenericPrimary => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Primary);
+        public static DamageTypeCombo GenericSecondary => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Secondary);
+        public static DamageTypeCombo GenericUtility => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Utility);
+        public static DamageTypeCombo GenericSpecial => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Special);
+
+        public static implicit operator DamageTypeCombo(DamageType type)
+        {
+            return new DamageTypeCombo(type, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
+        }
+
+        public static DamageTypeCombo operator |(DamageTypeCombo combo, DamageType type)
+        {
+            combo.damageType |= type;
+            return combo;
+        }
+
+        public static DamageType operator &(DamageTypeCombo combo, DamageType type)
+        {
+            return combo.damageType & type;
+        }
+
+        public bool HasType(DamageType type)
+        {
+            return (damageType & type) != 0;
+        }
+    }
+
+    public enum DamageColorIndex : byte
+    {
+        Default,
+        Poison,
+        CritHeal,
+        Item,
+        Heal,
+        WeakPoint,
+        Bleed,
+        Nearby,
+        SuperBleed,
+        Luminous,
+        Void,
+        Fragile,
+        Count
+    }
+
+    public enum ProcType
+    {
+        Behemoth,
+        ChainLightning,
+        Missile,
+        BounceNearby,
+        Count
+    }
+
+    [Serializable]
+    public struct ProcChainMask
+    {
+        private uint mask;
+
+        public void AddProc(ProcType procType)
+        {
+            mask |= 1u << (int)procType;
+        }
+
+        public void RemoveProc(ProcType procType)
+        {
+            mask &= ~(1u << (int)procType);
+        }
+
+        public bool HasProc(ProcType procType)
+        {
+            return (mask & (1u << (int)procType)) != 0;
+        }
+    }
+
+    public class DamageInfo
+    {
+        public float damage;
+        public bool crit;
+        public GameObject inflictor;
+        public GameObject attacker;
+        public Vector3 position;
+        public Vector3 force;
+        public bool rejected;
+        public float procCoefficient = 1f;
+        public DamageTypeCombo damageType;
+        public DamageColorIndex damageColorIndex;
+        public ProcChainMask procChainMask;
+        public bool canRejectForce = true;
+    }
+
+    public class DamageReport
+    {
+        public readonly DamageInfo damageInfo;
+        public readonly HealthComponent victim;
+        public readonly CharacterBody victimBody;
+        public readonly CharacterMaster victimMaster;
+        public readonly TeamIndex victimTeamIndex;
+        public readonly GameObject attacker;
+        public readonly CharacterBody attackerBody;
+        public readonly CharacterMaster attackerMaster;
+        public readonly TeamIndex attackerTeamIndex;
+        public readonly float damageDealt;
+        public readonly float combinedHealthBeforeDamage;
+        public readonly bool isFallDamage;
+
+        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
+        {
+            this.damageInfo = damageInfo;
+            this.victim = victim;
+            this.damageDealt = damageDealt;
+            this.combinedHealthBeforeDamage = combinedHealthBeforeDamage;
+            victimBody = victim ? victim.body : null;
+            victimMaster = victimBody ? victimBody.master : null;
+            victimTeamIndex = victimBody && victimBody.teamComponent ? victimBody.teamComponent.teamIndex : TeamIndex.None;
+            attacker = damageInfo?.attacker;
+            attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
+            attackerMaster = attackerBody ? attackerBody.master : null;
+            attackerTeamIndex = attackerBody && attackerBody.teamComponent ? attackerBody.teamComponent.teamIndex : TeamIndex.None;
+            isFallDamage = damageInfo != null && (damageInfo.damageType.damageType & DamageType.FallDamage) != 0;
+        }
+    }
+
+    // What a client is told about a hit (here raised in the same process as the server's damage).
+    public class DamageDealtMessage
+    {
+        public GameObject victim;
+        public float damage;
+        public GameObject attacker;
+        public Vector3 position;
+        public bool crit;
+        public DamageTypeCombo damageType;
+        public DamageColorIndex damageColorIndex;
+    }
+
+    public class GlobalEventManager : MonoBehaviour
+    {
+        private static GlobalEventManager _instance;
+
+        // The game keeps one of these in its scene; the stand-in makes it on first use.
+        public static GlobalEventManager instance
+        {
+            get
+            {
+                if (!_instance)
+                {
+                    var go = new GameObject("GlobalEventManager");
+                    DontDestroyOnLoad(go);
+                    _instance = go.AddComponent<GlobalEventManager>();
+                }
+                return _instance;
+            }
+        }
+
+        public static event Action<DamageReport> onServerDamageDealt;
+        public static event Action<DamageReport> onCharacterDeathGlobal;
+        public static event Action<DamageDealtMessage> onClientDamageNotified;
+
+        // Item procs on a hit: the stand-in game has no items that proc on hit.
+        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim)
+        {
+        }
+
+        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject)
+        {
+        }
+
+        internal static void StandInServerDamageDealt(DamageReport report)
+        {
+            onServerDamageDealt?.Invoke(report);
+        }
+
+        internal static void StandInCharacterDeath(DamageReport report)
+        {
+            onCharacterDeathGlobal?.Invoke(report);
+        }
+
+        internal static void StandInClientDamageNotified(DamageDealtMessage message)
+        {
+            onClientDamageNotified?.Invoke(message);
+        }
+    }
+}

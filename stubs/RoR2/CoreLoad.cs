@@ -1,0 +1,261 @@
+// Stand-in for the game's start and load: the content lists, the boot and load calls, Language and the game's own defs.
+using System;
+using System.Collections.Generic;
+using RoR2.Skills;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+
+namespace RoR2
+{
+    // The content the catalogs are built from; the content helpers add to these lists.
+    public static class StandInContent
+    {
+        public static readonly List<GameObject> bodyPrefabs = new List<GameObject>();
+        public static readonly List<GameObject> masterPrefabs = new List<GameObject>();
+        public static readonly List<GameObject> projectilePrefabs = new List<GameObject>();
+        public static readonly List<GameObject> effectPrefabs = new List<GameObject>();
+        public static readonly List<SurvivorDef> survivorDefs = new List<SurvivorDef>();
+        public static readonly List<SkillDef> skillDefs = new List<SkillDef>();
+        public static readonly List<SkillFamily> skillFamilies = new List<SkillFamily>();
+        public static readonly List<Type> entityStateTypes = new List<Type>();
+        public static readonly List<BuffDef> buffDefs = new List<BuffDef>();
+        public static readonly List<NetworkSoundEventDef> networkSoundEventDefs = new List<NetworkSoundEventDef>();
+        public static readonly List<EffectDef> effectDefs = new List<EffectDef>();
+    }
+
+    public static class RoR2Application
+    {
+        public static event Action onLoad;
+        public static bool loadFinished { get; private set; }
+        public static bool isInSinglePlayer => true;
+        public static bool isInMultiPlayer => false;
+
+        // The game's own asset keys whose bodies join the body catalog.
+        private static readonly string[] gameBodyKeys =
+        {
+            "RoR2/Base/Commando/CommandoBody.prefab",
+            "RoR2/Base/Loader/LoaderBody.prefab",
+        };
+
+        // The game's start before plug-ins load: its assets and its own defs.
+        public static void StandInBoot()
+        {
+            loadFinished = false;
+            StandInAssets.Register();
+            RoR2Content.StandInInit();
+            Language.StandInInitGameTokens();
+        }
+
+        // Builds the catalogs from the content lists plus the game's own entries, then fires onLoad.
+        public static void StandInLoad()
+        {
+            var bodies = new List<GameObject>();
+            foreach (string key in gameBodyKeys)
+            {
+                GameObject prefab = Addressables.LoadAssetAsync<GameObject>(key).Result;
+                if (prefab) bodies.Add(prefab);
+            }
+            bodies.AddRange(StandInContent.bodyPrefabs);
+            BodyCatalog.StandInBuild(bodies);
+            MasterCatalog.StandInBuild(StandInContent.masterPrefabs);
+            SurvivorCatalog.StandInBuild(StandInContent.survivorDefs);
+            var buffs = new List<BuffDef>(RoR2Content.Buffs.StandInAll());
+            buffs.AddRange(StandInContent.buffDefs);
+            BuffCatalog.StandInBuild(buffs);
+            SkillCatalog.StandInBuild(StandInContent.skillDefs, StandInContent.skillFamilies);
+            EntityStateCatalog.StandInBuild(StandInContent.entityStateTypes);
+            ItemCatalog.StandInBuild(RoR2Content.Items.StandInAll());
+            EquipmentCatalog.StandInBuild();
+            SceneCatalog.StandInBuild();
+            RuleCatalog.StandInBuild();
+            loadFinished = true;
+            onLoad?.Invoke();
+        }
+    }
+
+    public static class Language
+    {
+        private static readonly Dictionary<string, string> strings = new Dictionary<string, string>();
+
+        public static string GetString(string token)
+        {
+            if (token == null) return null;
+            return strings.TryGetValue(token, out string text) ? text : token;
+        }
+
+        public static bool IsTokenInvalid(string token)
+        {
+            return string.IsNullOrEmpty(token) || !strings.ContainsKey(token);
+        }
+
+        public static string GetStringFormatted(string token, params object[] args)
+        {
+            return string.Format(GetString(token), args);
+        }
+
+        // Stand-in entry for the content helper's language API.
+        public static void StandInAdd(string token, string text)
+        {
+            if (token != null) strings[token] = text;
+        }
+
+        internal static void StandInInitGameTokens()
+        {
+            StandInAdd("KEYWORD_STUNNING", "Stunning: Interrupts enemies and stuns them briefly.");
+            StandInAdd("KEYWORD_AGILE", "Agile: The skill can be used while sprinting.");
+            StandInAdd("KEYWORD_HEAVY", "Heavy: Deals more damage the faster you fall.");
+            StandInAdd("KEYWORD_IGNITE", "Ignite: Sets enemies on fire.");
+            StandInAdd("KEYWORD_FREEZING", "Freezing: Freezes enemies in place.");
+            StandInAdd("KEYWORD_SHOCKING", "Shocking: Interrupts enemies and shocks them.");
+            StandInAdd("LOADER_BODY_NAME", "Loader");
+            StandInAdd("COMMANDO_BODY_NAME", "Commando");
+        }
+    }
+
+    // The game's own defs that the plug-in names.
+    public static class RoR2Content
+    {
+        public static class Buffs
+        {
+            public static BuffDef HiddenInvincibility;
+            public static BuffDef Weak;
+            public static BuffDef Slow60;
+            public static BuffDef Cloak;
+            public static BuffDef CloakSpeed;
+            public static BuffDef Immune;
+
+            internal static BuffDef[] StandInAll()
+            {
+                return new[] { HiddenInvincibility, Weak, Slow60, Cloak, CloakSpeed, Immune };
+            }
+        }
+
+        public static class Items
+        {
+            public static ItemDef BoostHp;
+            public static ItemDef LunarBadLuck;
+
+            internal static ItemDef[] StandInAll()
+            {
+                return new[] { BoostHp, LunarBadLuck };
+            }
+        }
+
+        internal static void StandInInit()
+        {
+            Buffs.HiddenInvincibility = MakeBuff("bdHiddenInvincibility", false, false, true);
+            Buffs.Weak = MakeBuff("bdWeak", false, true, false);
+            Buffs.Slow60 = MakeBuff("bdSlow60", false, true, false);
+            Buffs.Cloak = MakeBuff("bdCloak", false, false, false);
+            Buffs.CloakSpeed = MakeBuff("bdCloakSpeed", false, false, false);
+            Buffs.Immune = MakeBuff("bdImmune", false, false, false);
+            Items.BoostHp = ScriptableObject.CreateInstance<ItemDef>();
+            Items.BoostHp.name = "BoostHp";
+            Items.BoostHp.tier = ItemTier.NoTier;
+            Items.LunarBadLuck = ScriptableObject.CreateInstance<ItemDef>();
+            Items.LunarBadLuck.name = "LunarBadLuck";
+            Items.LunarBadLuck.tier = ItemTier.Lunar;
+        }
+
+        private static BuffDef MakeBuff(string name, bool canStack, bool isDebuff, bool isHidden)
+        {
+            var def = ScriptableObject.CreateInstance<BuffDef>();
+            def.name = name;
+            def.canStack = canStack;
+            def.isDebuff = isDebuff;
+            def.isHidden = isHidden;
+            return def;
+        }
+    }
+
+    public enum BuffIndex
+    {
+        None = -1
+    }
+
+    public class BuffDef : ScriptableObject
+    {
+        public BuffIndex buffIndex = BuffIndex.None;
+        public Color buffColor = Color.white;
+        public bool canStack;
+        public bool isDebuff;
+        public bool isHidden;
+        public bool isCooldown;
+        public Sprite iconSprite;
+    }
+
+    public enum BodyIndex
+    {
+        None = -1
+    }
+
+    public enum SurvivorIndex
+    {
+        None = -1
+    }
+
+    public class SurvivorDef : ScriptableObject
+    {
+        public SurvivorIndex survivorIndex = SurvivorIndex.None;
+        public string cachedName;
+        public GameObject bodyPrefab;
+        public GameObject displayPrefab;
+        public string displayNameToken;
+        public string descriptionToken;
+        public string outroFlavorToken;
+        public string mainEndingEscapeFailureFlavorToken;
+        public Color primaryColor;
+        public float desiredSortPosition;
+        public bool hidden;
+    }
+
+    public enum ItemIndex
+    {
+        None = -1
+    }
+
+    public enum ItemTier
+    {
+        Tier1,
+        Tier2,
+        Tier3,
+        Lunar,
+        Boss,
+        NoTier
+    }
+
+    public class ItemDef : ScriptableObject
+    {
+        public ItemIndex itemIndex = ItemIndex.None;
+        public ItemTier tier;
+    }
+
+    public enum EquipmentIndex
+    {
+        None = -1
+    }
+
+    public enum DroneIndex
+    {
+        None = -1
+    }
+
+    public enum KeyItemIndex
+    {
+        None = -1
+    }
+}
+
+namespace RoR2.ExpansionManagement
+{
+    public class ExpansionDef : ScriptableObject
+    {
+        public string nameToken;
+        public string descriptionToken;
+    }
+
+    public static class ExpansionCatalog
+    {
+        public static readonly List<ExpansionDef> expansionDefs = new List<ExpansionDef>();
+    }
+}
