@@ -1,5 +1,6 @@
 // Working replacement for the loader's config entries: a typed value that fires SettingChanged and saves its file when set.
 using System;
+using System.Text;
 using BepInEx.Logging;
 
 namespace BepInEx.Configuration
@@ -22,7 +23,33 @@ namespace BepInEx.Configuration
             Description = description ?? ConfigDescription.Empty;
         }
 
-        public string GetSerializedValue() => TomlConverter.ToText(BoxedValue, SettingType);
+        private string header;
+        private string serialized;
+
+        // The comment lines written above the entry: its description, type and default.
+        internal string Header
+        {
+            get
+            {
+                if (header == null)
+                {
+                    var sb = new StringBuilder();
+                    if (Description.Description.Length > 0)
+                    {
+                        foreach (string line in Description.Description.Split('\n'))
+                        {
+                            sb.Append("## ").Append(line.TrimEnd('\r')).Append('\n');
+                        }
+                    }
+                    sb.Append("# Setting type: ").Append(SettingType.Name).Append('\n');
+                    sb.Append("# Default value: ").Append(TomlConverter.ToText(DefaultValue, SettingType)).Append('\n');
+                    header = sb.ToString();
+                }
+                return header;
+            }
+        }
+
+        public string GetSerializedValue() => serialized ?? (serialized = TomlConverter.ToText(BoxedValue, SettingType));
 
         public void SetSerializedValue(string value)
         {
@@ -38,6 +65,7 @@ namespace BepInEx.Configuration
 
         protected void OnSettingChanged()
         {
+            serialized = null;
             ConfigFile?.OnSettingChanged();
         }
     }

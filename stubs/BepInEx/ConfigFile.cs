@@ -139,45 +139,28 @@ namespace BepInEx.Configuration
 
         public void Save()
         {
-            var sections = new SortedDictionary<string, List<string>>(StringComparer.Ordinal);
-            List<string> Lines(string name)
+            var sections = new SortedDictionary<string, StringBuilder>(StringComparer.Ordinal);
+            StringBuilder Section(string name)
             {
-                if (!sections.TryGetValue(name, out List<string> list))
+                if (!sections.TryGetValue(name, out StringBuilder sb))
                 {
-                    sections[name] = list = new List<string>();
+                    sections[name] = sb = new StringBuilder();
                 }
-                return list;
+                return sb;
             }
             foreach (ConfigDefinition definition in order)
             {
                 ConfigEntryBase entry = entries[definition];
-                List<string> lines = Lines(definition.Section);
-                if (entry.Description.Description.Length > 0)
-                {
-                    foreach (string d in entry.Description.Description.Split('\n'))
-                    {
-                        lines.Add("## " + d.TrimEnd('\r'));
-                    }
-                }
-                lines.Add("# Setting type: " + entry.SettingType.Name);
-                lines.Add("# Default value: " + TomlConverter.ToText(entry.DefaultValue, entry.SettingType));
-                lines.Add(definition.Key + " = " + entry.GetSerializedValue());
-                lines.Add("");
+                Section(definition.Section).Append(entry.Header).Append(definition.Key).Append(" = ").Append(entry.GetSerializedValue()).Append("\n\n");
             }
             foreach (KeyValuePair<ConfigDefinition, string> orphan in orphans)
             {
-                List<string> lines = Lines(orphan.Key.Section);
-                lines.Add(orphan.Key.Key + " = " + orphan.Value);
-                lines.Add("");
+                Section(orphan.Key.Section).Append(orphan.Key.Key).Append(" = ").Append(orphan.Value).Append("\n\n");
             }
             var text = new StringBuilder();
-            foreach (KeyValuePair<string, List<string>> section in sections)
+            foreach (KeyValuePair<string, StringBuilder> section in sections)
             {
-                text.Append('[').Append(section.Key).Append("]\n\n");
-                foreach (string line in section.Value)
-                {
-                    text.Append(line).Append('\n');
-                }
+                text.Append('[').Append(section.Key).Append("]\n\n").Append(section.Value);
             }
             string folder = Path.GetDirectoryName(ConfigFilePath);
             if (!string.IsNullOrEmpty(folder))

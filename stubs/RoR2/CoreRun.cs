@@ -264,11 +264,6 @@ namespace RoR2
         {
             foreach (PickupDropTable table in instancesList.ToArray()) table.Regenerate(run);
         }
-
-        internal static void StandInRegenerateAll(Run run)
-        {
-            RegenerateAll(run);
-        }
     }
 
     // The current run: its rule book, what may drop, the stage count; made by the lobby's launch or by the host.

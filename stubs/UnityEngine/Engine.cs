@@ -82,11 +82,11 @@ namespace UnityEngine
             {
                 mb.m_OnEnableState = want;
                 Messages.Send(mb, want ? "OnEnable" : "OnDisable");
-                if (!want && !mb.m_GameObject.activeInHierarchy)
-                {
-                    // Deactivating the object stops its coroutines, as the engine does.
-                    mb.StopAllCoroutines();
-                }
+            }
+            if (!goActive && mb.m_Coroutines.Count > 0 && !mb.m_Destroyed && !mb.m_GameObject.activeInHierarchy)
+            {
+                // Deactivating the object stops its coroutines, as the engine does.
+                mb.StopAllCoroutines();
             }
         }
 

@@ -1,8 +1,0 @@
-using Xunit;
-
-namespace GohanMod.Tests
-{
-    public class BuildTests
-    {
-    }
-}
