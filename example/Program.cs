@@ -73,13 +73,6 @@ namespace GohanMod.Example
                 return;
             }
             Loaded = true;
-            Application.logMessageReceived += (text, stack, type) =>
-            {
-                if (type == LogType.Error || type == LogType.Exception)
-                {
-                    System.Console.Error.WriteLine(text);
-                }
-            };
             NetworkServer.active = true;
             NetworkClient.active = true;
             Paths.SetRoot(root);
@@ -166,8 +159,7 @@ namespace GohanMod.Example
                 ground.transform.position = new Vector3(0f, -0.5f, 0f);
                 ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
             }
-            var master = new GameObject("PlayerMaster").AddComponent<CharacterMaster>();
-            master.gameObject.AddComponent<PlayerCharacterMasterController>();
+            var master = new GameObject("PlayerMaster", typeof(PlayerCharacterMasterController), typeof(CharacterMaster)).GetComponent<CharacterMaster>();
             master.teamIndex = TeamIndex.Player;
             master.bodyPrefab = def.bodyPrefab;
             CharacterBody body = master.SpawnBody(Vector3.zero, Quaternion.identity);
