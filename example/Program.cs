@@ -40,7 +40,7 @@ namespace GohanMod.Example
             }
             if (list[0] == "title")
             {
-                Host.Title(600);
+                Host.Title(900);
                 var lineup = UnityEngine.Object.FindObjectOfType<TitleLineup>();
                 System.Console.WriteLine("title lineup: " + (lineup ? lineup.Describe() : "none"));
                 return 0;
@@ -128,6 +128,7 @@ namespace GohanMod.Example
         public static void Title(int frames)
         {
             StandIn.EnterScene("title");
+            new GameObject("Main Camera").AddComponent<Camera>().tag = "MainCamera";
             StandIn.Frames(frames);
         }
 

@@ -44,6 +44,11 @@ namespace RoR2
             StandInAssets.Register();
             RoR2Content.StandInInit();
             Language.StandInInitGameTokens();
+            // As in the game, masks are pooled during boot, before the catalogs give them their size.
+            ItemMask.Return(ItemMask.Rent());
+            EquipmentMask.Return(EquipmentMask.Rent());
+            DroneMask.Return(DroneMask.Rent());
+            KeyItemMask.Return(KeyItemMask.Rent());
         }
 
         // Builds the catalogs from the content lists plus the game's own entries, then fires onLoad.
@@ -134,10 +139,12 @@ namespace RoR2
         {
             public static ItemDef BoostHp;
             public static ItemDef LunarBadLuck;
+            // A common item, so that a run has something to drop.
+            internal static ItemDef StandInCommon;
 
             internal static ItemDef[] StandInAll()
             {
-                return new[] { BoostHp, LunarBadLuck };
+                return new[] { BoostHp, LunarBadLuck, StandInCommon };
             }
         }
 
@@ -155,6 +162,9 @@ namespace RoR2
             Items.LunarBadLuck = ScriptableObject.CreateInstance<ItemDef>();
             Items.LunarBadLuck.name = "LunarBadLuck";
             Items.LunarBadLuck.tier = ItemTier.Lunar;
+            Items.StandInCommon = ScriptableObject.CreateInstance<ItemDef>();
+            Items.StandInCommon.name = "Syringe";
+            Items.StandInCommon.tier = ItemTier.Tier1;
         }
 
         private static BuffDef MakeBuff(string name, bool canStack, bool isDebuff, bool isHidden)

@@ -74,6 +74,7 @@ namespace UnityEngine
             }
 
             RunStarts();
+            SendScroll();
             RunMessage("Update");
             Coroutines.RunInvokes();
             Coroutines.Resume(Coroutine.Wait.NextFrame);
@@ -144,6 +145,23 @@ namespace UnityEngine
                 {
                     mb.m_Started = true;
                     Messages.Send(mb, "Start");
+                }
+            }
+        }
+
+        // The event system's wheel event: nothing is ray-cast, so the pointer counts as over every active scroll handler.
+        private static void SendScroll()
+        {
+            if (Input.mouseScrollDelta == Vector2.zero)
+            {
+                return;
+            }
+            var data = new EventSystems.PointerEventData(EventSystems.EventSystem.current) { scrollDelta = Input.mouseScrollDelta };
+            foreach (MonoBehaviour mb in Engine.s_Behaviours.ToArray())
+            {
+                if (mb is EventSystems.IScrollHandler handler && !mb.m_Destroyed && mb.m_OnEnableState)
+                {
+                    handler.OnScroll(data);
                 }
             }
         }
