@@ -143,6 +143,7 @@ namespace GohanMod.Example
             {
                 return null;
             }
+            GenericSkill.StandInVariantChoice.Clear();
             foreach (string choice in choices ?? Enumerable.Empty<string>())
             {
                 string[] parts = choice.Split('=');

@@ -46,8 +46,8 @@ namespace GohanMod.Modules
         {
             if (!body) return false;
             // Ki up to just under one point short of the cost still counts as enough, so 14.2 Ki
-            // affords a cost of 15.
-            return GohanBuffs.GetKi(body) + 0.999f >= For(body, entry);
+            // (read as 14, since the Ki buff holds whole points) affords a cost of 15.
+            return GohanBuffs.GetKi(body) + 1f >= For(body, entry);
         }
 
         public static void SpendServer(CharacterBody body, ConfigEntry<float> entry)

@@ -308,7 +308,7 @@ namespace RoR2
 
             var bodyMachine = bodyObject.AddComponent<EntityStateMachine>();
             bodyMachine.customName = "Body";
-            bodyMachine.initialStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
+            bodyMachine.initialStateType = new SerializableEntityStateType(typeof(SpawnTeleporterState));
             bodyMachine.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
             var weaponMachine = bodyObject.AddComponent<EntityStateMachine>();
             weaponMachine.customName = "Weapon";

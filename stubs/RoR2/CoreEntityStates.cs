@@ -304,6 +304,16 @@ namespace EntityStates
     {
     }
 
+    // A survivor's entry at spawn: hands the body over to its main state on the first step.
+    public class SpawnTeleporterState : BaseState
+    {
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            outer.SetNextStateToMain();
+        }
+    }
+
     // Holds the body still for the stun's length, then goes back to main.
     public class StunState : BaseState
     {

@@ -103,7 +103,7 @@ namespace RoR2
             _health -= rest;
             if ((type & DamageType.NonLethal) != 0 && _health < 1f) _health = Mathf.Min(1f, before);
             if (_health < 0f) _health = 0f;
-            float dealt = before - combinedHealth;
+            float dealt = amount;
 
             lastHitTime = Time.time;
             lastHitAttacker = damageInfo.attacker;

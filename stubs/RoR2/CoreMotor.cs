@@ -12,8 +12,6 @@ namespace KinematicCharacterController
         public void ForceUnground(float time = 0.1f)
         {
             ungroundUntil = Time.fixedTime + time;
-            RoR2.CharacterMotor motor = GetComponent<RoR2.CharacterMotor>();
-            if (motor) motor.StandInUnground();
         }
 
         public void SetPosition(Vector3 position, bool bypassInterpolation = true)
@@ -100,11 +98,6 @@ namespace RoR2
             body = GetComponent<CharacterBody>();
         }
 
-        internal void StandInUnground()
-        {
-            isGrounded = false;
-        }
-
         public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
         {
             if (isGrounded && !alwaysApply && force.y < 0f) force.y = 0f;
@@ -146,7 +139,7 @@ namespace RoR2
         {
             bool wasGrounded = isGrounded;
             bool unground = motor && Time.fixedTime < motor.ungroundUntil;
-            if (isFlying || unground || velocity.y > 0.01f)
+            if (unground || velocity.y > 0.01f)
             {
                 isGrounded = false;
                 netIsGrounded = false;
