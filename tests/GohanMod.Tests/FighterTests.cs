@@ -26,6 +26,17 @@ namespace GohanMod.Tests
             return charge && !fired ? type.Name + " charged but never fired" : null;
         }
 
+        /// <summary>Runs frames until the HUD's popup queue (shared by every play) has run out; returns the popup text.</summary>
+        private static TMPro.TextMeshProUGUI QuietPopups(Play play)
+        {
+            var popup = Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().Single(t => t.name == "Popup");
+            for (int i = 0; i < 120 && popup.text != ""; i++)
+            {
+                play.Frames(10);
+            }
+            return popup;
+        }
+
         private static void PlayWholeKit(string key)
         {
             Field.Load();
@@ -48,7 +59,7 @@ namespace GohanMod.Tests
                 PlaySlots(def, problems);
                 GohanConfig.KiRegen.Value = regen;
                 GohanConfig.UnlockAllForms.Value = true;
-                PlayForms(def, problems);
+                QuietPopups(PlayForms(def, problems));
             }
             finally
             {
@@ -89,7 +100,7 @@ namespace GohanMod.Tests
             }
         }
 
-        private static void PlayForms(FighterDef def, List<string> problems)
+        private static Play PlayForms(FighterDef def, List<string> problems)
         {
             Play play = Field.Spawn(def.key);
             for (int form = 1; form < def.forms.Length; form++)
@@ -130,6 +141,24 @@ namespace GohanMod.Tests
             {
                 problems.Add("power down left form " + play.Controller.CurrentForm);
             }
+            return play;
+        }
+
+        /// <summary>A Ki skill refuses to start when ki is short, and a locked form refuses and says when it unlocks.</summary>
+        [Fact]
+        public void RefusesWhatIsUnpaidOrLocked()
+        {
+            Play play = Field.Spawn("Gohan", "secondary=1");
+            play.Controller.AddKiServer(-GohanKi.GetMax(play.body));
+            play.Run("secondary");
+            Assert.False(play.entered.TryGetValue("Weapon", out var states) && states.Contains("KiBlast"), play.Report());
+
+            var popup = QuietPopups(play);
+            play.Controller.AddKiServer(GohanKi.GetMax(play.body));
+            play.Run("transform");
+            Assert.Equal(0, play.Controller.CurrentForm);
+            Assert.Contains(play.def.forms[1].displayName + " unlocks in", popup.text);
+            QuietPopups(play);
         }
 
         [Fact] public void Gohan() => PlayWholeKit("Gohan");

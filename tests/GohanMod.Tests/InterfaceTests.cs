@@ -62,14 +62,20 @@ namespace GohanMod.Tests
             HUD hud = HUD.readOnlyInstanceList.Single(h => h.targetBodyObject == play.body.gameObject);
             Assert.NotNull(hud.GetComponent<KiHudBar>());
             KiHudBar.Popup("Kaioken!", Color.red);
-            play.Frames(2);
+            // Popups queued by earlier plays show first, one every 2.2 s.
+            Transform popup = hud.mainContainer.transform.Find("GohanPopup");
+            for (int i = 0; i < 120 && (!popup || !Text(popup, "Popup").Contains("Kaioken!")); i++)
+            {
+                play.Frames(10);
+                popup = hud.mainContainer.transform.Find("GohanPopup");
+            }
             Transform bar = hud.mainContainer.transform.Find("GohanHud");
             Assert.True(bar.gameObject.activeSelf);
             Assert.StartsWith("KI " + Mathf.FloorToInt(play.Controller.Ki) + " / " + Mathf.FloorToInt(GohanKi.GetMax(play.body)), Text(bar, "KiText"));
             Assert.Contains("Mastery Lv 1", Text(bar, "Form"));
             Assert.Contains(play.def.forms[1].displayName, Text(bar, "Form"));
             Assert.Contains("Transform to unlock", Text(bar, "Ult"));
-            Assert.Contains("Kaioken!", Text(hud.mainContainer.transform.Find("GohanPopup"), "Popup"));
+            Assert.Contains("Kaioken!", Text(popup, "Popup"));
             try
             {
                 GohanConfig.ShowKiBar.Value = false;

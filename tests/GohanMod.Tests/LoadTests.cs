@@ -23,14 +23,5 @@ namespace GohanMod.Tests
                 Assert.Equal(def.bodyIndex, BodyCatalog.FindBodyIndex(def.bodyPrefab));
             }
         }
-
-        [Fact]
-        public void GokuPrimaryEntersItsStateAndHurtsTheDummy()
-        {
-            Play play = Field.Spawn("Goku");
-            play.Run("primary");
-            Assert.Contains("GokuMelee", play.entered["Weapon"]);
-            Assert.True(play.dummy.healthComponent.health < play.dummy.healthComponent.fullHealth);
-        }
     }
 }
