@@ -75,11 +75,6 @@ namespace UnityEngine.AddressableAssets
             return true;
         }
 
-        internal static void StandInReset()
-        {
-            s_Cache.Clear();
-        }
-
         private static string KeyOf(object key) => key is AssetReference r ? r.RuntimeKey as string : key?.ToString();
 
         private static Object Load(string key)

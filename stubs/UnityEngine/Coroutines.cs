@@ -297,11 +297,5 @@ namespace UnityEngine
                 }
             }
         }
-
-        public static void Clear()
-        {
-            s_All.Clear();
-            s_Invokers.Clear();
-        }
     }
 }

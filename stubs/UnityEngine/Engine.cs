@@ -289,22 +289,5 @@ namespace UnityEngine
             }
             return false;
         }
-
-        public static void ResetAll()
-        {
-            s_PendingDestroy.Clear();
-            foreach (GameObject go in RootObjects())
-            {
-                DestroyNow(go);
-            }
-            foreach (ScriptableObject so in s_Assets.ToArray())
-            {
-                so.m_Destroyed = true;
-            }
-            s_Assets.Clear();
-            s_Objects.Clear();
-            s_ById.Clear();
-            s_Behaviours.Clear();
-        }
     }
 }

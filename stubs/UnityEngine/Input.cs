@@ -236,15 +236,5 @@ namespace UnityEngine
             s_Scroll = s_PendingScroll;
             s_PendingScroll = Vector2.zero;
         }
-
-        internal static void Reset()
-        {
-            s_Held.Clear();
-            s_Prev.Clear();
-            s_Down.Clear();
-            s_Up.Clear();
-            s_Scroll = Vector2.zero;
-            s_PendingScroll = Vector2.zero;
-        }
     }
 }

@@ -289,14 +289,6 @@ namespace UnityEngine.Networking
         public static void SetClientReady(NetworkConnection conn)
         {
         }
-
-        internal static void StandInReset()
-        {
-            active = false;
-            NetworkClient.active = false;
-            s_Objects.Clear();
-            s_NextNetId = 1;
-        }
     }
 
     public class NetworkClient

@@ -34,20 +34,6 @@ namespace UnityEngine
         public static int captureFramerate { get; set; }
         public static bool inFixedTimeStep => s_InFixed;
 
-        internal static void Reset()
-        {
-            s_DeltaTime = 0f;
-            s_InFixed = false;
-            fixedDeltaTime = Step;
-            time = 0f;
-            fixedTime = 0f;
-            unscaledTime = 0f;
-            unscaledDeltaTime = 0f;
-            fixedUnscaledTime = 0f;
-            timeScale = 1f;
-            frameCount = 0;
-            captureFramerate = 0;
-        }
     }
 
     public enum LogType

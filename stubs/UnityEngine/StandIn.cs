@@ -15,8 +15,6 @@ namespace UnityEngine
 
         public static int ExitCode { get; internal set; }
 
-        // True once the plug-in called Application.Quit; the host decides what to do with it.
-        public static bool QuitRequested => Application.StandInQuitRequested;
 
         // A hidden, inactive, persistent object: whatever is parented under it is a prefab, not active, and gets no messages.
         public static Transform PrefabHolder
@@ -119,22 +117,6 @@ namespace UnityEngine
         public static void EnterScene(string name)
         {
             SceneManagement.SceneManager.Enter(name, SceneManagement.LoadSceneMode.Single);
-        }
-
-        // Destroys every object and clears the engine's state (clock, input, scenes, log handlers are kept).
-        public static void Reset()
-        {
-            Engine.ResetAll();
-            Coroutines.Clear();
-            Input.Reset();
-            Time.Reset();
-            Scenes.Reset();
-            Networking.NetworkServer.StandInReset();
-            AddressableAssets.Addressables.StandInReset();
-            s_PrefabHolder = null;
-            s_FixedAccumulator = 0f;
-            s_LevelLoadTime = 0f;
-            Application.StandInQuitRequested = false;
         }
 
         private static void RunStarts()
