@@ -279,6 +279,7 @@ namespace RoR2
         }
 
         // Walks the ray: the hurt boxes within the radius of it and the first world collider, nearest first.
+        // With smartCollision the world is met by the thin ray, so a wide bullet isn't stopped by ground it grazes.
         private void FireSingle(Vector3 direction)
         {
             if (direction.sqrMagnitude < 1e-8f) return;
@@ -288,7 +289,7 @@ namespace RoR2
             int worldMask = hitMask.value & ~LayerIndex.entityPrecise.mask.value;
             if (worldMask != 0)
             {
-                bool worldHit = radius > 0f
+                bool worldHit = radius > 0f && !smartCollision
                     ? Physics.SphereCast(origin, radius, direction, out RaycastHit rayHit, maxDistance, worldMask, QueryTriggerInteraction.Ignore)
                     : Physics.Raycast(origin, direction, out rayHit, maxDistance, worldMask, QueryTriggerInteraction.Ignore);
                 if (worldHit && !(owner && rayHit.collider && rayHit.collider.transform.IsChildOf(owner.transform)))

@@ -72,7 +72,6 @@ namespace GohanMod.Tests
 
         private static void PlaySlots(FighterDef def, List<string> problems)
         {
-            bool anyDamage = false;
             foreach (var (slot, skill) in Host.Slots(def.bodyPrefab.GetComponent<SkillLocator>()))
             {
                 for (int v = 0; v < skill.skillFamily.variants.Length; v++)
@@ -87,16 +86,23 @@ namespace GohanMod.Tests
                     {
                         wrong = sd.activationState.stateType.Name + " spent no ki";
                     }
+                    // an attack is a move whose description speaks of damage, other than a guard (which only counters)
+                    bool attack = Language.GetString(sd.skillDescriptionToken).IndexOf("damage", System.StringComparison.OrdinalIgnoreCase) >= 0
+                        && !typeof(GuardCounter).IsAssignableFrom(sd.activationState.stateType);
+                    // thrown bombs and zones may land after the state is done: give them up to 3 s
+                    for (int i = 0; i < 18 && attack && play.dummy.healthComponent.health >= health; i++)
+                    {
+                        play.Frames(10);
+                    }
+                    if (wrong == null && attack && play.dummy.healthComponent.health >= health)
+                    {
+                        wrong = sd.activationState.stateType.Name + " never hurt the dummy";
+                    }
                     if (wrong != null)
                     {
                         problems.Add(slot + " " + v + ": " + wrong + " (" + play.Report() + ")");
                     }
-                    anyDamage |= play.dummy.healthComponent.health < health;
                 }
-            }
-            if (!anyDamage)
-            {
-                problems.Add("the kit never hurt the dummy");
             }
         }
 
