@@ -48,16 +48,12 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; }
         public BaseUnityPlugin Instance { get; }
-        public string Location { get; }
 
-        public PluginInfo(BepInPlugin metadata, BaseUnityPlugin instance, string location)
+        public PluginInfo(BepInPlugin metadata, BaseUnityPlugin instance)
         {
             Metadata = metadata;
             Instance = instance;
-            Location = location;
         }
-
-        public override string ToString() => Metadata.Name + " " + Metadata.Version;
     }
 
     public static class Paths
@@ -86,7 +82,7 @@ namespace BepInEx
             {
                 throw new InvalidOperationException("Plug-in type " + GetType().FullName + " has no BepInPlugin attribute.");
             }
-            Info = new PluginInfo(metadata, this, GetType().Assembly.Location);
+            Info = new PluginInfo(metadata, this);
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
             Chainloader.PluginInfos[metadata.GUID] = Info;

@@ -43,7 +43,6 @@ namespace RiskOfOptions.OptionConfigs
 {
     public class BaseOptionConfig
     {
-        public bool restartRequired;
     }
 
     public class StepSliderConfig : BaseOptionConfig
@@ -51,14 +50,12 @@ namespace RiskOfOptions.OptionConfigs
         public float min;
         public float max = 100f;
         public float increment = 1f;
-        public string formatString = "{0}";
     }
 
     public class IntSliderConfig : BaseOptionConfig
     {
         public int min;
         public int max = 100;
-        public string formatString = "{0}";
     }
 }
 
@@ -68,9 +65,6 @@ namespace RiskOfOptions.Options
     {
         public ConfigEntryBase ConfigEntry { get; }
         public BaseOptionConfig Config { get; }
-        public string Category => ConfigEntry.Definition.Section;
-        public string Name => ConfigEntry.Definition.Key;
-        public string Description => ConfigEntry.Description.Description;
 
         protected BaseOption(ConfigEntryBase configEntry, BaseOptionConfig config)
         {
@@ -95,8 +89,6 @@ namespace RiskOfOptions.Options
 
     public class StepSliderOption : BaseOption
     {
-        public StepSliderConfig SliderConfig => (StepSliderConfig)Config;
-
         public StepSliderOption(ConfigEntry<float> configEntry, StepSliderConfig config) : base(configEntry, config ?? new StepSliderConfig())
         {
         }
@@ -104,8 +96,6 @@ namespace RiskOfOptions.Options
 
     public class IntSliderOption : BaseOption
     {
-        public IntSliderConfig SliderConfig => (IntSliderConfig)Config;
-
         public IntSliderOption(ConfigEntry<int> configEntry, IntSliderConfig config) : base(configEntry, config ?? new IntSliderConfig())
         {
         }
