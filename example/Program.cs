@@ -66,7 +66,7 @@ namespace GohanMod.Example
         public static Play Current { get; private set; }
 
         /// <summary>The loader's start and the game's load: config folder, plug-ins created, catalogs, then onLoad.</summary>
-        public static void Load(string root, bool withOptions = true)
+        public static void Load(string root)
         {
             if (Loaded)
             {
@@ -76,12 +76,8 @@ namespace GohanMod.Example
             NetworkServer.active = true;
             NetworkClient.active = true;
             Paths.SetRoot(root);
-            StandIn.RootFolder = root;
             RoR2Application.StandInBoot();
-            if (withOptions)
-            {
-                new GameObject("RiskOfOptions").AddComponent<RiskOfOptions.RiskOfOptionsPlugin>();
-            }
+            new GameObject("RiskOfOptions").AddComponent<RiskOfOptions.RiskOfOptionsPlugin>();
             var loader = new GameObject("GohanPlugin");
             UnityEngine.Object.DontDestroyOnLoad(loader);
             loader.AddComponent<GohanPlugin>();

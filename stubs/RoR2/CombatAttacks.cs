@@ -9,9 +9,7 @@ namespace RoR2
     public enum AttackerFiltering
     {
         Default,
-        AlwaysHit,
         NeverHitSelf,
-        AlwaysHitSelf
     }
 
     // The shared rules the attacks use to pick which hurt boxes may be hit.
@@ -100,7 +98,6 @@ namespace RoR2
         public ProcChainMask procChainMask;
         public float procCoefficient = 1f;
         public EffectIndex impactEffect = EffectIndex.Invalid;
-        public bool canRejectForce = true;
         public Func<HurtBox, bool> filterCallback;
 
         public float FalloffFactor(float distance)
@@ -209,8 +206,6 @@ namespace RoR2
         public ProcChainMask procChainMask;
         public FalloffModel falloffModel = FalloffModel.DefaultBullet;
         public GameObject hitEffectPrefab;
-        public GameObject tracerEffectPrefab;
-        public string muzzleName = "";
         public LayerMask stopperMask = LayerIndex.CommonMasks.bullet;
         public LayerMask hitMask = LayerIndex.CommonMasks.bullet;
         public uint bulletCount = 1;
@@ -346,87 +341,15 @@ namespace RoR2
         }
     }
 
-    public class OverlapAttack
-    {
-        public GameObject attacker;
-        public GameObject inflictor;
-        public TeamIndex teamIndex;
-        public AttackerFiltering attackerFiltering = AttackerFiltering.NeverHitSelf;
-        public HitBoxGroup hitBoxGroup;
-        public float damage = 1f;
-        public float procCoefficient = 1f;
-        public Vector3 forceVector;
-        public float pushAwayForce;
-        public bool isCrit;
-        public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
-        public ProcChainMask procChainMask;
-        public GameObject hitEffectPrefab;
-        private readonly List<HealthComponent> ignoredHealthComponents = new List<HealthComponent>();
-
-        public void ResetIgnoredHealthComponents()
-        {
-            ignoredHealthComponents.Clear();
-        }
-
-        public void AddIgnoredHealthComponent(HealthComponent healthComponent)
-        {
-            if (healthComponent && !ignoredHealthComponents.Contains(healthComponent)) ignoredHealthComponents.Add(healthComponent);
-        }
-
-        // Hits the hurt boxes inside the group's boxes, each health component once per attack.
-        public bool Fire(List<HurtBox> hitResults = null)
-        {
-            if (!hitBoxGroup) return false;
-            bool any = false;
-            foreach (HurtBox hurtBox in HurtBox.readOnlyEnabledList.ToArray())
-            {
-                if (!AttackRules.MayHit(hurtBox, attacker, teamIndex, attackerFiltering)) continue;
-                HealthComponent health = hurtBox.healthComponent;
-                if (ignoredHealthComponents.Contains(health)) continue;
-                HitBox inside = null;
-                foreach (HitBox box in hitBoxGroup.hitBoxes)
-                {
-                    if (!box || !box.gameObject.activeInHierarchy) continue;
-                    if (box.Contains(hurtBox.ClosestPoint(box.transform.position))) { inside = box; break; }
-                }
-                if (!inside) continue;
-                ignoredHealthComponents.Add(health);
-                Vector3 point = hurtBox.ClosestPoint(inside.transform.position);
-                Vector3 away = health.transform.position - (attacker ? attacker.transform.position : point);
-                var damageInfo = new DamageInfo
-                {
-                    attacker = attacker,
-                    inflictor = inflictor,
-                    damage = damage,
-                    crit = isCrit,
-                    force = forceVector + (away.sqrMagnitude > 1e-8f ? away.normalized * pushAwayForce : Vector3.zero),
-                    position = point,
-                    procCoefficient = procCoefficient,
-                    damageType = damageType,
-                    damageColorIndex = damageColorIndex,
-                    procChainMask = procChainMask
-                };
-                if (hitEffectPrefab) EffectManager.SimpleImpactEffect(hitEffectPrefab, point, -away, true);
-                health.TakeDamage(damageInfo);
-                hitResults?.Add(hurtBox);
-                any = true;
-            }
-            return any;
-        }
-    }
-
     public class BullseyeSearch
     {
         public enum SortMode
         {
-            None,
             Distance,
             Angle,
             DistanceAndAngle
         }
 
-        public GameObject viewer;
         public Vector3 searchOrigin;
         public Vector3 searchDirection;
         public float minDistanceFilter;
@@ -436,7 +359,6 @@ namespace RoR2
         public TeamMask teamMaskFilter = TeamMask.all;
         public bool filterByLoS = true;
         public bool filterByDistinctEntity;
-        public QueryTriggerInteraction queryTriggerInteraction;
         public SortMode sortMode = SortMode.Distance;
         private List<HurtBox> candidates = new List<HurtBox>();
 

@@ -11,9 +11,6 @@ namespace RoR2
         public enum DamageModifier
         {
             Normal,
-            SniperTarget,
-            Weak,
-            Barrier
         }
 
         private static readonly List<HurtBox> enabledList = new List<HurtBox>();
@@ -105,17 +102,6 @@ namespace RoR2
             };
         }
 
-        public static HurtBoxReference FromRootObject(GameObject root)
-        {
-            return new HurtBoxReference { rootObject = root, hurtBoxIndexPlusOne = 0 };
-        }
-
-        public GameObject ResolveGameObject()
-        {
-            HurtBox hurtBox = ResolveHurtBox();
-            return hurtBox ? hurtBox.gameObject : rootObject;
-        }
-
         public HurtBox ResolveHurtBox()
         {
             if (!rootObject || hurtBoxIndexPlusOne == 0) return null;
@@ -147,12 +133,6 @@ namespace RoR2
 
     public class HitBox : MonoBehaviour
     {
-        // True if a point lies inside this box (a unit cube scaled and turned by the transform).
-        public bool Contains(Vector3 point)
-        {
-            Vector3 local = transform.InverseTransformPoint(point);
-            return Mathf.Abs(local.x) <= 0.5f && Mathf.Abs(local.y) <= 0.5f && Mathf.Abs(local.z) <= 0.5f;
-        }
     }
 
     public class HitBoxGroup : MonoBehaviour
@@ -191,26 +171,16 @@ namespace RoR2
 
         public LayerMask mask => (LayerMask)(1 << intVal);
 
-        public static readonly LayerIndex defaultLayer = new LayerIndex { intVal = 0 };
-        public static readonly LayerIndex ignoreRaycast = new LayerIndex { intVal = 2 };
-        public static readonly LayerIndex ui = new LayerIndex { intVal = 5 };
         public static readonly LayerIndex manualRender = new LayerIndex { intVal = 9 };
         public static readonly LayerIndex world = new LayerIndex { intVal = 11 };
         public static readonly LayerIndex entityPrecise = new LayerIndex { intVal = 12 };
-        public static readonly LayerIndex debris = new LayerIndex { intVal = 13 };
         public static readonly LayerIndex projectile = new LayerIndex { intVal = 14 };
-        public static readonly LayerIndex fakeActor = new LayerIndex { intVal = 15 };
-        public static readonly LayerIndex pickups = new LayerIndex { intVal = 16 };
         public static readonly LayerIndex playerBody = new LayerIndex { intVal = 17 };
-        public static readonly LayerIndex enemyBody = new LayerIndex { intVal = 18 };
         public static readonly LayerIndex projectileWorldOnly = new LayerIndex { intVal = 19 };
-        public static readonly LayerIndex noCollision = new LayerIndex { intVal = 20 };
 
         public static class CommonMasks
         {
             public static readonly LayerMask bullet = (LayerMask)((1 << world.intVal) | (1 << entityPrecise.intVal));
-            public static readonly LayerMask characterBodiesOrDefault = (LayerMask)((1 << defaultLayer.intVal) | (1 << playerBody.intVal) | (1 << enemyBody.intVal));
-            public static readonly LayerMask laser = (LayerMask)(1 << world.intVal);
         }
     }
 }

@@ -38,16 +38,7 @@ namespace RoR2.Orbs
     {
         public enum LightningType
         {
-            Ukulele,
-            Tesla,
-            BFG,
-            TreePoisonDart,
-            HuntressGlaive,
             Loader,
-            RazorWire,
-            CrocoDisease,
-            MageLightning,
-            Count
         }
 
         public float speed = 100f;
@@ -126,40 +117,6 @@ namespace RoR2.Orbs
             if (attacker) search.FilterOutGameObject(attacker);
             return search.GetResults().FirstOrDefault(h => h.healthComponent
                 && (bouncedObjects == null || !bouncedObjects.Contains(h.healthComponent)));
-        }
-    }
-
-    public class GenericDamageOrb : Orb
-    {
-        public float speed = 60f;
-        public float damageValue;
-        public GameObject attacker;
-        public TeamIndex teamIndex;
-        public bool isCrit;
-        public ProcChainMask procChainMask;
-        public float procCoefficient = 1f;
-        public DamageColorIndex damageColorIndex;
-        public DamageTypeCombo damageType;
-
-        public override void Begin()
-        {
-            duration = speed > 0f ? distanceToTarget / speed : 0f;
-        }
-
-        public override void OnArrival()
-        {
-            if (!target || !target.healthComponent) return;
-            target.healthComponent.TakeDamage(new DamageInfo
-            {
-                attacker = attacker,
-                damage = damageValue,
-                crit = isCrit,
-                position = target.transform.position,
-                procCoefficient = procCoefficient,
-                procChainMask = procChainMask,
-                damageColorIndex = damageColorIndex,
-                damageType = damageType
-            });
         }
     }
 

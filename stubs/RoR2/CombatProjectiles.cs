@@ -45,25 +45,6 @@ namespace RoR2.Projectile
             if (current == this) current = null;
         }
 
-        public void FireProjectile(GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner, float damage, float force, bool crit,
-            DamageColorIndex damageColorIndex = DamageColorIndex.Default, GameObject target = null, float speedOverride = -1f)
-        {
-            FireProjectile(new FireProjectileInfo
-            {
-                projectilePrefab = prefab,
-                position = position,
-                rotation = rotation,
-                owner = owner,
-                damage = damage,
-                force = force,
-                crit = crit,
-                damageColorIndex = damageColorIndex,
-                target = target,
-                useSpeedOverride = speedOverride != -1f,
-                speedOverride = speedOverride
-            });
-        }
-
         // Makes the projectile from its prefab and hands it the shot's owner, team, damage and target.
         public GameObject FireProjectile(FireProjectileInfo info)
         {
@@ -145,12 +126,6 @@ namespace RoR2.Projectile
         private Vector3 lastPosition;
         private bool worldImpacted;
         private readonly HashSet<HealthComponent> impactedHealth = new HashSet<HealthComponent>();
-
-        public GameObject Networkowner
-        {
-            get => owner;
-            set => owner = value;
-        }
 
         private void Awake()
         {
@@ -329,11 +304,6 @@ namespace RoR2.Projectile
             if (rigidbody) rigidbody.velocity = CurrentVelocity(desiredForwardSpeed);
         }
 
-        public void SetForwardSpeed(float speed)
-        {
-            desiredForwardSpeed = speed;
-        }
-
         private Vector3 CurrentVelocity(float speed)
         {
             Vector3 velocity = transform.forward * speed;
@@ -376,7 +346,6 @@ namespace RoR2.Projectile
         public string explosionSoundString;
         public float lifetime = 5f;
         public float lifetimeAfterImpact;
-        public float lifetimeRandomOffset;
         public bool destroyOnEnemy = true;
         public bool destroyOnWorld;
         public bool impactOnWorld = true;
@@ -555,7 +524,6 @@ namespace RoR2.Projectile
         public bool onlySearchIfNoTarget;
         public bool allowTargetLoss = true;
         public bool testLoS;
-        public bool ignoreAir;
         public UnityEvent onNewTargetFound;
         public UnityEvent onTargetLost;
         private ProjectileTargetComponent targetComponent;

@@ -8,8 +8,6 @@ namespace RoR2
 {
     public static class Util
     {
-        private static uint nextSoundId = 1;
-
         public static bool CheckRoll(float percentChance, float luck = 0f, CharacterMaster effectiveMaster = null)
         {
             if (percentChance <= 0f) return false;
@@ -27,38 +25,6 @@ namespace RoR2
         {
             if (string.IsNullOrEmpty(soundString)) return 0u;
             return AkSoundEngine.PostEvent(soundString, gameObject);
-        }
-
-        public static uint PlaySound(string soundString, GameObject gameObject, string rtpcName, float rtpcValue)
-        {
-            uint id = PlaySound(soundString, gameObject);
-            if (id != 0u) AkSoundEngine.SetRTPCValueByPlayingID(rtpcName, rtpcValue, id);
-            return id;
-        }
-
-        public static uint PlayAttackSpeedSound(string soundString, GameObject gameObject, float attackSpeedStat)
-        {
-            return PlaySound(soundString, gameObject, "attackSpeed", attackSpeedStat);
-        }
-
-        internal static uint NextSoundId()
-        {
-            return nextSoundId++;
-        }
-
-        public static string GetBestBodyName(GameObject bodyObject)
-        {
-            if (!bodyObject) return "???";
-            CharacterBody body = bodyObject.GetComponent<CharacterBody>();
-            if (body && !string.IsNullOrEmpty(body.baseNameToken)) return Language.GetString(body.baseNameToken);
-            return bodyObject.name;
-        }
-
-        public static Vector3 GetCorePosition(GameObject gameObject)
-        {
-            if (!gameObject) return Vector3.zero;
-            CharacterBody body = gameObject.GetComponent<CharacterBody>();
-            return body ? body.corePosition : gameObject.transform.position;
         }
 
         public static bool HasEffectiveAuthority(GameObject gameObject)
@@ -123,11 +89,6 @@ namespace RoR2
             if (collider.transform.IsChildOf(bodyObject.transform)) return true;
             HurtBox hurtBox = collider.GetComponent<HurtBox>();
             return hurtBox && hurtBox.healthComponent && hurtBox.healthComponent.gameObject == bodyObject;
-        }
-
-        public static float ConvertAmplificationPercentageIntoReductionPercentage(float amplificationPercentage)
-        {
-            return (1f - 100f / (100f + amplificationPercentage)) * 100f;
         }
     }
 

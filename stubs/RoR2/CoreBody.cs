@@ -23,16 +23,8 @@ namespace RoR2
         [Flags]
         public enum BodyFlags : uint
         {
-            None = 0,
             IgnoreFallDamage = 1 << 0,
-            Mechanical = 1 << 1,
-            Masterless = 1 << 2,
-            ImmuneToGoo = 1 << 3,
             ImmuneToExecutes = 1 << 4,
-            SprintAnyDirection = 1 << 5,
-            ResistantToAOE = 1 << 6,
-            HasBackstabPassive = 1 << 7,
-            Void = 1 << 10
         }
 
         private struct TimedBuff
@@ -57,12 +49,9 @@ namespace RoR2
         public BodyFlags bodyFlags;
         public BodyIndex bodyIndex = BodyIndex.None;
         public bool isChampion;
-        public bool autoCalculateLevelStats;
         public Transform coreTransform;
         public Transform aimOriginTransform;
-        public GameObject preferredPodPrefab;
         public float sprintingSpeedMultiplier = 1.45f;
-        public float hullClassification;
 
         public float baseMaxHealth = 100f;
         public float baseRegen = 1f;
@@ -97,10 +86,8 @@ namespace RoR2
         public float attackSpeed { get; private set; }
         public float crit { get; private set; }
         public float armor { get; private set; }
-        public float cursePenalty { get; private set; } = 1f;
 
         public CharacterMaster master { get; internal set; }
-        public GameObject masterObject => master ? master.gameObject : null;
         public Inventory inventory => master ? master.inventory : null;
         [NonSerialized]
         private HealthComponent _healthComponent;
@@ -133,7 +120,6 @@ namespace RoR2
         public float outOfCombatStopwatch { get; private set; } = 100f;
         public float outOfDangerStopwatch { get; private set; } = 100f;
         public bool outOfCombat => outOfCombatStopwatch >= 5f;
-        public bool outOfDanger => outOfDangerStopwatch >= 7f;
         public float aimTimer { get; private set; }
         public bool shouldAim => aimTimer > 0f && !isSprinting;
 
@@ -155,10 +141,7 @@ namespace RoR2
 
         public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public bool hasEffectiveAuthority => true;
-        public bool hasAuthority => true;
         public bool isBoss => false;
-        public bool isElite => false;
-        public bool isFlying => !characterMotor || characterMotor.isFlying;
 
         public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position;
         public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
@@ -363,13 +346,6 @@ namespace RoR2
             if (buffDef) AddTimedBuff(buffDef.buffIndex, duration);
         }
 
-        public void AddTimedBuff(BuffDef buffDef, float duration, int maxStacks)
-        {
-            if (!buffDef) return;
-            if (GetBuffCount(buffDef) >= maxStacks) RemoveOldestTimedBuff(buffDef.buffIndex);
-            AddTimedBuff(buffDef.buffIndex, duration);
-        }
-
         public void ClearTimedBuffs(BuffIndex buffIndex)
         {
             for (int i = timedBuffs.Count - 1; i >= 0; i--)
@@ -383,16 +359,6 @@ namespace RoR2
         public void ClearTimedBuffs(BuffDef buffDef)
         {
             if (buffDef) ClearTimedBuffs(buffDef.buffIndex);
-        }
-
-        public void RemoveOldestTimedBuff(BuffIndex buffIndex)
-        {
-            int oldest = -1;
-            for (int i = 0; i < timedBuffs.Count; i++)
-                if (timedBuffs[i].buffIndex == buffIndex && (oldest < 0 || timedBuffs[i].timer < timedBuffs[oldest].timer)) oldest = i;
-            if (oldest < 0) return;
-            timedBuffs.RemoveAt(oldest);
-            RemoveBuff(buffIndex);
         }
 
         private void UpdateTimedBuffs(float dt)
@@ -439,21 +405,6 @@ namespace RoR2
         {
             outOfCombatStopwatch = 0f;
         }
-
-        public string GetDisplayName()
-        {
-            return Language.GetString(baseNameToken);
-        }
-
-        public string GetUserName()
-        {
-            return GetDisplayName();
-        }
-
-        public string GetSubtitle()
-        {
-            return Language.GetString(subtitleNameToken);
-        }
     }
 
     // A seat a body can ride in (none in the stand-in game's flows, but the plug-in ejects from it).
@@ -462,14 +413,6 @@ namespace RoR2
         public CharacterBody currentPassengerBody { get; private set; }
         public Transform exitPosition;
 
-        public void AssignPassenger(GameObject bodyObject)
-        {
-            CharacterBody body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
-            if (!body) return;
-            currentPassengerBody = body;
-            body.currentVehicle = this;
-        }
-
         public void EjectPassenger(GameObject bodyObject)
         {
             CharacterBody body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
@@ -477,11 +420,6 @@ namespace RoR2
             body.currentVehicle = null;
             currentPassengerBody = null;
             if (exitPosition) TeleportHelper.TeleportBody(body, exitPosition.position);
-        }
-
-        public void EjectPassenger()
-        {
-            if (currentPassengerBody) EjectPassenger(currentPassengerBody.gameObject);
         }
     }
 }

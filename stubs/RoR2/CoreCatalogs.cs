@@ -13,9 +13,6 @@ namespace RoR2
         private static readonly List<GameObject> prefabs = new List<GameObject>();
         private static readonly Dictionary<string, BodyIndex> byName = new Dictionary<string, BodyIndex>();
 
-        public static IEnumerable<GameObject> allBodyPrefabs => prefabs;
-        public static int bodyCount => prefabs.Count;
-
         internal static void StandInBuild(List<GameObject> bodies)
         {
             prefabs.Clear();
@@ -54,25 +51,11 @@ namespace RoR2
             int i = (int)index;
             return i >= 0 && i < prefabs.Count ? prefabs[i] : null;
         }
-
-        public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex index)
-        {
-            GameObject prefab = GetBodyPrefab(index);
-            return prefab ? prefab.GetComponent<CharacterBody>() : null;
-        }
-
-        public static string GetBodyName(BodyIndex index)
-        {
-            GameObject prefab = GetBodyPrefab(index);
-            return prefab ? prefab.name : null;
-        }
     }
 
     public static class MasterCatalog
     {
         private static readonly List<GameObject> prefabs = new List<GameObject>();
-
-        public static IEnumerable<GameObject> allMasters => prefabs;
 
         internal static void StandInBuild(List<GameObject> masters)
         {
@@ -93,18 +76,6 @@ namespace RoR2
     {
         private static readonly List<SurvivorDef> defs = new List<SurvivorDef>();
 
-        public static IEnumerable<SurvivorDef> allSurvivorDefs => defs;
-        public static IEnumerable<SurvivorDef> orderedSurvivorDefs
-        {
-            get
-            {
-                var sorted = new List<SurvivorDef>(defs);
-                sorted.Sort((a, b) => a.desiredSortPosition.CompareTo(b.desiredSortPosition));
-                return sorted;
-            }
-        }
-        public static int survivorCount => defs.Count;
-
         internal static void StandInBuild(List<SurvivorDef> survivors)
         {
             defs.Clear();
@@ -116,24 +87,12 @@ namespace RoR2
             }
         }
 
-        public static SurvivorDef GetSurvivorDef(SurvivorIndex index)
-        {
-            int i = (int)index;
-            return i >= 0 && i < defs.Count ? defs[i] : null;
-        }
-
         public static SurvivorDef FindSurvivorDefFromBody(GameObject bodyPrefab)
         {
             if (!bodyPrefab) return null;
             foreach (SurvivorDef def in defs)
                 if (def.bodyPrefab == bodyPrefab) return def;
             return null;
-        }
-
-        public static SurvivorIndex GetSurvivorIndexFromBodyIndex(BodyIndex bodyIndex)
-        {
-            SurvivorDef def = FindSurvivorDefFromBody(BodyCatalog.GetBodyPrefab(bodyIndex));
-            return def ? def.survivorIndex : SurvivorIndex.None;
         }
     }
 
@@ -159,20 +118,11 @@ namespace RoR2
             int i = (int)index;
             return i >= 0 && i < defs.Count ? defs[i] : null;
         }
-
-        public static BuffIndex FindBuffIndex(string name)
-        {
-            foreach (BuffDef def in defs)
-                if (def.name == name) return def.buffIndex;
-            return BuffIndex.None;
-        }
     }
 
     public static class EntityStateCatalog
     {
         private static readonly List<Type> types = new List<Type>();
-
-        public static int stateCount => types.Count;
 
         internal static void StandInBuild(List<Type> stateTypes)
         {
@@ -181,25 +131,10 @@ namespace RoR2
                 if (t != null && !types.Contains(t)) types.Add(t);
         }
 
-        public static int GetStateIndex(Type type)
-        {
-            return types.IndexOf(type);
-        }
-
-        public static Type GetStateType(int index)
-        {
-            return index >= 0 && index < types.Count ? types[index] : null;
-        }
-
         public static EntityState InstantiateState(Type type)
         {
             if (type == null || !typeof(EntityState).IsAssignableFrom(type)) return null;
             return (EntityState)Activator.CreateInstance(type);
-        }
-
-        public static EntityState InstantiateState(ref SerializableEntityStateType serializableStateType)
-        {
-            return InstantiateState(serializableStateType.stateType);
         }
     }
 
@@ -256,21 +191,16 @@ namespace RoR2
     {
         public string cachedName;
         public string baseSceneNameOverride;
-        public string nameToken;
         public SceneType sceneType;
-        public int stageOrder;
 
         public string baseSceneName => !string.IsNullOrEmpty(baseSceneNameOverride) ? baseSceneNameOverride : cachedName;
     }
 
     public enum SceneType
     {
-        Invalid = -1,
         Menu,
         Stage,
-        Cutscene,
         Intermission,
-        UntitledScene
     }
 
     public static class SceneCatalog
@@ -279,7 +209,6 @@ namespace RoR2
         private static bool hooked;
 
         public static SceneDef mostRecentSceneDef { get; private set; }
-        public static IEnumerable<SceneDef> allSceneDefs => defs;
 
         private static readonly string[] gameScenes = { "title", "lobby", "golemplains", "blackbeach", "bazaar" };
 
@@ -310,11 +239,6 @@ namespace RoR2
             foreach (SceneDef def in defs)
                 if (def.cachedName == name) return def;
             return null;
-        }
-
-        public static SceneDef GetSceneDefForCurrentScene()
-        {
-            return FindSceneDef(SceneManager.GetActiveScene().name);
         }
     }
 
@@ -404,8 +328,6 @@ namespace RoR2
                 this.parent = parent;
                 parent?.children.Add(this);
             }
-
-            public string fullName => parent == null ? name : parent.fullName + name + (isFolder ? "/" : "");
         }
     }
 }

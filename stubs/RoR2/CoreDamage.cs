@@ -10,19 +10,9 @@ namespace RoR2
         Generic = 0,
         NonLethal = 1 << 0,
         BypassArmor = 1 << 1,
-        ResetCooldownsOnKill = 1 << 2,
-        SlowOnHit = 1 << 3,
         Stun1s = 1 << 5,
         BypassBlock = 1 << 6,
-        IgniteOnHit = 1 << 7,
-        Freeze2s = 1 << 8,
-        Shock5s = 1 << 9,
-        BypassOneShotProtection = 1 << 10,
-        WeakOnHit = 1 << 11,
-        AOE = 1 << 12,
-        Silent = 1 << 13,
         FallDamage = 1 << 14,
-        VoidDeath = 1 << 15
     }
 
     [Flags]
@@ -38,8 +28,6 @@ namespace RoR2
         Secondary = 2,
         Utility = 4,
         Special = 8,
-        Equipment = 16,
-        Hazard = 32
     }
 
     [Serializable]
@@ -56,58 +44,23 @@ namespace RoR2
             this.damageSource = damageSource;
         }
 
-        public static DamageTypeCombo Generic => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
-        public static DamageTypeCombo GenericPrimary => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Primary);
-        public static DamageTypeCombo GenericSecondary => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Secondary);
-        public static DamageTypeCombo GenericUtility => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Utility);
         public static DamageTypeCombo GenericSpecial => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Special);
 
         public static implicit operator DamageTypeCombo(DamageType type)
         {
             return new DamageTypeCombo(type, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
         }
-
-        public static DamageTypeCombo operator |(DamageTypeCombo combo, DamageType type)
-        {
-            combo.damageType |= type;
-            return combo;
-        }
-
-        public static DamageType operator &(DamageTypeCombo combo, DamageType type)
-        {
-            return combo.damageType & type;
-        }
-
-        public bool HasType(DamageType type)
-        {
-            return (damageType & type) != 0;
-        }
     }
 
     public enum DamageColorIndex : byte
     {
         Default,
-        Poison,
-        CritHeal,
-        Item,
-        Heal,
-        WeakPoint,
         Bleed,
-        Nearby,
-        SuperBleed,
-        Luminous,
-        Void,
-        Fragile,
-        Count
     }
 
     public enum ProcType
     {
-        Behemoth,
         ChainLightning,
-        Missile,
-        BounceNearby,
-        Count
     }
 
     [Serializable]
@@ -118,11 +71,6 @@ namespace RoR2
         public void AddProc(ProcType procType)
         {
             mask |= 1u << (int)procType;
-        }
-
-        public void RemoveProc(ProcType procType)
-        {
-            mask &= ~(1u << (int)procType);
         }
 
         public bool HasProc(ProcType procType)
@@ -144,7 +92,6 @@ namespace RoR2
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
         public ProcChainMask procChainMask;
-        public bool canRejectForce = true;
     }
 
     public class DamageReport

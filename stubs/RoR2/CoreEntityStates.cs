@@ -31,13 +31,6 @@ namespace EntityStates
             this.stateType = stateType;
         }
 
-        public SerializableEntityStateType(string typeName)
-        {
-            _typeName = typeName;
-        }
-
-        public string typeName => _typeName;
-
         public Type stateType
         {
             get
@@ -66,13 +59,10 @@ namespace EntityStates
         protected CharacterBody characterBody => outer ? outer.commonComponents.characterBody : null;
         protected CharacterMotor characterMotor => outer ? outer.commonComponents.characterMotor : null;
         protected CharacterDirection characterDirection => outer ? outer.commonComponents.characterDirection : null;
-        protected Rigidbody rigidbody => outer ? outer.commonComponents.rigidbody : null;
         protected ModelLocator modelLocator => outer ? outer.commonComponents.modelLocator : null;
         protected InputBankTest inputBank => outer ? outer.commonComponents.inputBank : null;
-        protected TeamComponent teamComponent => outer ? outer.commonComponents.teamComponent : null;
         protected HealthComponent healthComponent => outer ? outer.commonComponents.healthComponent : null;
         protected SkillLocator skillLocator => outer ? outer.commonComponents.skillLocator : null;
-        protected ProjectileController projectileController => outer ? outer.commonComponents.projectileController : null;
 
         public virtual void OnEnter()
         {
@@ -120,20 +110,9 @@ namespace EntityStates
             return outer ? outer.GetComponent<T>() : null;
         }
 
-        protected Component GetComponent(Type type)
-        {
-            return outer ? outer.GetComponent(type) : null;
-        }
-
         protected static void Destroy(UnityEngine.Object obj)
         {
             UnityEngine.Object.Destroy(obj);
-        }
-
-        protected Transform GetModelBaseTransform()
-        {
-            ModelLocator locator = modelLocator;
-            return locator ? locator.modelBaseTransform : null;
         }
 
         protected Transform GetModelTransform()
@@ -148,26 +127,9 @@ namespace EntityStates
             return model ? model.GetComponent<Animator>() : null;
         }
 
-        protected ChildLocator GetModelChildLocator()
-        {
-            Transform model = GetModelTransform();
-            return model ? model.GetComponent<ChildLocator>() : null;
-        }
-
-        protected Transform FindModelChild(string childName)
-        {
-            ChildLocator locator = GetModelChildLocator();
-            return locator ? locator.FindChild(childName) : null;
-        }
-
         protected TeamIndex GetTeam()
         {
             return TeamComponent.GetObjectTeam(gameObject);
-        }
-
-        protected bool HasBuff(BuffDef buffDef)
-        {
-            return characterBody && characterBody.HasBuff(buffDef);
         }
 
         // Animation on the model's animator: the state is kept by the plain animator, nothing plays.
@@ -177,26 +139,11 @@ namespace EntityStates
             if (animator) PlayAnimationOnAnimator(animator, layerName, animationStateName);
         }
 
-        protected void PlayAnimation(string layerName, string animationStateName, string playbackRateParam, float duration, float transition = 0f)
-        {
-            Animator animator = GetModelAnimator();
-            if (animator) PlayAnimationOnAnimator(animator, layerName, animationStateName, playbackRateParam, duration, transition);
-        }
-
         protected static void PlayAnimationOnAnimator(Animator modelAnimator, string layerName, string animationStateName)
         {
             int layer = modelAnimator.GetLayerIndex(layerName);
             if (layer < 0) layer = 0;
             modelAnimator.Play(animationStateName, layer);
-        }
-
-        protected static void PlayAnimationOnAnimator(Animator modelAnimator, string layerName, string animationStateName, string playbackRateParam, float duration, float transition = 0f)
-        {
-            if (!string.IsNullOrEmpty(playbackRateParam)) modelAnimator.SetFloat(playbackRateParam, duration > 0f ? 1f / duration : 1f);
-            int layer = modelAnimator.GetLayerIndex(layerName);
-            if (layer < 0) layer = 0;
-            if (transition > 0f) modelAnimator.CrossFadeInFixedTime(animationStateName, transition, layer);
-            else modelAnimator.Play(animationStateName, layer);
         }
 
         protected void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration)
@@ -225,8 +172,6 @@ namespace EntityStates
         protected float damageStat;
         protected float critStat;
         protected float moveSpeedStat;
-
-        protected bool isGrounded => !characterMotor || characterMotor.isGrounded;
 
         public override void OnEnter()
         {
@@ -263,13 +208,6 @@ namespace EntityStates
                 else characterDirection.moveVector = aimRay.direction;
             }
             if (characterBody) characterBody.SetAimTimer(duration);
-        }
-
-        protected void SmallHop(CharacterMotor motor, float verticalVelocity)
-        {
-            if (!motor) return;
-            motor.Motor.ForceUnground();
-            motor.velocity = new Vector3(motor.velocity.x, Mathf.Max(motor.velocity.y, verticalVelocity), motor.velocity.z);
         }
     }
 
@@ -349,10 +287,6 @@ namespace EntityStates
     {
         protected Vector3 moveVector;
         protected Vector3 aimDirection;
-        protected bool hasCharacterMotor => characterMotor;
-        protected bool hasCharacterDirection => characterDirection;
-        protected bool hasCharacterBody => characterBody;
-        protected bool hasInputBank => inputBank;
 
         public override void OnEnter()
         {
@@ -586,16 +520,6 @@ namespace RoR2
         public bool HasPendingState()
         {
             return nextState != null;
-        }
-
-        public bool IsInMainState()
-        {
-            return state != null && state.GetType() == mainStateType.stateType;
-        }
-
-        public bool IsInInitialState()
-        {
-            return state != null && state.GetType() == initialStateType.stateType;
         }
 
         private void FixedUpdate()

@@ -24,8 +24,6 @@ namespace RoR2
         public const float critMultiplier = 2f;
 
         public bool godMode;
-        public bool dontShowHealthbar;
-        public float globalDeathEventChanceCoefficient = 1f;
 
         private float _health = 100f;
         private float _shield;
@@ -34,14 +32,12 @@ namespace RoR2
         public CharacterBody body { get; private set; }
         public float health => _health;
         public float shield => _shield;
-        public float barrier => 0f;
         public float fullHealth => body ? body.maxHealth : 100f;
         public float fullShield => body ? body.maxShield : 0f;
         public float fullCombinedHealth => fullHealth + fullShield;
         public float combinedHealth => health + shield;
         public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
         public bool alive => _health > 0f;
-        public bool isHealthLow => combinedHealthFraction < 0.25f;
         public float lastHitTime { get; private set; } = float.NegativeInfinity;
         public GameObject lastHitAttacker { get; private set; }
         public DamageTypeCombo killingDamageType { get; private set; }
@@ -177,16 +173,6 @@ namespace RoR2
             return Heal(fraction * fullHealth, procChainMask);
         }
 
-        public void RechargeShieldFull()
-        {
-            _shield = fullShield;
-        }
-
-        public void TakeDamageForce(DamageInfo damageInfo, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
-        {
-            TakeDamageForce(damageInfo.force, alwaysApply, disableAirControlUntilCollision);
-        }
-
         public void TakeDamageForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
         {
             CharacterMotor motor = body ? body.characterMotor : GetComponent<CharacterMotor>();
@@ -219,10 +205,7 @@ namespace RoR2
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
-        public SerializableEntityStateType hurtState;
-        public bool canBeHitStunned = true;
         public bool canBeStunned = true;
-        public bool canBeFrozen = true;
 
         private void Start()
         {
@@ -242,11 +225,6 @@ namespace RoR2
             targetStateMachine.SetInterruptState(new StunState { stunDuration = duration }, InterruptPriority.Pain);
             foreach (EntityStateMachine machine in idleStateMachine)
                 if (machine) machine.SetNextState(new Idle());
-        }
-
-        public void Cleanse()
-        {
-            if (targetStateMachine && targetStateMachine.state is StunState) targetStateMachine.SetNextStateToMain();
         }
     }
 }

@@ -12,7 +12,6 @@ namespace RoR2
             public bool hasPressBeenClaimed;
 
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
 
             public void PushState(bool newState)
             {
@@ -32,7 +31,6 @@ namespace RoR2
         public ButtonState activateEquipment;
         public ButtonState ping;
         public Vector3 moveVector;
-        public int emoteRequest = -1;
 
         private CharacterBody body;
         private Vector3 _aimDirection = Vector3.forward;
@@ -65,17 +63,6 @@ namespace RoR2
         private void Awake()
         {
             body = GetComponent<CharacterBody>();
-        }
-
-        public Ray GetAimRay()
-        {
-            return new Ray(aimOrigin, aimDirection);
-        }
-
-        public bool CheckAnyButtonDown()
-        {
-            return skill1.down || skill2.down || skill3.down || skill4.down || interact.down || jump.down || sprint.down
-                || activateEquipment.down || ping.down;
         }
     }
 }

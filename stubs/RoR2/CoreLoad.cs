@@ -27,8 +27,6 @@ namespace RoR2
     {
         public static event Action onLoad;
         public static bool loadFinished { get; private set; }
-        public static bool isInSinglePlayer => true;
-        public static bool isInMultiPlayer => false;
 
         // The game's own asset keys whose bodies join the body catalog.
         private static readonly string[] gameBodyKeys =
@@ -86,16 +84,6 @@ namespace RoR2
         {
             if (token == null) return null;
             return strings.TryGetValue(token, out string text) ? text : token;
-        }
-
-        public static bool IsTokenInvalid(string token)
-        {
-            return string.IsNullOrEmpty(token) || !strings.ContainsKey(token);
-        }
-
-        public static string GetStringFormatted(string token, params object[] args)
-        {
-            return string.Format(GetString(token), args);
         }
 
         // Stand-in entry for the content helper's language API.
@@ -190,7 +178,6 @@ namespace RoR2
         public bool canStack;
         public bool isDebuff;
         public bool isHidden;
-        public bool isCooldown;
         public Sprite iconSprite;
     }
 
@@ -216,7 +203,6 @@ namespace RoR2
         public string mainEndingEscapeFailureFlavorToken;
         public Color primaryColor;
         public float desiredSortPosition;
-        public bool hidden;
     }
 
     public enum ItemIndex
@@ -244,24 +230,12 @@ namespace RoR2
     {
         None = -1
     }
-
-    public enum DroneIndex
-    {
-        None = -1
-    }
-
-    public enum KeyItemIndex
-    {
-        None = -1
-    }
 }
 
 namespace RoR2.ExpansionManagement
 {
     public class ExpansionDef : ScriptableObject
     {
-        public string nameToken;
-        public string descriptionToken;
     }
 
     public static class ExpansionCatalog

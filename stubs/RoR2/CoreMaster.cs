@@ -35,16 +35,6 @@ namespace RoR2
             if (itemDef) GiveItem(itemDef.itemIndex, count);
         }
 
-        public void RemoveItem(ItemIndex itemIndex, int count = 1)
-        {
-            GiveItem(itemIndex, -count);
-        }
-
-        public void RemoveItem(ItemDef itemDef, int count = 1)
-        {
-            if (itemDef) RemoveItem(itemDef.itemIndex, count);
-        }
-
         private void Changed()
         {
             onInventoryChanged?.Invoke();
@@ -57,7 +47,6 @@ namespace RoR2
     public class CharacterMaster : MonoBehaviour
     {
         private static readonly List<CharacterMaster> instances = new List<CharacterMaster>();
-        public static readonly ReadOnlyCollection<CharacterMaster> readOnlyInstancesList = instances.AsReadOnly();
 
         public GameObject bodyPrefab;
         public bool spawnOnStart;
@@ -71,7 +60,6 @@ namespace RoR2
 
         public Inventory inventory { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
-        public bool hasBody => bodyInstanceObject;
         public bool lostBodyToDeath { get; private set; }
 
         public TeamIndex teamIndex
@@ -110,11 +98,6 @@ namespace RoR2
         public CharacterBody GetBody()
         {
             return bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
-        }
-
-        public GameObject GetBodyObject()
-        {
-            return bodyInstanceObject;
         }
 
         // Makes the body from bodyPrefab with its feet at the position, on this master's team.
@@ -193,11 +176,6 @@ namespace RoR2
                 if (!bufferedValue) suppressUntilReleased = false;
                 bufferedValue = false;
                 return value;
-            }
-
-            public void Suppress()
-            {
-                suppressUntilReleased = true;
             }
         }
 
@@ -298,7 +276,6 @@ namespace RoR2
 
     public class UserProfile
     {
-        public string name = "Player";
         public SurvivorDef survivorPreference;
 
         public void SetSurvivorPreference(SurvivorDef survivorDef)
@@ -310,19 +287,11 @@ namespace RoR2
     public class NetworkUser
     {
         public SurvivorDef survivorPreference { get; private set; }
-        public BodyIndex bodyIndexPreference => survivorPreference && survivorPreference.bodyPrefab
-            ? BodyCatalog.FindBodyIndex(survivorPreference.bodyPrefab) : BodyIndex.None;
         public LocalUser localUser { get; internal set; }
-        public CharacterMaster master => localUser?.cachedMaster;
 
         public void SetSurvivorPreferenceClient(SurvivorDef survivorDef)
         {
             survivorPreference = survivorDef;
-        }
-
-        public CharacterBody GetCurrentBody()
-        {
-            return master ? master.GetBody() : null;
         }
     }
 
@@ -336,7 +305,6 @@ namespace RoR2
         public PlayerCharacterMasterController cachedMasterController =>
             PlayerCharacterMasterController.instances.Count > 0 ? PlayerCharacterMasterController.instances[0] : null;
         public CharacterMaster cachedMaster => cachedMasterController ? cachedMasterController.master : null;
-        public GameObject cachedMasterObject => cachedMaster ? cachedMaster.gameObject : null;
         public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
         public GameObject cachedBodyObject => cachedBody ? cachedBody.gameObject : null;
 
@@ -398,7 +366,6 @@ namespace RoR2
         public GameObject summonerBodyObject;
         public TeamIndex? teamIndexOverride;
         public bool ignoreTeamMemberLimit;
-        public bool useAmbientLevel;
 
         public CharacterMaster Perform()
         {
@@ -423,7 +390,6 @@ namespace RoR2.CharacterAI
         public class Target
         {
             public GameObject gameObject;
-            public CharacterBody characterBody => gameObject ? gameObject.GetComponent<CharacterBody>() : null;
 
             public void Reset()
             {
@@ -433,8 +399,6 @@ namespace RoR2.CharacterAI
 
         public readonly Target currentEnemy = new Target();
         public bool isAIEnabled { get; private set; } = true;
-        public CharacterMaster master => GetComponent<CharacterMaster>();
-        public CharacterBody body => master ? master.GetBody() : null;
 
         public void SetBaseAIEnabled(bool newEnabled)
         {

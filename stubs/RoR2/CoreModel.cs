@@ -10,11 +10,6 @@ namespace RoR2
         [SerializeField]
         private Transform _modelTransform;
         public Transform modelBaseTransform;
-        public bool autoUpdateModelTransform = true;
-        public bool dontDetatchFromParent;
-        public bool noCorpse;
-        public bool dontReleaseModelOnDeath;
-        public bool normalizeToFloor;
 
         public event Action<Transform> onModelChanged;
 
@@ -43,7 +38,6 @@ namespace RoR2
             public Material defaultMaterial;
             public ShadowCastingMode defaultShadowCastingMode;
             public bool ignoreOverlays;
-            public bool hideOnDeath;
         }
 
         public CharacterBody body;
@@ -51,7 +45,6 @@ namespace RoR2
         public bool autoPopulateLightInfos = true;
         public ItemDisplayRuleSet itemDisplayRuleSet;
         public int invisibilityCount;
-        public bool isGhost;
 
         private void Awake()
         {
@@ -83,19 +76,10 @@ namespace RoR2
         [SerializeField]
         private NameTransformPair[] transformPairs = new NameTransformPair[0];
 
-        public int Count => transformPairs.Length;
-
         public int FindChildIndex(string childName)
         {
             for (int i = 0; i < transformPairs.Length; i++)
                 if (transformPairs[i].name == childName) return i;
-            return -1;
-        }
-
-        public int FindChildIndex(Transform childTransform)
-        {
-            for (int i = 0; i < transformPairs.Length; i++)
-                if (transformPairs[i].transform == childTransform) return i;
             return -1;
         }
 
@@ -107,17 +91,6 @@ namespace RoR2
         public Transform FindChild(int childIndex)
         {
             return childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].transform : null;
-        }
-
-        public GameObject FindChildGameObject(string childName)
-        {
-            Transform t = FindChild(childName);
-            return t ? t.gameObject : null;
-        }
-
-        public string FindChildName(int childIndex)
-        {
-            return childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].name : null;
         }
     }
 
@@ -133,7 +106,6 @@ namespace RoR2
         public GameObject rootObject;
         public SkinDefParams skinDefParams;
         public SkinDef[] baseSkins = new SkinDef[0];
-        public UnlockableDef unlockableDef;
     }
 
     public class ModelSkinController : MonoBehaviour
@@ -141,6 +113,5 @@ namespace RoR2
         public SkinDef[] skins = new SkinDef[0];
         public RuntimeAnimatorController _animatorController;
         public Avatar _avatar;
-        public int currentSkinIndex;
     }
 }

@@ -13,11 +13,6 @@ namespace KinematicCharacterController
         {
             ungroundUntil = Time.fixedTime + time;
         }
-
-        public void SetPosition(Vector3 position, bool bypassInterpolation = true)
-        {
-            transform.position = position;
-        }
     }
 }
 
@@ -81,7 +76,6 @@ namespace RoR2
         public bool isFlying => flightParameters.CheckShouldUseFlight();
         public float walkSpeed => (body ? body.moveSpeed : 7f) * walkSpeedPenaltyCoefficient;
         public float acceleration => body ? body.acceleration : 80f;
-        public CapsuleCollider capsuleCollider => GetComponent<CapsuleCollider>();
 
         public KinematicCharacterController.KinematicCharacterMotor Motor
         {
@@ -179,14 +173,11 @@ namespace RoR2
     public class CharacterDirection : MonoBehaviour
     {
         public Transform targetTransform;
-        public Transform overrideAnimatorForwardTransform;
         public Animator modelAnimator;
         public float turnSpeed = 720f;
         public Vector3 moveVector;
         private float yaw;
         private bool yawSet;
-
-        public float yawValue => yaw;
 
         public Vector3 forward
         {
@@ -201,8 +192,6 @@ namespace RoR2
                 Apply();
             }
         }
-
-        public Vector3 animatorForward => forward;
 
         private void Start()
         {

@@ -12,14 +12,10 @@ namespace RoR2
     {
         public readonly int value;
 
-        public static readonly PickupIndex none = new PickupIndex(-1);
-
         public PickupIndex(int value)
         {
             this.value = value;
         }
-
-        public bool isValid => value >= 0;
 
         public bool Equals(PickupIndex other)
         {
@@ -34,16 +30,6 @@ namespace RoR2
         public override int GetHashCode()
         {
             return value;
-        }
-
-        public static bool operator ==(PickupIndex a, PickupIndex b)
-        {
-            return a.value == b.value;
-        }
-
-        public static bool operator !=(PickupIndex a, PickupIndex b)
-        {
-            return a.value != b.value;
         }
     }
 
@@ -69,14 +55,6 @@ namespace RoR2
             if (index >= 0 && index < bits.Length) bits[index] = value;
         }
 
-        public int CountSet()
-        {
-            int n = 0;
-            foreach (bool b in bits)
-                if (b) n++;
-            return n;
-        }
-
         public void Clear()
         {
             Array.Clear(bits, 0, bits.Length);
@@ -93,7 +71,6 @@ namespace RoR2
 
         public bool Contains(ItemIndex itemIndex) => Has((int)itemIndex);
         public void Add(ItemIndex itemIndex) => Set((int)itemIndex, true);
-        public void Remove(ItemIndex itemIndex) => Set((int)itemIndex, false);
 
         public static ItemMask Rent()
         {
@@ -116,9 +93,7 @@ namespace RoR2
         {
         }
 
-        public bool Contains(EquipmentIndex index) => Has((int)index);
         public void Add(EquipmentIndex index) => Set((int)index, true);
-        public void Remove(EquipmentIndex index) => Set((int)index, false);
 
         public static EquipmentMask Rent(bool clear = true)
         {
@@ -141,9 +116,6 @@ namespace RoR2
         {
         }
 
-        public bool Contains(DroneIndex index) => Has((int)index);
-        public void Add(DroneIndex index) => Set((int)index, true);
-
         public static DroneMask Rent()
         {
             return pool.Count > 0 ? pool.Pop() : new DroneMask();
@@ -164,9 +136,6 @@ namespace RoR2
         public KeyItemMask() : base(KeyItemCatalog.keyItemCount)
         {
         }
-
-        public bool Contains(KeyItemIndex index) => Has((int)index);
-        public void Add(KeyItemIndex index) => Set((int)index, true);
 
         public static KeyItemMask Rent()
         {
@@ -202,13 +171,6 @@ namespace RoR2
         public RuleChoiceDef GetRuleChoice(int ruleIndex)
         {
             return GetRuleChoice(RuleCatalog.GetRuleDef(ruleIndex));
-        }
-
-        public void ApplyChoice(RuleChoiceDef choiceDef)
-        {
-            if (choiceDef?.ruleDef == null) return;
-            int index = choiceDef.ruleDef.globalIndex;
-            if (index >= 0 && index < ruleValues.Length) ruleValues[index] = (byte)choiceDef.localIndex;
         }
 
         public void GenerateItemMask(ItemMask dest)
@@ -379,7 +341,6 @@ namespace RoR2
     {
         public static SceneInfo instance { get; private set; }
         public NodeGraph groundNodes;
-        public NodeGraph airNodes;
 
         private void OnEnable()
         {
@@ -517,8 +478,6 @@ namespace RoR2.ConVar
             Console.StandInRegister(this);
         }
 
-        public bool value => GetString() == "1";
-
         public void SetBool(bool newValue)
         {
             SetString(newValue ? "1" : "0");
@@ -531,10 +490,7 @@ namespace RoR2.Navigation
     [Flags]
     public enum HullMask
     {
-        None = 0,
         Human = 1,
-        Golem = 2,
-        BeetleQueen = 4
     }
 
     // Walkable points of a stage; the stand-in stages have none unless a host adds them.
@@ -581,16 +537,13 @@ namespace RoR2
 
     public class GenericPickupController : MonoBehaviour
     {
-        public PickupIndex pickupIndex = PickupIndex.none;
     }
 
     public class PickupDropletController : MonoBehaviour
     {
-        public PickupIndex pickupIndex = PickupIndex.none;
     }
 
     public class MoneyPickup : MonoBehaviour
     {
-        public int goldReward;
     }
 }

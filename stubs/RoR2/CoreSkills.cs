@@ -33,11 +33,8 @@ namespace RoR2.Skills
         public bool fullRestockOnAssign = true;
         public bool isCombatSkill = true;
         public bool mustKeyPress;
-        public bool dontAllowPastMaxStocks;
-        public bool forceSprintDuringState;
         public bool resetCooldownTimerOnUse;
         public bool hideCooldown;
-        public bool autoHandleLuminousShot;
 
         public virtual BaseSkillInstanceData OnAssigned(GenericSkill skillSlot)
         {
@@ -110,7 +107,6 @@ namespace RoR2.Skills
         public struct Variant
         {
             public SkillDef skillDef;
-            public UnlockableDef unlockableDef;
             public ViewablesCatalog.Node viewableNode;
         }
 
@@ -126,9 +122,6 @@ namespace RoR2.Skills
     {
         private static readonly List<SkillDef> defs = new List<SkillDef>();
         private static readonly List<SkillFamily> families = new List<SkillFamily>();
-
-        public static IEnumerable<SkillDef> allSkillDefs => defs;
-        public static IEnumerable<SkillFamily> allSkillFamilies => families;
 
         internal static void StandInBuild(List<SkillDef> skillDefs, List<SkillFamily> skillFamilies)
         {
@@ -147,29 +140,11 @@ namespace RoR2.Skills
                 families.Add(family);
             }
         }
-
-        public static SkillDef GetSkillDef(int index)
-        {
-            return index >= 0 && index < defs.Count ? defs[index] : null;
-        }
-
-        public static int FindSkillIndexByName(string name)
-        {
-            foreach (SkillDef def in defs)
-                if (def.skillName == name) return def.skillIndex;
-            return -1;
-        }
     }
 }
 
 namespace RoR2
 {
-    public class UnlockableDef : ScriptableObject
-    {
-        public string cachedName;
-        public string nameToken;
-    }
-
     public enum SkillSlot
     {
         None = -1,
@@ -185,11 +160,7 @@ namespace RoR2
         public enum SkillOverridePriority
         {
             Default,
-            Loadout,
-            Upgrade,
             Contextual,
-            Replacement,
-            Network
         }
 
         private struct SkillOverride
@@ -205,7 +176,6 @@ namespace RoR2
         [SerializeField]
         private SkillFamily _skillFamily;
         public string skillName;
-        public bool hideInCharacterSelect;
 
         private readonly List<SkillOverride> overrides = new List<SkillOverride>();
         private SkillDef current;
@@ -233,10 +203,6 @@ namespace RoR2
         public int maxStock => current ? Mathf.Max(0, current.GetMaxStock(this) + bonusStockFromBody) : 0;
         public float baseRechargeInterval => current ? current.GetRechargeInterval(this) : 0f;
         public float finalRechargeInterval => Mathf.Min(baseRechargeInterval, Mathf.Max(0.5f, baseRechargeInterval * cooldownScale - flatCooldownReduction));
-        public float cooldownRemaining => stock >= maxStock ? 0f : Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch);
-        public string skillNameToken => current ? current.skillNameToken : null;
-        public string skillDescriptionToken => current ? current.skillDescriptionToken : null;
-        public Sprite icon => current ? current.icon : null;
         public bool isCombatSkill => current && current.isCombatSkill;
         public bool mustKeyPress => current && current.mustKeyPress;
 
@@ -290,12 +256,6 @@ namespace RoR2
             rechargeStopwatch = 0f;
         }
 
-        public void SetBaseSkill(SkillDef newSkillDef)
-        {
-            baseSkill = newSkillDef;
-            Apply();
-        }
-
         public void SetSkillOverride(object source, SkillDef skillDef, SkillOverridePriority priority)
         {
             foreach (SkillOverride o in overrides)
@@ -308,16 +268,6 @@ namespace RoR2
         {
             overrides.RemoveAll(o => o.source == source && o.skillDef == skillDef && o.priority == priority);
             Apply();
-        }
-
-        public bool HasSkillOverrideOfPriority(SkillOverridePriority priority)
-        {
-            return overrides.Exists(o => o.priority == priority);
-        }
-
-        public bool IsReady()
-        {
-            return current && current.IsReady(this);
         }
 
         public bool CanExecute()
@@ -337,26 +287,10 @@ namespace RoR2
             _stock = Mathf.Max(0, _stock - count);
         }
 
-        public void AddOneStock()
-        {
-            _stock++;
-        }
-
-        public void RemoveAllStocks()
-        {
-            _stock = 0;
-        }
-
         public void Reset()
         {
             rechargeStopwatch = 0f;
             _stock = maxStock;
-        }
-
-        public void RestockSteplike()
-        {
-            if (_stock < maxStock) _stock++;
-            rechargeStopwatch = 0f;
         }
 
         public void RunRecharge(float dt)
@@ -402,21 +336,6 @@ namespace RoR2
         public GenericSkill special;
         public PassiveSkill passiveSkill;
 
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
-        public int skillSlotCount => allSkills.Length;
-
-        public GenericSkill GetSkill(SkillSlot slot)
-        {
-            switch (slot)
-            {
-                case SkillSlot.Primary: return primary;
-                case SkillSlot.Secondary: return secondary;
-                case SkillSlot.Utility: return utility;
-                case SkillSlot.Special: return special;
-                default: return null;
-            }
-        }
-
         public SkillSlot FindSkillSlot(GenericSkill skill)
         {
             if (!skill) return SkillSlot.None;
@@ -425,18 +344,6 @@ namespace RoR2
             if (skill == utility) return SkillSlot.Utility;
             if (skill == special) return SkillSlot.Special;
             return SkillSlot.None;
-        }
-
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (GenericSkill skill in GetComponents<GenericSkill>())
-                if (skill.skillName == skillName) return skill;
-            return null;
-        }
-
-        public void ResetSkills()
-        {
-            foreach (GenericSkill skill in GetComponents<GenericSkill>()) skill.Reset();
         }
     }
 }

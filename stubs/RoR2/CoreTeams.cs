@@ -24,7 +24,6 @@ namespace RoR2
         [SerializeField]
         private TeamIndex _teamIndex = TeamIndex.None;
         private TeamIndex listedIn = TeamIndex.None;
-        public bool hideAllyCardDisplay;
 
         public CharacterBody body { get; private set; }
 
@@ -108,17 +107,7 @@ namespace RoR2
             }
         }
 
-        public static bool IsTeamEnemy(TeamIndex teamA, TeamIndex teamB)
-        {
-            return teamA != teamB;
-        }
-
         private readonly uint[] teamLevels = { 1, 1, 1, 1, 1 };
-
-        public uint GetTeamLevel(TeamIndex teamIndex)
-        {
-            return teamIndex >= 0 && teamIndex < TeamIndex.Count ? teamLevels[(int)teamIndex] : 1u;
-        }
 
         // Sets the team's level and moves every body of the team to it.
         public void SetTeamLevel(TeamIndex teamIndex, uint newLevel)
@@ -138,7 +127,6 @@ namespace RoR2
     {
         public byte a;
 
-        public static readonly TeamMask none = default(TeamMask);
         public static readonly TeamMask all = new TeamMask { a = (byte)((1 << (int)TeamIndex.Count) - 1) };
         public static readonly TeamMask allButNeutral = MakeAllButNeutral();
 
@@ -154,11 +142,6 @@ namespace RoR2
             return teamIndex >= 0 && teamIndex < TeamIndex.Count && (a & (1 << (int)teamIndex)) != 0;
         }
 
-        public void AddTeam(TeamIndex teamIndex)
-        {
-            if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a |= (byte)(1 << (int)teamIndex);
-        }
-
         public void RemoveTeam(TeamIndex teamIndex)
         {
             if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a &= (byte)~(1 << (int)teamIndex);
@@ -170,19 +153,11 @@ namespace RoR2
             mask.RemoveTeam(teamIndex);
             return mask;
         }
-
-        public static TeamMask AllExcept(TeamIndex teamIndex)
-        {
-            TeamMask mask = all;
-            mask.RemoveTeam(teamIndex);
-            return mask;
-        }
     }
 
     public enum FriendlyFireMode
     {
         Off,
-        FriendlyFire,
         FreeForAll
     }
 
@@ -201,11 +176,6 @@ namespace RoR2
         {
             TeamIndex victimTeam = victim && victim.body && victim.body.teamComponent ? victim.body.teamComponent.teamIndex : TeamIndex.None;
             return attackerTeamIndex == TeamIndex.None || victimTeam != attackerTeamIndex || friendlyFireMode == FriendlyFireMode.FreeForAll;
-        }
-
-        public static bool ShouldSeekingProceed(HealthComponent victim, TeamIndex attackerTeamIndex)
-        {
-            return ShouldSplashHitProceed(victim, attackerTeamIndex);
         }
     }
 }

@@ -18,11 +18,9 @@ namespace RoR2
         public Color color = Color.white;
         public float genericFloat;
         public uint genericUInt;
-        public bool genericBool;
         public GameObject rootObject;
         public short modelChildIndex = -1;
         private GameObject networkedObject;
-        private HurtBoxReference hurtBoxReference;
 
         public void SetNetworkedObjectReference(GameObject networkedObject)
         {
@@ -32,21 +30,6 @@ namespace RoR2
         public GameObject ResolveNetworkedObjectReference()
         {
             return networkedObject;
-        }
-
-        public void SetHurtBoxReference(HurtBox hurtBox)
-        {
-            hurtBoxReference = HurtBoxReference.FromHurtBox(hurtBox);
-        }
-
-        public void SetHurtBoxReference(GameObject gameObject)
-        {
-            hurtBoxReference = HurtBoxReference.FromRootObject(gameObject);
-        }
-
-        public GameObject ResolveHurtBoxReference()
-        {
-            return hurtBoxReference.ResolveGameObject();
         }
 
         public EffectData Clone()
@@ -63,7 +46,6 @@ namespace RoR2
         public bool applyScale;
         public bool disregardZScale;
         public string soundName;
-        public uint effectIndexRaw;
 
         private void Start()
         {
@@ -102,7 +84,6 @@ namespace RoR2
     {
         public enum VFXPriority
         {
-            Low,
             Medium,
             Always
         }
@@ -111,14 +92,12 @@ namespace RoR2
         {
             Low,
             Medium,
-            High
         }
 
         public VFXPriority vfxPriority;
         public VFXIntensity vfxIntensity;
         public bool DoNotPool;
         public Light[] optionalLights = new Light[0];
-        public ParticleSystem[] secondaryParticleSystem = new ParticleSystem[0];
     }
 
     public class DestroyOnTimer : MonoBehaviour
@@ -165,15 +144,6 @@ namespace RoR2
     {
         private static readonly List<EffectDef> defs = new List<EffectDef>();
         private static readonly Dictionary<GameObject, EffectIndex> byPrefab = new Dictionary<GameObject, EffectIndex>();
-
-        public static int effectCount
-        {
-            get
-            {
-                Sync();
-                return defs.Count;
-            }
-        }
 
         private static EffectIndex Add(EffectDef def)
         {
@@ -241,28 +211,6 @@ namespace RoR2
         public static void SimpleImpactEffect(GameObject effectPrefab, Vector3 hitPos, Vector3 normal, bool transmit)
         {
             SpawnEffect(effectPrefab, new EffectData { origin = hitPos, rotation = normal == Vector3.zero ? Quaternion.identity : Util.QuaternionSafeLookRotation(normal) }, transmit);
-        }
-
-        public static void SimpleImpactEffect(GameObject effectPrefab, Vector3 hitPos, Vector3 normal, Color color, bool transmit)
-        {
-            SpawnEffect(effectPrefab, new EffectData { origin = hitPos, rotation = Util.QuaternionSafeLookRotation(normal), color = color }, transmit);
-        }
-
-        // A flash at a named child of the object's model (the muzzle), following it.
-        public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit)
-        {
-            if (!effectPrefab || !obj) return;
-            ModelLocator locator = obj.GetComponent<ModelLocator>();
-            ChildLocator childLocator = locator && locator.modelTransform ? locator.modelTransform.GetComponent<ChildLocator>() : null;
-            int childIndex = childLocator ? childLocator.FindChildIndex(muzzleName) : -1;
-            Transform muzzle = childIndex >= 0 ? childLocator.FindChild(childIndex) : obj.transform;
-            SpawnEffect(effectPrefab, new EffectData
-            {
-                origin = muzzle.position,
-                rotation = muzzle.rotation,
-                rootObject = obj,
-                modelChildIndex = (short)childIndex
-            }, transmit);
         }
     }
 }

@@ -4,16 +4,8 @@ using UnityEngine;
 
 public enum AKRESULT
 {
-    AK_NotImplemented = 0,
     AK_Success = 1,
-    AK_Fail = 2,
-    AK_PartialSuccess = 3,
-    AK_NotCompatible = 4,
-    AK_AlreadyConnected = 5,
-    AK_InvalidFile = 7,
     AK_BankAlreadyLoaded = 10,
-    AK_IDNotFound = 15,
-    AK_InvalidParameter = 31
 }
 
 // The sound engine stand-in: answers success and plays nothing.
@@ -36,30 +28,6 @@ public static class AkSoundEngine
     {
         return string.IsNullOrEmpty(eventName) ? 0u : nextPlayingId++;
     }
-
-    public static uint PostEvent(uint eventId, GameObject gameObject)
-    {
-        return eventId == 0u ? 0u : nextPlayingId++;
-    }
-
-    public static void StopPlayingID(uint playingId)
-    {
-    }
-
-    public static AKRESULT SetRTPCValue(string name, float value)
-    {
-        return AKRESULT.AK_Success;
-    }
-
-    public static AKRESULT SetRTPCValue(string name, float value, GameObject gameObject)
-    {
-        return AKRESULT.AK_Success;
-    }
-
-    public static AKRESULT SetRTPCValueByPlayingID(string name, float value, uint playingId)
-    {
-        return AKRESULT.AK_Success;
-    }
 }
 
 namespace RoR2
@@ -72,7 +40,6 @@ namespace RoR2
     public class NetworkSoundEventDef : ScriptableObject
     {
         internal NetworkSoundEventIndex indexValue = NetworkSoundEventIndex.Invalid;
-        public uint akId;
         public string eventName;
 
         // Assigned once the game has loaded and the def is part of the content.
@@ -93,23 +60,12 @@ namespace RoR2
         {
             Util.PlaySound(Audio.NetworkSoundEventCatalog.GetEventNameFromNetworkIndex(networkSoundEventIndex), gameObject);
         }
-
-        public static void EmitSoundServer(string soundString, GameObject gameObject)
-        {
-            Util.PlaySound(soundString, gameObject);
-        }
     }
 
     public struct Wave
     {
         public float amplitude;
         public float frequency;
-        public float cycleOffset;
-
-        public float Evaluate(float t)
-        {
-            return Mathf.Sin(2f * Mathf.PI * (frequency * t + cycleOffset)) * amplitude;
-        }
     }
 
     // A camera shake source: keeps its wave and times out; no camera is moved.
@@ -139,13 +95,6 @@ namespace RoR2
             stopwatch = 0f;
         }
 
-        public Vector3 CurrentShake()
-        {
-            if (stopwatch >= duration) return Vector3.zero;
-            float decay = amplitudeTimeDecay && duration > 0f ? 1f - stopwatch / duration : 1f;
-            return Vector3.up * wave.Evaluate(stopwatch) * decay;
-        }
-
         private void Update()
         {
             if (stopwatch < duration) stopwatch += Time.deltaTime;
@@ -160,17 +109,12 @@ namespace RoR2
         public AnimationCurve alphaCurve;
         public bool destroyComponentOnEnd;
         public bool destroyObjectOnEnd;
-        public GameObject destroyEffectPrefab;
-        public string destroyEffectChildString;
         public Material originalMaterial;
         public Material materialInstance;
-        public bool inspectorCharacterModel;
         public CharacterModel targetCharacterModel;
         public GameObject assignedGameObject;
         public float stopwatch;
         public bool isAssigned;
-
-        public float currentAlpha => alphaCurve != null && duration > 0f ? alphaCurve.Evaluate(stopwatch / duration) : 1f;
 
         public void AddToCharacterModel(CharacterModel characterModel)
         {
@@ -261,13 +205,6 @@ namespace RoR2.Audio
                 def.indexValue = (NetworkSoundEventIndex)defs.Count;
                 defs.Add(def);
             }
-        }
-
-        public static NetworkSoundEventIndex FindNetworkSoundEventIndex(string eventName)
-        {
-            Sync();
-            NetworkSoundEventDef def = defs.Find(d => d && d.eventName == eventName);
-            return def ? def.indexValue : NetworkSoundEventIndex.Invalid;
         }
 
         public static string GetEventNameFromNetworkIndex(NetworkSoundEventIndex index)

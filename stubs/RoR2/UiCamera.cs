@@ -25,10 +25,6 @@ namespace RoR2
 
     public class CharacterCameraParams : ScriptableObject
     {
-        public float minPitch = -70f;
-        public float maxPitch = 70f;
-        public float wallCushion = 0.1f;
-        public float pivotVerticalOffset;
         public Vector3 standardLocalCameraPos = new Vector3(0f, 0f, -5f);
         public float fov = 60f;
     }
@@ -37,7 +33,6 @@ namespace RoR2
     {
         public CharacterCameraParams cameraParams;
         public Transform cameraPivotTransform;
-        public bool dontRaycastToPivot;
     }
 
     // Follows its target's camera pivot; an override camera provider, when set, decides the view.
@@ -47,7 +42,6 @@ namespace RoR2
         public static IReadOnlyList<CameraRigController> readOnlyInstancesList => instances;
 
         public Camera sceneCam;
-        public Camera uiCam;
         public UI.HUD hud;
         public LocalUser localUserViewer;
         public CameraState currentCameraState;
@@ -68,20 +62,10 @@ namespace RoR2
 
         public CharacterBody targetBody { get; private set; }
 
-        public ICameraStateProvider overrideCamProvider => overrideCam;
-
-        public bool isControlAllowed => overrideCam == null || overrideCam.IsUserControlAllowed(this);
-        public bool isHudAllowed => targetObject && (overrideCam == null || overrideCam.IsHudAllowed(this));
-
         public void SetOverrideCam(ICameraStateProvider newOverrideCam, float lerpDuration = 1f)
         {
             overrideCam = newOverrideCam;
             overrideCamLerpDuration = lerpDuration;
-        }
-
-        public bool IsOverrideCam(ICameraStateProvider provider)
-        {
-            return overrideCam == provider;
         }
 
         private void OnEnable()
@@ -160,7 +144,6 @@ namespace RoR2.UI
         public static event Action<HUD> onHudTargetChangedGlobal;
 
         public GameObject mainContainer;
-        public GameObject mainUIPanel;
         public CameraRigController cameraRigController;
         private GameObject targetObject;
 
@@ -171,15 +154,6 @@ namespace RoR2.UI
             {
                 targetObject = value;
                 onHudTargetChangedGlobal?.Invoke(this);
-            }
-        }
-
-        public CharacterMaster targetMaster
-        {
-            get
-            {
-                CharacterBody body = targetObject ? targetObject.GetComponent<CharacterBody>() : null;
-                return body ? body.master : null;
             }
         }
 
@@ -196,15 +170,12 @@ namespace RoR2.UI
 
     public class HGTextMeshProUGUI : TextMeshProUGUI
     {
-        public bool useLanguageDefaultFont = true;
     }
 
     public class MPEventSystem : EventSystem
     {
         private static readonly List<MPEventSystem> instances = new List<MPEventSystem>();
         public static IReadOnlyList<MPEventSystem> readOnlyInstancesList => instances;
-
-        public int playerSlot;
 
         protected override void OnEnable()
         {
@@ -222,15 +193,12 @@ namespace RoR2.UI
     // One survivor's icon in the character-select grid.
     public class SurvivorIconController : MonoBehaviour
     {
-        public SurvivorIndex survivorIndex = SurvivorIndex.None;
-        public SurvivorDef survivorDef;
     }
 
     // The character-select bar: its grid of survivor icons.
     public class CharacterSelectBarController : MonoBehaviour
     {
         public GridLayoutGroup iconContainerGrid;
-        public RectTransform iconContainer;
         public SurvivorIconController pickedIcon;
     }
 }
@@ -239,7 +207,6 @@ namespace RoR2.UI.MainMenu
 {
     public class BaseMainMenuScreen : MonoBehaviour
     {
-        public Transform desiredCameraTransform;
     }
 
     public class MainMenuController : MonoBehaviour
@@ -248,7 +215,6 @@ namespace RoR2.UI.MainMenu
 
         public BaseMainMenuScreen titleMenuScreen;
         public BaseMainMenuScreen currentMenuScreen;
-        public BaseMainMenuScreen desiredMenuScreen;
 
         private void Awake()
         {
@@ -259,12 +225,6 @@ namespace RoR2.UI.MainMenu
         private void OnDestroy()
         {
             if (instance == this) instance = null;
-        }
-
-        public void SetDesiredMenuScreen(BaseMainMenuScreen newDesiredMenuScreen)
-        {
-            desiredMenuScreen = newDesiredMenuScreen;
-            currentMenuScreen = newDesiredMenuScreen;
         }
     }
 }

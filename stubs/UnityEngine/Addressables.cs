@@ -19,8 +19,6 @@ namespace UnityEngine.AddressableAssets
             s_Cache.Remove(key);
         }
 
-        public static bool StandInHasKey(string key) => key != null && s_Builders.ContainsKey(key);
-
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(object key)
         {
             string k = KeyOf(key);
@@ -40,39 +38,7 @@ namespace UnityEngine.AddressableAssets
             {
                 Debug.LogWarning($"Addressables: no asset of type {typeof(T).Name} under key \"{k}\"");
             }
-            return new AsyncOperationHandle<T>(result == null ? default : (T)result, result == null ? AsyncOperationStatus.Failed : AsyncOperationStatus.Succeeded);
-        }
-
-        public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Transform parent = null, bool instantiateInWorldSpace = false)
-        {
-            GameObject prefab = LoadAssetAsync<GameObject>(key).Result;
-            GameObject go = prefab != null ? Object.Instantiate(prefab, parent, instantiateInWorldSpace) : null;
-            return new AsyncOperationHandle<GameObject>(go, go != null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed);
-        }
-
-        public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Vector3 position, Quaternion rotation, Transform parent = null)
-        {
-            GameObject prefab = LoadAssetAsync<GameObject>(key).Result;
-            GameObject go = prefab != null ? Object.Instantiate(prefab, position, rotation, parent) : null;
-            return new AsyncOperationHandle<GameObject>(go, go != null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed);
-        }
-
-        public static void Release<T>(T obj)
-        {
-        }
-
-        public static void Release(AsyncOperationHandle handle)
-        {
-        }
-
-        public static void Release<T>(AsyncOperationHandle<T> handle)
-        {
-        }
-
-        public static bool ReleaseInstance(GameObject instance)
-        {
-            Object.Destroy(instance);
-            return true;
+            return new AsyncOperationHandle<T>(result == null ? default : (T)result);
         }
 
         private static string KeyOf(object key) => key is AssetReference r ? r.RuntimeKey as string : key?.ToString();
@@ -116,25 +82,7 @@ namespace UnityEngine.AddressableAssets
             m_AssetGUID = guid;
         }
 
-        public string AssetGUID => m_AssetGUID;
-
         public virtual object RuntimeKey => m_AssetGUID;
-
-        public bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(m_AssetGUID);
-
-        public Object Asset { get; private set; }
-
-        public AsyncOperationHandle<TObject> LoadAssetAsync<TObject>()
-        {
-            AsyncOperationHandle<TObject> h = Addressables.LoadAssetAsync<TObject>(m_AssetGUID);
-            Asset = h.Result as Object;
-            return h;
-        }
-
-        public void ReleaseAsset()
-        {
-            Asset = null;
-        }
     }
 
     [Serializable]
@@ -144,97 +92,24 @@ namespace UnityEngine.AddressableAssets
             : base(guid)
         {
         }
-
-        public AsyncOperationHandle<TObject> LoadAssetAsync() => LoadAssetAsync<TObject>();
-    }
-
-    [Serializable]
-    public class AssetReferenceGameObject : AssetReferenceT<GameObject>
-    {
-        public AssetReferenceGameObject(string guid)
-            : base(guid)
-        {
-        }
     }
 }
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus
-    {
-        None,
-        Succeeded,
-        Failed
-    }
-
     // Loads complete at once: Completed fires when subscribed.
     public struct AsyncOperationHandle<TObject>
     {
         private readonly TObject m_Result;
-        private readonly AsyncOperationStatus m_Status;
 
-        internal AsyncOperationHandle(TObject result, AsyncOperationStatus status)
+        internal AsyncOperationHandle(TObject result)
         {
             m_Result = result;
-            m_Status = status;
         }
 
         public TObject Result => m_Result;
-        public AsyncOperationStatus Status => m_Status;
-        public bool IsDone => true;
-        public bool IsValid() => true;
-        public float PercentComplete => 1f;
-        public Exception OperationException => m_Status == AsyncOperationStatus.Failed ? new Exception("asset not found") : null;
-        public System.Threading.Tasks.Task<TObject> Task => System.Threading.Tasks.Task.FromResult(m_Result);
 
         public TObject WaitForCompletion() => m_Result;
-
-        public event Action<AsyncOperationHandle<TObject>> Completed
-        {
-            add => value?.Invoke(this);
-            remove
-            {
-            }
-        }
-
-        public event Action<AsyncOperationHandle> CompletedTypeless
-        {
-            add => value?.Invoke(this);
-            remove
-            {
-            }
-        }
-
-        public static implicit operator AsyncOperationHandle(AsyncOperationHandle<TObject> h) => new AsyncOperationHandle(h.m_Result, h.m_Status);
-    }
-
-    public struct AsyncOperationHandle
-    {
-        private readonly object m_Result;
-        private readonly AsyncOperationStatus m_Status;
-
-        internal AsyncOperationHandle(object result, AsyncOperationStatus status)
-        {
-            m_Result = result;
-            m_Status = status;
-        }
-
-        public object Result => m_Result;
-        public AsyncOperationStatus Status => m_Status;
-        public bool IsDone => true;
-        public bool IsValid() => true;
-
-        public object WaitForCompletion() => m_Result;
-
-        public AsyncOperationHandle<T> Convert<T>() => new AsyncOperationHandle<T>(m_Result is T t ? t : default, m_Status);
-
-        public event Action<AsyncOperationHandle> Completed
-        {
-            add => value?.Invoke(this);
-            remove
-            {
-            }
-        }
     }
 }
 
@@ -255,25 +130,8 @@ namespace UnityEngine
             return null;
         }
 
-        public static AssetBundle LoadFromMemory(byte[] binary) => null;
-
-        public static AssetBundle LoadFromStream(Stream stream) => null;
-
         public T LoadAsset<T>(string name) where T : Object => null;
 
-        public Object LoadAsset(string name) => null;
-
-        public Object LoadAsset(string name, Type type) => null;
-
         public T[] LoadAllAssets<T>() where T : Object => new T[0];
-
-        public string[] GetAllAssetNames() => new string[0];
-
-        public bool Contains(string name) => false;
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            m_Destroyed = true;
-        }
     }
 }

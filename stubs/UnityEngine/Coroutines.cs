@@ -13,11 +13,6 @@ namespace UnityEngine
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float m_Seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            m_Seconds = seconds;
-        }
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction
@@ -75,46 +70,6 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-
-        public WaitUntil(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
-
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-
-        public WaitWhile(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
-
-        public override bool keepWaiting => m_Predicate();
-    }
-
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-
-        public event Action<AsyncOperation> completed
-        {
-            add => value?.Invoke(this);
-            remove
-            {
-            }
-        }
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal enum Wait
@@ -122,12 +77,10 @@ namespace UnityEngine
             NextFrame,
             Seconds,
             EndOfFrame,
-            FixedUpdate,
-            Other
+            FixedUpdate
         }
 
         internal readonly MonoBehaviour m_Owner;
-        internal readonly IEnumerator m_Root;
         private readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal bool m_Done;
         internal Wait m_Wait;
@@ -138,7 +91,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_Owner = owner;
-            m_Root = routine;
             m_Stack.Push(routine);
         }
 
@@ -245,14 +197,6 @@ namespace UnityEngine
         public static void Add(Coroutine c)
         {
             s_All.Add(c);
-        }
-
-        public static void AddInvoker(MonoBehaviour mb)
-        {
-            if (!s_Invokers.Contains(mb))
-            {
-                s_Invokers.Add(mb);
-            }
         }
 
         public static void Resume(Coroutine.Wait phase)

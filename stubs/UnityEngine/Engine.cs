@@ -260,24 +260,6 @@ namespace UnityEngine
             return found;
         }
 
-        public static IEnumerable<T> PrefabObjects<T>() where T : Object
-        {
-            var found = new List<T>();
-            foreach (GameObject go in s_Objects.ToArray())
-            {
-                if (go.m_Destroyed || !IsPrefab(go))
-                {
-                    continue;
-                }
-                if (go is T g)
-                {
-                    found.Add(g);
-                }
-                found.AddRange(go.m_Components.Where(c => !c.m_Destroyed).OfType<T>());
-            }
-            return found;
-        }
-
         public static bool IsPrefab(GameObject go)
         {
             for (Transform t = go.m_Transform; t != null; t = t.m_Parent)

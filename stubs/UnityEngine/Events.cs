@@ -6,12 +6,9 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
-    public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
 
     public abstract class UnityEventBase
     {
-        public virtual int GetPersistentEventCount() => 0;
     }
 
     [System.Serializable]
@@ -23,8 +20,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call) => m_Calls.Add(call);
 
         public void RemoveListener(UnityAction call) => m_Calls.Remove(call);
-
-        public void RemoveAllListeners() => m_Calls.Clear();
 
         public void Invoke()
         {
@@ -43,36 +38,11 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction<T0> call) => m_Calls.Add(call);
 
-        public void RemoveListener(UnityAction<T0> call) => m_Calls.Remove(call);
-
-        public void RemoveAllListeners() => m_Calls.Clear();
-
         public void Invoke(T0 arg0)
         {
             foreach (UnityAction<T0> a in m_Calls.ToArray())
             {
                 a(arg0);
-            }
-        }
-    }
-
-    [System.Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        [System.NonSerialized]
-        private readonly List<UnityAction<T0, T1>> m_Calls = new List<UnityAction<T0, T1>>();
-
-        public void AddListener(UnityAction<T0, T1> call) => m_Calls.Add(call);
-
-        public void RemoveListener(UnityAction<T0, T1> call) => m_Calls.Remove(call);
-
-        public void RemoveAllListeners() => m_Calls.Clear();
-
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            foreach (UnityAction<T0, T1> a in m_Calls.ToArray())
-            {
-                a(arg0, arg1);
             }
         }
     }

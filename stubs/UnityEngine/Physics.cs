@@ -12,68 +12,9 @@ namespace UnityEngine
         Collide
     }
 
-    public enum ForceMode
-    {
-        Force = 0,
-        Acceleration = 5,
-        Impulse = 1,
-        VelocityChange = 2
-    }
-
-    public enum RigidbodyInterpolation
-    {
-        None,
-        Interpolate,
-        Extrapolate
-    }
-
     public enum CollisionDetectionMode
     {
-        Discrete,
-        Continuous,
-        ContinuousDynamic,
-        ContinuousSpeculative
-    }
-
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezePosition = 14,
-        FreezeRotation = 112,
-        FreezeAll = 126
-    }
-
-    public enum PhysicMaterialCombine
-    {
-        Average,
-        Minimum,
-        Multiply,
-        Maximum
-    }
-
-    public class PhysicMaterial : Object
-    {
-        public float dynamicFriction = 0.6f;
-        public float staticFriction = 0.6f;
-        public float bounciness;
-        public PhysicMaterialCombine frictionCombine;
-        public PhysicMaterialCombine bounceCombine;
-
-        public PhysicMaterial()
-        {
-        }
-
-        public PhysicMaterial(string name)
-        {
-            this.name = name;
-        }
+        Discrete
     }
 
     [Serializable]
@@ -108,43 +49,6 @@ namespace UnityEngine
 
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] ?? "" : "";
 
-        // Unknown names get the next free index, so every layer the game names exists.
-        public static int NameToLayer(string layerName)
-        {
-            if (string.IsNullOrEmpty(layerName))
-            {
-                return -1;
-            }
-            int i = Array.IndexOf(s_Names, layerName);
-            if (i >= 0)
-            {
-                return i;
-            }
-            for (int k = 8; k < 32; k++)
-            {
-                if (string.IsNullOrEmpty(s_Names[k]))
-                {
-                    s_Names[k] = layerName;
-                    return k;
-                }
-            }
-            return -1;
-        }
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (string n in layerNames)
-            {
-                int l = NameToLayer(n);
-                if (l >= 0)
-                {
-                    m |= 1 << l;
-                }
-            }
-            return m;
-        }
-
         public override string ToString() => m_Mask.ToString();
     }
 
@@ -155,18 +59,7 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Vector3 barycentricCoordinate { get; set; }
-        public int triangleIndex => -1;
-        public Vector2 textureCoord => Vector2.zero;
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public ArticulationBody articulationBody => null;
-        public int colliderInstanceID => m_Collider != null ? m_Collider.GetInstanceID() : 0;
-    }
-
-    public class ArticulationBody : Behaviour
-    {
     }
 
     public class Collider : Component
@@ -180,34 +73,12 @@ namespace UnityEngine
         }
 
         public bool isTrigger;
-        public float contactOffset = 0.01f;
-        public PhysicMaterial material;
-        public PhysicMaterial sharedMaterial;
-        public bool providesContacts;
-        public LayerMask includeLayers;
-        public LayerMask excludeLayers;
-        public int layerOverridePriority;
-
-        public Rigidbody attachedRigidbody => gameObject != null ? gameObject.GetComponentInParent<Rigidbody>(true) : null;
 
         internal virtual Shape WorldShape() => Shape.Sphere(transform.position, 0f);
 
         public Bounds bounds => WorldShape().Bounds();
 
         public Vector3 ClosestPoint(Vector3 position) => WorldShape().Closest(position);
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            if (WorldShape().Cast(ray.origin, ray.direction, 0f, maxDistance, false, out float t, out Vector3 n, out Vector3 p))
-            {
-                hitInfo = new RaycastHit { m_Collider = this, distance = t, normal = n, point = p };
-                return true;
-            }
-            return false;
-        }
     }
 
     public class SphereCollider : Collider
@@ -251,12 +122,6 @@ namespace UnityEngine
         public Vector3 center;
         public Vector3 size = Vector3.one;
 
-        public Vector3 extents
-        {
-            get => size * 0.5f;
-            set => size = value * 2f;
-        }
-
         internal override Shape WorldShape()
         {
             Vector3 s = transform.lossyScale;
@@ -268,109 +133,16 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity;
-        public Vector3 angularVelocity;
         public float mass = 1f;
-        public float drag;
-        public float angularDrag = 0.05f;
         public bool useGravity = true;
         public bool isKinematic;
-        public bool detectCollisions = true;
-        public bool freezeRotation;
-        public float maxAngularVelocity = 7f;
-        public float maxDepenetrationVelocity = 1e32f;
-        public float sleepThreshold = 0.005f;
-        public RigidbodyInterpolation interpolation;
         public CollisionDetectionMode collisionDetectionMode;
-        public RigidbodyConstraints constraints;
-        public Vector3 centerOfMass;
-        public Vector3 inertiaTensor = Vector3.one;
-        public Quaternion inertiaTensorRotation = Quaternion.identity;
-        private bool m_Sleeping;
 
         public Vector3 position
         {
             get => transform.position;
             set => transform.position = value;
         }
-
-        public Quaternion rotation
-        {
-            get => transform.rotation;
-            set => transform.rotation = value;
-        }
-
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-
-        public void MovePosition(Vector3 p) => transform.position = p;
-
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
-
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            if (isKinematic)
-            {
-                return;
-            }
-            float m = mass > 0f ? mass : 1f;
-            switch (mode)
-            {
-                case ForceMode.Force:
-                    velocity += force / m * Time.fixedDeltaTime;
-                    break;
-                case ForceMode.Acceleration:
-                    velocity += force * Time.fixedDeltaTime;
-                    break;
-                case ForceMode.Impulse:
-                    velocity += force / m;
-                    break;
-                default:
-                    velocity += force;
-                    break;
-            }
-        }
-
-        public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z));
-
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => AddForce(force, mode);
-
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            Vector3 d = position - explosionPosition;
-            float dist = d.magnitude;
-            if (explosionRadius > 0f && dist > explosionRadius)
-            {
-                return;
-            }
-            float k = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
-            Vector3 dir = (d.normalized + Vector3.up * upwardsModifier).normalized;
-            AddForce(dir * explosionForce * k, mode);
-        }
-
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (!isKinematic)
-            {
-                angularVelocity += mode == ForceMode.VelocityChange || mode == ForceMode.Impulse ? torque : torque * Time.fixedDeltaTime;
-            }
-        }
-
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
-
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => velocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
-
-        public void Sleep() => m_Sleeping = true;
-
-        public void WakeUp() => m_Sleeping = false;
-
-        public bool IsSleeping() => m_Sleeping;
-
-        public void ResetCenterOfMass() => centerOfMass = Vector3.zero;
-
-        public void ResetInertiaTensor() => inertiaTensor = Vector3.one;
     }
 
     public static class Physics
@@ -379,56 +151,8 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
         public const int AllLayers = -1;
 
-        private static readonly HashSet<(int, int)> s_IgnoredPairs = new HashSet<(int, int)>();
-        private static readonly bool[,] s_IgnoredLayers = new bool[32, 32];
-
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
-        public static bool autoSimulation { get; set; } = true;
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static float bounceThreshold { get; set; } = 2f;
-        public static float sleepThreshold { get; set; } = 0.005f;
-        public static int defaultSolverIterations { get; set; } = 6;
-
-        public static void SyncTransforms()
-        {
-        }
-
-        public static void Simulate(float step)
-        {
-        }
-
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)
-        {
-            if (a == null || b == null)
-            {
-                return;
-            }
-            var key = (Math.Min(a.GetInstanceID(), b.GetInstanceID()), Math.Max(a.GetInstanceID(), b.GetInstanceID()));
-            if (ignore)
-            {
-                s_IgnoredPairs.Add(key);
-            }
-            else
-            {
-                s_IgnoredPairs.Remove(key);
-            }
-        }
-
-        public static bool GetIgnoreCollision(Collider a, Collider b)
-        {
-            return a != null && b != null && s_IgnoredPairs.Contains((Math.Min(a.GetInstanceID(), b.GetInstanceID()), Math.Max(a.GetInstanceID(), b.GetInstanceID())));
-        }
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            s_IgnoredLayers[layer1, layer2] = ignore;
-            s_IgnoredLayers[layer2, layer1] = ignore;
-        }
-
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => s_IgnoredLayers[layer1, layer2];
 
         // ---- the colliders a query sees ----
 
@@ -482,33 +206,13 @@ namespace UnityEngine
 
         // ---- raycasts ----
 
-        public static bool Raycast(Vector3 origin, Vector3 direction) => Raycast(origin, direction, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance) => Raycast(origin, direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Raycast(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) => Cast(origin, direction, 0f, maxDistance, layerMask, q, false).Count > 0;
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo) => Raycast(origin, direction, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) => Raycast(origin, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) => Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q) => First(Cast(origin, direction, 0f, maxDistance, layerMask, q, false), out hitInfo);
-
-        public static bool Raycast(Ray ray) => Raycast(ray.origin, ray.direction);
-
-        public static bool Raycast(Ray ray, float maxDistance) => Raycast(ray.origin, ray.direction, maxDistance);
-
-        public static bool Raycast(Ray ray, float maxDistance, int layerMask) => Raycast(ray.origin, ray.direction, maxDistance, layerMask);
-
-        public static bool Raycast(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction q) => Raycast(ray.origin, ray.direction, maxDistance, layerMask, q);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo) => Raycast(ray.origin, ray.direction, out hitInfo);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance);
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
 
@@ -518,19 +222,9 @@ namespace UnityEngine
 
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, q);
 
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(RaycastAll(origin, direction, maxDistance, layerMask, q), results);
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, q), results);
-
-        public static bool Linecast(Vector3 start, Vector3 end) => Linecast(start, end, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => Linecast(start, end, layerMask, QueryTriggerInteraction.UseGlobal);
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction q) => Raycast(start, end - start, (end - start).magnitude, layerMask, q);
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo) => Linecast(start, end, out hitInfo, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask) => Linecast(start, end, out hitInfo, layerMask, QueryTriggerInteraction.UseGlobal);
 
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction q) => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, q);
 
@@ -538,21 +232,7 @@ namespace UnityEngine
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => First(Cast(origin, direction, radius, maxDistance, layerMask, q, false), out hitInfo);
 
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, q);
-
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, q);
-
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, radius, maxDistance, layerMask, q, true).ToArray();
-
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, q);
-
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(SphereCastAll(origin, radius, direction, maxDistance, layerMask, q), results);
-
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            // Approximated by a sphere cast from the capsule's middle with the capsule's radius grown to reach its ends.
-            return SphereCast((point1 + point2) * 0.5f, radius, direction, out hitInfo, maxDistance, layerMask, q);
-        }
 
         // ---- overlaps ----
 
@@ -561,52 +241,9 @@ namespace UnityEngine
             return Candidates(layerMask, q).Where(c => c.WorldShape().DistanceToPoint(position) <= radius).ToArray();
         }
 
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(OverlapSphere(position, radius, layerMask, q), results);
-
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             return Candidates(layerMask, q).Where(c => c.WorldShape().DistanceToSegment(point0, point1) <= radius).ToArray();
-        }
-
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(OverlapCapsule(point0, point1, radius, layerMask, q), results);
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity, AllLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            Shape box = Shape.Box(center, orientation, halfExtents);
-            return Candidates(layerMask, q).Where(c => c.WorldShape().OverlapsBox(box)).ToArray();
-        }
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(OverlapBox(center, halfExtents, orientation, layerMask, q), results);
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => OverlapSphere(position, radius, layerMask, q).Length > 0;
-
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => OverlapCapsule(start, end, radius, layerMask, q).Length > 0;
-
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            if (orientation.x == 0f && orientation.y == 0f && orientation.z == 0f && orientation.w == 0f)
-            {
-                orientation = Quaternion.identity;
-            }
-            return OverlapBox(center, halfExtents, orientation, layerMask, q).Length > 0;
-        }
-
-        public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
-        {
-            direction = Vector3.zero;
-            distance = 0f;
-            return false;
-        }
-
-        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation) => collider.ClosestPoint(point);
-
-        private static int Fill<T>(T[] found, T[] results)
-        {
-            int n = Math.Min(found.Length, results.Length);
-            Array.Copy(found, results, n);
-            return n;
         }
     }
 
@@ -756,55 +393,6 @@ namespace UnityEngine
                 }
             }
             return (p1 + d1 * s - (p2 + d2 * t)).magnitude;
-        }
-
-        public bool OverlapsBox(Shape box)
-        {
-            switch (kind)
-            {
-                case Kind.Sphere:
-                    return box.DistanceToPoint(a) <= r;
-                case Kind.Capsule:
-                    return box.DistanceToSegment(a, b) <= r;
-                default:
-                    return BoxBox(this, box);
-            }
-        }
-
-        private static bool BoxBox(Shape p, Shape q)
-        {
-            var axes = new List<Vector3>();
-            Vector3[] pa = { p.rot * Vector3.right, p.rot * Vector3.up, p.rot * Vector3.forward };
-            Vector3[] qa = { q.rot * Vector3.right, q.rot * Vector3.up, q.rot * Vector3.forward };
-            axes.AddRange(pa);
-            axes.AddRange(qa);
-            foreach (Vector3 u in pa)
-            {
-                foreach (Vector3 v in qa)
-                {
-                    Vector3 c = Vector3.Cross(u, v);
-                    if (c.sqrMagnitude > 1e-8f)
-                    {
-                        axes.Add(c.normalized);
-                    }
-                }
-            }
-            Vector3 d = q.a - p.a;
-            foreach (Vector3 ax in axes)
-            {
-                float rp = 0f;
-                float rq = 0f;
-                for (int i = 0; i < 3; i++)
-                {
-                    rp += Math.Abs(Vector3.Dot(pa[i], ax)) * p.half[i];
-                    rq += Math.Abs(Vector3.Dot(qa[i], ax)) * q.half[i];
-                }
-                if (Math.Abs(Vector3.Dot(d, ax)) > rp + rq)
-                {
-                    return false;
-                }
-            }
-            return true;
         }
 
         // Sweeps a sphere of radius rad (0 = ray) from o along unit dir. A start inside the shape is skipped,

@@ -15,7 +15,7 @@ namespace UnityEngine
         RightThumbProximal, RightThumbIntermediate, RightThumbDistal, RightIndexProximal, RightIndexIntermediate, RightIndexDistal,
         RightMiddleProximal, RightMiddleIntermediate, RightMiddleDistal, RightRingProximal, RightRingIntermediate, RightRingDistal,
         RightLittleProximal, RightLittleIntermediate, RightLittleDistal,
-        UpperChest, LastBone
+        UpperChest
     }
 
     // A rig description: whether it is human, and the transform name of each human bone (unlisted bones use the enum's name).
@@ -29,21 +29,13 @@ namespace UnityEngine
     public enum AnimatorControllerParameterType
     {
         Float = 1,
-        Int = 3,
-        Bool = 4,
-        Trigger = 9
+        Bool = 4
     }
 
     [Serializable]
     public class AnimatorControllerParameter
     {
         private string paramName = "";
-
-        public string name
-        {
-            get => paramName;
-            set => paramName = value ?? "";
-        }
 
         public int nameHash => Animator.StringToHash(paramName);
         public AnimatorControllerParameterType type { get; set; } = AnimatorControllerParameterType.Float;
@@ -60,18 +52,6 @@ namespace UnityEngine
         public List<string> layers = new List<string> { "Base Layer" };
         public List<Dictionary<string, AnimationClip>> states = new List<Dictionary<string, AnimationClip>> { new Dictionary<string, AnimationClip>() };
         public List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
-
-        public int AddLayer(string name)
-        {
-            layers.Add(name);
-            states.Add(new Dictionary<string, AnimationClip>());
-            return layers.Count - 1;
-        }
-
-        public void AddState(int layer, string name, AnimationClip clip = null)
-        {
-            states[layer][name] = clip;
-        }
 
         internal string StateName(int layer, int hash)
         {
@@ -107,7 +87,6 @@ namespace UnityEngine
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public Avatar avatar { get; set; }
-        public float speed { get; set; } = 1f;
 
         public bool isHuman => avatar && avatar.isHuman;
         public int layerCount => runtimeAnimatorController ? runtimeAnimatorController.layers.Count : 0;
@@ -136,21 +115,9 @@ namespace UnityEngine
         }
 
         public void SetFloat(string name, float value) => values[StringToHash(name)] = value;
-        public void SetFloat(int id, float value) => values[id] = value;
-        public float GetFloat(string name) => Value(StringToHash(name), 0f);
-        public float GetFloat(int id) => Value(id, 0f);
         public void SetBool(string name, bool value) => values[StringToHash(name)] = value;
-        public void SetBool(int id, bool value) => values[id] = value;
         public bool GetBool(string name) => Value(StringToHash(name), false);
         public bool GetBool(int id) => Value(id, false);
-        public void SetInteger(string name, int value) => values[StringToHash(name)] = value;
-        public void SetInteger(int id, int value) => values[id] = value;
-        public int GetInteger(string name) => Value(StringToHash(name), 0);
-        public int GetInteger(int id) => Value(id, 0);
-        public void SetTrigger(string name) => values[StringToHash(name)] = true;
-        public void SetTrigger(int id) => values[id] = true;
-        public void ResetTrigger(string name) => values[StringToHash(name)] = false;
-        public void ResetTrigger(int id) => values[id] = false;
 
         public int GetLayerIndex(string layerName)
         {
@@ -186,16 +153,6 @@ namespace UnityEngine
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {
             Enter(stateNameHash, layer, float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime);
-        }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f)
-        {
-            Enter(StringToHash(stateName), layer, normalizedTimeOffset);
-        }
-
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f)
-        {
-            Enter(stateHashName, layer, normalizedTimeOffset);
         }
 
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
@@ -251,10 +208,6 @@ namespace UnityEngine
             weights.Clear();
             current.Clear();
             currentNames.Clear();
-        }
-
-        public void Update(float deltaTime)
-        {
         }
 
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)

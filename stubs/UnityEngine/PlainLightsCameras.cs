@@ -7,15 +7,12 @@ namespace UnityEngine
     {
         Spot,
         Directional,
-        Point,
-        Area
+        Point
     }
 
     public enum LightShadows
     {
-        None,
-        Hard,
-        Soft
+        None
     }
 
     public sealed class Light : Behaviour
@@ -30,10 +27,7 @@ namespace UnityEngine
     public enum CameraClearFlags
     {
         Skybox = 1,
-        Color = 2,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
+        Depth = 3
     }
 
     public sealed class Camera : Behaviour
@@ -75,10 +69,6 @@ namespace UnityEngine
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
         }
 
-        public void Render()
-        {
-        }
-
         private float TanHalf => Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 
         public Ray ViewportPointToRay(Vector3 position)
@@ -87,28 +77,10 @@ namespace UnityEngine
             return new Ray(transform.position, (transform.rotation * local).normalized);
         }
 
-        public Ray ScreenPointToRay(Vector3 position)
-        {
-            return ViewportPointToRay(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
-        }
-
         public Vector3 ViewportToWorldPoint(Vector3 position)
         {
             var local = new Vector3((2f * position.x - 1f) * TanHalf * aspect * position.z, (2f * position.y - 1f) * TanHalf * position.z, position.z);
             return transform.position + transform.rotation * local;
-        }
-
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            if (Mathf.Abs(local.z) < 1e-6f) return new Vector3(0.5f, 0.5f, local.z);
-            return new Vector3((local.x / (local.z * TanHalf * aspect) + 1f) * 0.5f, (local.y / (local.z * TanHalf) + 1f) * 0.5f, local.z);
-        }
-
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
         }
     }
 }

@@ -13,9 +13,7 @@ namespace UnityEngine
     public enum LineTextureMode
     {
         Stretch,
-        Tile,
-        DistributePerSegment,
-        RepeatPerSegment
+        Tile
     }
 
     public class LineRenderer : Renderer
@@ -97,25 +95,7 @@ namespace UnityEngine
         public float widthMultiplier { get; set; } = 1f;
         public AnimationCurve widthCurve { get; set; } = AnimationCurve.Constant(0f, 1f, 1f);
         public Gradient colorGradient { get; set; } = new Gradient();
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
-
-        // Nothing is simulated, so the trail never has points.
-        public int positionCount => 0;
-
-        public float startWidth
-        {
-            get => widthMultiplier * widthCurve.Evaluate(0f);
-            set => widthCurve = AnimationCurve.Linear(0f, value / LineRenderer.Nonzero(widthMultiplier), 1f, widthCurve.Evaluate(1f));
-        }
-
-        public float endWidth
-        {
-            get => widthMultiplier * widthCurve.Evaluate(1f);
-            set => widthCurve = AnimationCurve.Linear(0f, widthCurve.Evaluate(0f), 1f, value / LineRenderer.Nonzero(widthMultiplier));
-        }
 
         public Color startColor
         {
@@ -275,10 +255,6 @@ namespace UnityEngine
                 frames = list.ToArray();
             }
         }
-
-        public int length => frames.Length;
-
-        public Keyframe this[int index] => frames[index];
 
         public float Evaluate(float time)
         {

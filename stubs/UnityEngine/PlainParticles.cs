@@ -7,47 +7,33 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace
     {
         Local,
-        World,
-        Custom
+        World
     }
 
     public enum ParticleSystemScalingMode
     {
         Hierarchy,
-        Local,
-        Shape
+        Local
     }
 
     public enum ParticleSystemShapeType
     {
         Sphere = 0,
-        Hemisphere = 2,
         Cone = 4,
-        Box = 5,
-        Mesh = 6,
-        Circle = 10,
-        SingleSidedEdge = 12,
-        Donut = 17,
-        Rectangle = 18
+        Circle = 10
     }
 
     public enum ParticleSystemRenderMode
     {
         Billboard,
-        Stretch,
-        HorizontalBillboard,
-        VerticalBillboard,
-        Mesh,
-        None
+        Stretch
     }
 
     public enum ParticleSystemRenderSpace
     {
         View,
         World,
-        Local,
-        Facing,
-        Velocity
+        Local
     }
 
     public enum ParticleSystemStopBehavior
@@ -96,8 +82,6 @@ namespace UnityEngine
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
-
-        public bool isPlaying => playing;
 
         private IEnumerable<ParticleSystem> Systems(bool withChildren)
         {
@@ -150,7 +134,6 @@ namespace UnityEngine
         public struct MinMaxCurve
         {
             public ParticleSystemCurveMode mode { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
             public float curveMultiplier { get; set; }
@@ -293,15 +276,10 @@ namespace UnityEngine
             private T Get<T>(T fallback, [CallerMemberName] string n = null) => ps.Get("shape." + n, fallback);
             private void Set(object value, [CallerMemberName] string n = null) => ps.Set("shape." + n, value);
 
-            public bool enabled { get => Get(true); set => Set(value); }
             public ParticleSystemShapeType shapeType { get => Get(ParticleSystemShapeType.Cone); set => Set(value); }
             public float radius { get => Get(1f); set => Set(value); }
             public float radiusThickness { get => Get(1f); set => Set(value); }
-            public float angle { get => Get(25f); set => Set(value); }
-            public float arc { get => Get(360f); set => Set(value); }
-            public Vector3 position { get => Get(Vector3.zero); set => Set(value); }
             public Vector3 rotation { get => Get(Vector3.zero); set => Set(value); }
-            public Vector3 scale { get => Get(Vector3.one); set => Set(value); }
         }
 
         public struct ColorOverLifetimeModule

@@ -11,11 +11,6 @@ namespace UnityEngine.Rendering.PostProcessing
         public ParameterOverride()
         {
         }
-
-        public ParameterOverride(T value)
-        {
-            this.value = value;
-        }
     }
 
     [Serializable]
@@ -30,7 +25,6 @@ namespace UnityEngine.Rendering.PostProcessing
 
     public class PostProcessEffectSettings : ScriptableObject
     {
-        public bool active = true;
         public BoolParameter enabled = new BoolParameter { value = false };
     }
 

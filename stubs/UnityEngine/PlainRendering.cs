@@ -8,7 +8,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] shared = new Material[0];
-        private bool instanced;
         [NonSerialized]
         private MaterialPropertyBlock block;
 
@@ -17,7 +16,6 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {
@@ -33,45 +31,6 @@ namespace UnityEngine
         {
             get => (Material[])shared.Clone();
             set => shared = value != null ? (Material[])value.Clone() : new Material[0];
-        }
-
-        // Reading material gives this renderer its own copies of the shared materials, as the engine does.
-        public Material material
-        {
-            get
-            {
-                Instance();
-                return sharedMaterial;
-            }
-            set
-            {
-                sharedMaterial = value;
-                instanced = true;
-            }
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                Instance();
-                return sharedMaterials;
-            }
-            set
-            {
-                sharedMaterials = value;
-                instanced = true;
-            }
-        }
-
-        private void Instance()
-        {
-            if (instanced) return;
-            instanced = true;
-            for (int i = 0; i < shared.Length; i++)
-            {
-                if (shared[i]) shared[i] = new Material(shared[i]) { name = shared[i].name + " (Instance)" };
-            }
         }
 
         public Bounds bounds
@@ -125,17 +84,10 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
 
         internal override Mesh LocalMesh()
         {
             return sharedMesh;
-        }
-
-        // No skinning here: the bake is a copy of the shared mesh.
-        public void BakeMesh(Mesh mesh)
-        {
-            BakeMesh(mesh, false);
         }
 
         public void BakeMesh(Mesh mesh, bool useScale)
@@ -149,28 +101,7 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        private Mesh own;
-
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get
-            {
-                if (own == null || own != sharedMesh)
-                {
-                    own = new Mesh { name = sharedMesh ? sharedMesh.name + " Instance" : "Mesh" };
-                    if (sharedMesh) own.CopyFrom(sharedMesh);
-                    sharedMesh = own;
-                }
-                return own;
-            }
-            set
-            {
-                own = value;
-                sharedMesh = value;
-            }
-        }
     }
 
     public sealed class Mesh : Object
@@ -473,11 +404,6 @@ namespace UnityEngine
             keywords.Add(keyword);
         }
 
-        public void DisableKeyword(string keyword)
-        {
-            keywords.Remove(keyword);
-        }
-
         public bool IsKeywordEnabled(string keyword)
         {
             return keywords.Contains(keyword);
@@ -493,23 +419,11 @@ namespace UnityEngine
         }
 
         public void SetColor(string name, Color value) => props.values[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
         public Color GetColor(string name) => props.Get(name, Color.white);
-        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
         public void SetFloat(string name, float value) => props.values[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
-        public float GetFloat(string name) => props.Get(name, 0f);
-        public float GetFloat(int nameID) => GetFloat(Shader.NameOf(nameID));
         public void SetInt(string name, int value) => props.values[name] = (float)value;
-        public void SetInt(int nameID, int value) => SetInt(Shader.NameOf(nameID), value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 value) => props.values[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
-        public Vector4 GetVector(string name) => props.Get(name, Vector4.zero);
         public void SetTexture(string name, Texture value) => props.values[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
         public Texture GetTexture(string name) => props.Get<Texture>(name, null);
-        public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
         public void SetTextureScale(string name, Vector2 value) => props.values[name + "_ST.scale"] = value;
         public Vector2 GetTextureScale(string name) => props.Get(name + "_ST.scale", Vector2.one);
         public void SetTextureScale(int nameID, Vector2 value) => SetTextureScale(Shader.NameOf(nameID), value);
@@ -531,49 +445,37 @@ namespace UnityEngine
 
         public void SetColor(string name, Color value) => props.values[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
-        public Color GetColor(string name) => props.Get(name, Color.clear);
-        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
         public void SetFloat(string name, float value) => props.values[name] = value;
         public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
-        public float GetFloat(string name) => props.Get(name, 0f);
-        public float GetFloat(int nameID) => GetFloat(Shader.NameOf(nameID));
     }
 
     public enum TextureWrapMode
     {
         Repeat,
-        Clamp,
-        Mirror,
-        MirrorOnce
+        Clamp
     }
 
     public enum FilterMode
     {
         Point,
-        Bilinear,
-        Trilinear
+        Bilinear
     }
 
     public enum TextureFormat
     {
-        Alpha8 = 1,
         RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5
+        RGBA32 = 4
     }
 
     public enum RenderTextureFormat
     {
-        ARGB32 = 0,
-        Depth = 1,
-        Default = 7
+        ARGB32 = 0
     }
 
     public enum RenderTextureReadWrite
     {
         Default,
-        Linear,
-        sRGB
+        Linear
     }
 
     public class Texture : Object
@@ -608,29 +510,12 @@ namespace UnityEngine
             pixels[y * width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            x = Mathf.Clamp(x, 0, width - 1);
-            y = Mathf.Clamp(y, 0, height - 1);
-            return pixels[y * width + x];
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null) return;
-            Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-        }
-
         // Nothing on screen to read: the pixels are left as they are.
         public void ReadPixels(Rect source, int destX, int destY)
         {
         }
 
         public void Apply()
-        {
-        }
-
-        public void Apply(bool updateMipmaps)
         {
         }
 
@@ -664,10 +549,6 @@ namespace UnityEngine
         public static void ReleaseTemporary(RenderTexture temp)
         {
         }
-
-        public void Release()
-        {
-        }
     }
 
     public sealed class Sprite : Object
@@ -679,11 +560,6 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
             return new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture ? texture.name : "" };
-        }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-        {
-            return Create(texture, rect, pivot);
         }
     }
 
@@ -702,11 +578,6 @@ namespace UnityEngine
             int h = data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23];
             tex.Resize(w, h);
             return true;
-        }
-
-        public static byte[] EncodeToPNG(this Texture2D tex)
-        {
-            return new byte[0];
         }
 
         public static byte[] EncodeToJPG(this Texture2D tex, int quality)
@@ -739,10 +610,6 @@ namespace UnityEngine
         {
             return new Texture2D(Screen.width, Screen.height, TextureFormat.RGBA32, false);
         }
-
-        public static void CaptureScreenshot(string filename)
-        {
-        }
     }
 }
 
@@ -751,32 +618,24 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off,
-        On,
-        TwoSided,
-        ShadowsOnly
+        On
     }
 
     public enum LightProbeUsage
     {
         Off,
-        BlendProbes,
-        UseProxyVolume = 2,
-        CustomProvided = 4
+        BlendProbes
     }
 
     public enum ReflectionProbeUsage
     {
         Off,
-        BlendProbes,
-        BlendProbesAndSkybox,
-        Simple
+        BlendProbes
     }
 
     public enum CullMode
     {
-        Off,
-        Front,
-        Back
+        Off
     }
 
     public enum CompareFunction

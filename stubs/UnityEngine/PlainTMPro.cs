@@ -7,14 +7,9 @@ namespace TMPro
     public enum TextAlignmentOptions
     {
         TopLeft = 257,
-        Top = 258,
-        TopRight = 260,
         Left = 513,
         Center = 514,
-        Right = 516,
-        BottomLeft = 1025,
-        Bottom = 1026,
-        BottomRight = 1028
+        BottomLeft = 1025
     }
 
     public class TMP_FontAsset : ScriptableObject

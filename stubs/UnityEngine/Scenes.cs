@@ -13,7 +13,6 @@ namespace UnityEngine
             public int handle;
             public string name;
             public bool loaded;
-            public int buildIndex;
         }
 
         public const int DontDestroyHandle = -1;
@@ -24,7 +23,7 @@ namespace UnityEngine
 
         static Scenes()
         {
-            s_Scenes[DontDestroyHandle] = new Data { handle = DontDestroyHandle, name = "DontDestroyOnLoad", loaded = true, buildIndex = -1 };
+            s_Scenes[DontDestroyHandle] = new Data { handle = DontDestroyHandle, name = "DontDestroyOnLoad", loaded = true };
             Reset();
         }
 
@@ -40,7 +39,7 @@ namespace UnityEngine
         internal static int New(string name)
         {
             int h = s_Next++;
-            s_Scenes[h] = new Data { handle = h, name = name, loaded = true, buildIndex = h - 1 };
+            s_Scenes[h] = new Data { handle = h, name = name, loaded = true };
             return h;
         }
 
@@ -52,8 +51,7 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode
     {
-        Single,
-        Additive
+        Single
     }
 
     public struct Scene : IEquatable<Scene>
@@ -65,37 +63,17 @@ namespace UnityEngine.SceneManagement
             m_Handle = handle;
         }
 
-        public int handle => m_Handle;
-
         private Scenes.Data Data => Scenes.Get(m_Handle);
 
         public string name => Data?.name;
 
-        public string path => Data == null ? "" : "Assets/Scenes/" + Data.name + ".unity";
-
         public bool isLoaded => Data != null && Data.loaded;
-
-        public int buildIndex => Data?.buildIndex ?? -1;
-
-        public int rootCount => GetRootGameObjects().Length;
-
-        public bool IsValid() => Data != null;
 
         public GameObject[] GetRootGameObjects()
         {
             int h = m_Handle;
             return Engine.RootObjects().Where(g => g.m_SceneHandle == h).ToArray();
         }
-
-        public void GetRootGameObjects(List<GameObject> rootGameObjects)
-        {
-            rootGameObjects.Clear();
-            rootGameObjects.AddRange(GetRootGameObjects());
-        }
-
-        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
-
-        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
 
         public bool Equals(Scene o) => m_Handle == o.m_Handle;
 
@@ -112,47 +90,12 @@ namespace UnityEngine.SceneManagement
 
         public static int sceneCount => Scenes.s_Scenes.Values.Count(d => d.loaded && d.handle != Scenes.DontDestroyHandle);
 
-        public static int sceneCountInBuildSettings => sceneCount;
-
         public static Scene GetActiveScene() => new Scene(Scenes.ActiveHandle);
 
         public static Scene GetSceneAt(int index)
         {
             Scenes.Data d = Scenes.s_Scenes.Values.Where(x => x.loaded && x.handle != Scenes.DontDestroyHandle).OrderBy(x => x.handle).ElementAtOrDefault(index);
             return new Scene(d?.handle ?? 0);
-        }
-
-        public static Scene GetSceneByName(string name)
-        {
-            Scenes.Data d = Scenes.s_Scenes.Values.FirstOrDefault(x => x.loaded && x.name == name);
-            return new Scene(d?.handle ?? 0);
-        }
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.IsValid() || scene.handle == Scenes.DontDestroyHandle)
-            {
-                return false;
-            }
-            Scene old = GetActiveScene();
-            Scenes.ActiveHandle = scene.handle;
-            activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
-
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
-        {
-            Enter(sceneName, mode);
-        }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
-        {
-            Enter(sceneName, mode);
-            return new AsyncOperation();
         }
 
         internal static void Enter(string sceneName, LoadSceneMode mode)
@@ -172,7 +115,6 @@ namespace UnityEngine.SceneManagement
                     sceneUnloaded?.Invoke(new Scene(d.handle));
                 }
                 Scenes.ActiveHandle = h;
-                StandIn.s_LevelLoadTime = Time.time;
                 activeSceneChanged?.Invoke(old, next);
             }
             sceneLoaded?.Invoke(next, mode);

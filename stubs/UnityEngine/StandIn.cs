@@ -7,14 +7,7 @@ namespace UnityEngine
     public static class StandIn
     {
         internal static Transform s_PrefabHolder;
-        internal static float s_LevelLoadTime;
         private static float s_FixedAccumulator;
-
-        // Folder that Application.dataPath / persistentDataPath live under (the working folder by default).
-        public static string RootFolder { get; set; } = Environment.CurrentDirectory;
-
-        public static int ExitCode { get; internal set; }
-
 
         // A hidden, inactive, persistent object: whatever is parented under it is a prefab, not active, and gets no messages.
         public static Transform PrefabHolder
