@@ -257,10 +257,8 @@ namespace RoR2
 
                 GameObject hitBoxObject = Child(model, "PunchHitBox", new Vector3(0f, 1f, 1.5f));
                 hitBoxObject.transform.localScale = new Vector3(2.5f, 2.5f, 3f);
-                var hitBox = hitBoxObject.AddComponent<HitBox>();
-                var hitBoxGroup = model.AddComponent<HitBoxGroup>();
-                hitBoxGroup.groupName = "Punch";
-                hitBoxGroup.hitBoxes = new[] { hitBox };
+                hitBoxObject.AddComponent<HitBox>();
+                model.AddComponent<HitBoxGroup>();
             }
             return model;
         }

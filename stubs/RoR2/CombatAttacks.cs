@@ -184,8 +184,6 @@ namespace RoR2
             public Collider collider;
             public HurtBox hitHurtBox;
             public GameObject entityObject;
-            public HurtBox.DamageModifier damageModifier;
-            public bool isSniperHit;
         }
 
         public delegate bool HitCallback(BulletAttack bulletAttack, ref BulletHit hitInfo);
@@ -215,7 +213,6 @@ namespace RoR2
         public float spreadYawScale = 1f;
         public bool smartCollision;
         public bool allowTrajectoryAimAssist = true;
-        public bool sniper;
         public HitCallback hitCallback = DefaultHitCallback;
         public ModifyOutgoingDamageCallback modifyOutgoingDamageCallback;
 
@@ -319,9 +316,7 @@ namespace RoR2
                         distance = distance,
                         collider = hurtBox.collider,
                         hitHurtBox = hurtBox,
-                        entityObject = hurtBox.healthComponent.gameObject,
-                        damageModifier = hurtBox.damageModifier,
-                        isSniperHit = sniper && hurtBox.isSniperTarget
+                        entityObject = hurtBox.healthComponent.gameObject
                     };
                     if (seen.TryGetValue(hurtBox.healthComponent, out int index))
                     {

@@ -19,7 +19,6 @@ namespace RoR2
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
         public bool isBullseye;
-        public bool isSniperTarget;
         public short indexInGroup = -1;
         public DamageModifier damageModifier;
 
@@ -137,8 +136,6 @@ namespace RoR2
 
     public class HitBoxGroup : MonoBehaviour
     {
-        public string groupName;
-        public HitBox[] hitBoxes = new HitBox[0];
     }
 
     public static class InstanceTracker

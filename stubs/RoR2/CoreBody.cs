@@ -118,7 +118,6 @@ namespace RoR2
         public VehicleSeat currentVehicle { get; internal set; }
 
         public float outOfCombatStopwatch { get; private set; } = 100f;
-        public float outOfDangerStopwatch { get; private set; } = 100f;
         public bool outOfCombat => outOfCombatStopwatch >= 5f;
         public float aimTimer { get; private set; }
         public bool shouldAim => aimTimer > 0f && !isSprinting;
@@ -205,7 +204,6 @@ namespace RoR2
         {
             float dt = Time.fixedDeltaTime;
             outOfCombatStopwatch += dt;
-            outOfDangerStopwatch += dt;
             if (aimTimer > 0f) aimTimer -= dt;
             UpdateTimedBuffs(dt);
             if (statsDirty) RecalculateStats();
@@ -398,7 +396,6 @@ namespace RoR2
         internal void StandInOnTakeDamage(DamageReport report)
         {
             outOfCombatStopwatch = 0f;
-            outOfDangerStopwatch = 0f;
         }
 
         internal void StandInOnDealtDamage()

@@ -82,7 +82,6 @@ namespace RoR2
             foreach (SurvivorDef def in survivors)
             {
                 if (!def || defs.Contains(def)) continue;
-                def.survivorIndex = (SurvivorIndex)defs.Count;
                 defs.Add(def);
             }
         }
@@ -191,16 +190,8 @@ namespace RoR2
     {
         public string cachedName;
         public string baseSceneNameOverride;
-        public SceneType sceneType;
 
         public string baseSceneName => !string.IsNullOrEmpty(baseSceneNameOverride) ? baseSceneNameOverride : cachedName;
-    }
-
-    public enum SceneType
-    {
-        Menu,
-        Stage,
-        Intermission,
     }
 
     public static class SceneCatalog
@@ -216,20 +207,19 @@ namespace RoR2
         {
             defs.Clear();
             foreach (string name in gameScenes)
-                Add(name, name == "title" || name == "lobby" ? SceneType.Menu : name == "bazaar" ? SceneType.Intermission : SceneType.Stage);
+                Add(name);
             if (!hooked)
             {
                 hooked = true;
-                SceneManager.activeSceneChanged += (from, to) => mostRecentSceneDef = FindSceneDef(to.name) ?? Add(to.name, SceneType.Stage);
+                SceneManager.activeSceneChanged += (from, to) => mostRecentSceneDef = FindSceneDef(to.name) ?? Add(to.name);
             }
         }
 
-        private static SceneDef Add(string name, SceneType type)
+        private static SceneDef Add(string name)
         {
             var def = ScriptableObject.CreateInstance<SceneDef>();
             def.name = name;
             def.cachedName = name;
-            def.sceneType = type;
             defs.Add(def);
             return def;
         }
@@ -244,13 +234,9 @@ namespace RoR2
 
     public class RuleChoiceDef
     {
-        public RuleDef ruleDef;
         public string localName;
-        public string globalName;
-        public int localIndex;
         public ItemIndex itemIndex = ItemIndex.None;
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
-        public object extraData;
     }
 
     public class RuleDef
@@ -265,15 +251,11 @@ namespace RoR2
             this.globalName = globalName;
         }
 
-        public RuleChoiceDef AddChoice(string localName, object extraData = null)
+        public RuleChoiceDef AddChoice(string localName)
         {
             var choice = new RuleChoiceDef
             {
-                ruleDef = this,
-                localName = localName,
-                globalName = globalName + "." + localName,
-                localIndex = choices.Count,
-                extraData = extraData
+                localName = localName
             };
             choices.Add(choice);
             return choice;
@@ -316,17 +298,8 @@ namespace RoR2
     {
         public class Node
         {
-            public readonly string name;
-            public readonly bool isFolder;
-            public Node parent;
-            public readonly List<Node> children = new List<Node>();
-
             public Node(string name, bool isFolder, Node parent = null)
             {
-                this.name = name;
-                this.isFolder = isFolder;
-                this.parent = parent;
-                parent?.children.Add(this);
             }
         }
     }

@@ -12,7 +12,6 @@ namespace RoR2
         BypassArmor = 1 << 1,
         Stun1s = 1 << 5,
         BypassBlock = 1 << 6,
-        FallDamage = 1 << 14,
     }
 
     [Flags]
@@ -34,13 +33,11 @@ namespace RoR2
     public struct DamageTypeCombo
     {
         public DamageType damageType;
-        public DamageTypeExtended damageTypeExtended;
         public DamageSource damageSource;
 
         public DamageTypeCombo(DamageType damageType, DamageTypeExtended damageTypeExtended, DamageSource damageSource)
         {
             this.damageType = damageType;
-            this.damageTypeExtended = damageTypeExtended;
             this.damageSource = damageSource;
         }
 
@@ -87,7 +84,6 @@ namespace RoR2
         public GameObject attacker;
         public Vector3 position;
         public Vector3 force;
-        public bool rejected;
         public float procCoefficient = 1f;
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
@@ -99,30 +95,18 @@ namespace RoR2
         public readonly DamageInfo damageInfo;
         public readonly HealthComponent victim;
         public readonly CharacterBody victimBody;
-        public readonly CharacterMaster victimMaster;
-        public readonly TeamIndex victimTeamIndex;
         public readonly GameObject attacker;
         public readonly CharacterBody attackerBody;
-        public readonly CharacterMaster attackerMaster;
-        public readonly TeamIndex attackerTeamIndex;
         public readonly float damageDealt;
-        public readonly float combinedHealthBeforeDamage;
-        public readonly bool isFallDamage;
 
-        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
+        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
         {
             this.damageInfo = damageInfo;
             this.victim = victim;
             this.damageDealt = damageDealt;
-            this.combinedHealthBeforeDamage = combinedHealthBeforeDamage;
             victimBody = victim ? victim.body : null;
-            victimMaster = victimBody ? victimBody.master : null;
-            victimTeamIndex = victimBody && victimBody.teamComponent ? victimBody.teamComponent.teamIndex : TeamIndex.None;
             attacker = damageInfo?.attacker;
             attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
-            attackerMaster = attackerBody ? attackerBody.master : null;
-            attackerTeamIndex = attackerBody && attackerBody.teamComponent ? attackerBody.teamComponent.teamIndex : TeamIndex.None;
-            isFallDamage = damageInfo != null && (damageInfo.damageType.damageType & DamageType.FallDamage) != 0;
         }
     }
 
@@ -133,9 +117,7 @@ namespace RoR2
         public float damage;
         public GameObject attacker;
         public Vector3 position;
-        public bool crit;
         public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
     }
 
     public class GlobalEventManager : MonoBehaviour

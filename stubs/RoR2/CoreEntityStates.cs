@@ -170,7 +170,6 @@ namespace EntityStates
     {
         protected float attackSpeedStat = 1f;
         protected float damageStat;
-        protected float critStat;
         protected float moveSpeedStat;
 
         public override void OnEnter()
@@ -180,7 +179,6 @@ namespace EntityStates
             if (!body) return;
             attackSpeedStat = body.attackSpeed;
             damageStat = body.damage;
-            critStat = body.crit;
             moveSpeedStat = body.moveSpeed;
         }
 
@@ -400,13 +398,10 @@ namespace RoR2
             public readonly CharacterBody characterBody;
             public readonly CharacterMotor characterMotor;
             public readonly CharacterDirection characterDirection;
-            public readonly Rigidbody rigidbody;
             public readonly ModelLocator modelLocator;
             public readonly InputBankTest inputBank;
-            public readonly TeamComponent teamComponent;
             public readonly HealthComponent healthComponent;
             public readonly SkillLocator skillLocator;
-            public readonly ProjectileController projectileController;
 
             public CommonComponentCache(GameObject gameObject)
             {
@@ -414,13 +409,10 @@ namespace RoR2
                 characterBody = gameObject.GetComponent<CharacterBody>();
                 characterMotor = gameObject.GetComponent<CharacterMotor>();
                 characterDirection = gameObject.GetComponent<CharacterDirection>();
-                rigidbody = gameObject.GetComponent<Rigidbody>();
                 modelLocator = gameObject.GetComponent<ModelLocator>();
                 inputBank = gameObject.GetComponent<InputBankTest>();
-                teamComponent = gameObject.GetComponent<TeamComponent>();
                 healthComponent = gameObject.GetComponent<HealthComponent>();
                 skillLocator = gameObject.GetComponent<SkillLocator>();
-                projectileController = gameObject.GetComponent<ProjectileController>();
             }
         }
 
@@ -453,7 +445,6 @@ namespace RoR2
         [field: NonSerialized]
         public EntityStates.EntityState state { get; private set; }
         public bool isAuthority => true;
-        public bool destroying { get; private set; }
 
         public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName)
         {
@@ -538,7 +529,6 @@ namespace RoR2
 
         private void OnDestroy()
         {
-            destroying = true;
             if (state != null && !(state is EntityStates.Uninitialized)) state.OnExit();
             state = null;
         }

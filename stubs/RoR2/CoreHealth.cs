@@ -38,9 +38,6 @@ namespace RoR2
         public float combinedHealth => health + shield;
         public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
         public bool alive => _health > 0f;
-        public float lastHitTime { get; private set; } = float.NegativeInfinity;
-        public GameObject lastHitAttacker { get; private set; }
-        public DamageTypeCombo killingDamageType { get; private set; }
 
         public float Networkhealth
         {
@@ -74,7 +71,6 @@ namespace RoR2
             if (body && (body.HasBuff(RoR2Content.Buffs.Immune)
                 || (body.HasBuff(RoR2Content.Buffs.HiddenInvincibility) && (type & DamageType.BypassBlock) == 0)))
             {
-                damageInfo.rejected = true;
                 return;
             }
 
@@ -101,11 +97,9 @@ namespace RoR2
             if (_health < 0f) _health = 0f;
             float dealt = amount;
 
-            lastHitTime = Time.time;
-            lastHitAttacker = damageInfo.attacker;
             if (damageInfo.force != Vector3.zero) TakeDamageForce(damageInfo.force, false, false);
 
-            var report = new DamageReport(damageInfo, this, dealt, before);
+            var report = new DamageReport(damageInfo, this, dealt);
             if (body) body.StandInOnTakeDamage(report);
             if (attackerBody) attackerBody.StandInOnDealtDamage();
             if ((type & DamageType.Stun1s) != 0)
@@ -120,13 +114,10 @@ namespace RoR2
                 damage = dealt,
                 attacker = damageInfo.attacker,
                 position = damageInfo.position,
-                crit = damageInfo.crit,
-                damageType = damageInfo.damageType,
-                damageColorIndex = damageInfo.damageColorIndex
+                damageType = damageInfo.damageType
             });
             if (!alive)
             {
-                killingDamageType = damageInfo.damageType;
                 Die(report);
             }
         }
@@ -146,8 +137,7 @@ namespace RoR2
             float before = combinedHealth;
             _health = 0f;
             _shield = 0f;
-            killingDamageType = damageType;
-            Die(new DamageReport(info, this, before, before));
+            Die(new DamageReport(info, this, before));
         }
 
         // Death: the global event fires once, the master is told, and the body object goes away at the end of the frame.

@@ -9,13 +9,11 @@ namespace RoR2
         {
             public bool down;
             public bool wasDown;
-            public bool hasPressBeenClaimed;
 
             public bool justPressed => down && !wasDown;
 
             public void PushState(bool newState)
             {
-                hasPressBeenClaimed &= newState;
                 wasDown = down;
                 down = newState;
             }

@@ -186,14 +186,8 @@ namespace RoR2
         None = -1
     }
 
-    public enum SurvivorIndex
-    {
-        None = -1
-    }
-
     public class SurvivorDef : ScriptableObject
     {
-        public SurvivorIndex survivorIndex = SurvivorIndex.None;
         public string cachedName;
         public GameObject bodyPrefab;
         public GameObject displayPrefab;

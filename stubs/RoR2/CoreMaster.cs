@@ -60,7 +60,6 @@ namespace RoR2
 
         public Inventory inventory { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
-        public bool lostBodyToDeath { get; private set; }
 
         public TeamIndex teamIndex
         {
@@ -116,7 +115,6 @@ namespace RoR2
         public void AttachBody(GameObject bodyObject)
         {
             bodyInstanceObject = bodyObject;
-            lostBodyToDeath = false;
             CharacterBody body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
             if (!body) return;
             body.master = this;
@@ -152,7 +150,6 @@ namespace RoR2
         internal void StandInOnBodyDeath(CharacterBody body)
         {
             if (!body || body.gameObject != bodyInstanceObject) return;
-            lostBodyToDeath = true;
             onBodyDeath?.Invoke(body);
         }
     }
@@ -199,10 +196,8 @@ namespace RoR2
         private ButtonBuffers buttonBuffers;
         private bool keyboardMoved;
 
-        public NetworkUser networkUser { get; set; }
         public CharacterMaster master { get; private set; }
         public CharacterBody body => master ? master.GetBody() : null;
-        public Vector3 cameraEulerAngles { get; private set; }
 
         private void Awake()
         {
@@ -268,7 +263,6 @@ namespace RoR2
 
         public void RedirectCamera(Vector3 eulerAngles)
         {
-            cameraEulerAngles = eulerAngles;
             CharacterBody b = body;
             if (b && b.inputBank) b.inputBank.aimDirection = Quaternion.Euler(eulerAngles) * Vector3.forward;
         }
@@ -287,7 +281,6 @@ namespace RoR2
     public class NetworkUser
     {
         public SurvivorDef survivorPreference { get; private set; }
-        public LocalUser localUser { get; internal set; }
 
         public void SetSurvivorPreferenceClient(SurvivorDef survivorDef)
         {
@@ -297,7 +290,6 @@ namespace RoR2
 
     public class LocalUser
     {
-        public int id;
         public readonly UserProfile userProfile = new UserProfile();
         public NetworkUser currentNetworkUser { get; internal set; }
         public bool isUIFocused;
@@ -344,8 +336,8 @@ namespace RoR2
         private static void Ensure()
         {
             if (users.Count > 0) return;
-            var user = new LocalUser { id = 1 };
-            user.currentNetworkUser = new NetworkUser { localUser = user };
+            var user = new LocalUser();
+            user.currentNetworkUser = new NetworkUser();
             users.Add(user);
             onUserSignIn?.Invoke(user);
         }
@@ -398,11 +390,9 @@ namespace RoR2.CharacterAI
         }
 
         public readonly Target currentEnemy = new Target();
-        public bool isAIEnabled { get; private set; } = true;
 
         public void SetBaseAIEnabled(bool newEnabled)
         {
-            isAIEnabled = newEnabled;
             enabled = newEnabled;
         }
     }

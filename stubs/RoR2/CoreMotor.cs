@@ -46,12 +46,6 @@ namespace RoR2
     // Each fixed step: steer toward moveDirection at the body's speed, add gravity, move, then settle on the ground.
     public class CharacterMotor : MonoBehaviour
     {
-        public struct HitGroundInfo
-        {
-            public Vector3 velocity;
-            public Vector3 position;
-        }
-
         public Vector3 velocity;
         public Vector3 moveDirection;
         public Vector3 rootMotion;
@@ -61,12 +55,8 @@ namespace RoR2
         public float walkSpeedPenaltyCoefficient = 1f;
         public bool disableAirControlUntilCollision;
         public int jumpCount;
-        public bool netIsGrounded;
         public CharacterGravityParameters gravityParameters;
         public CharacterFlightParameters flightParameters;
-
-        public event Action<HitGroundInfo> onHitGroundServer;
-        public event Action<HitGroundInfo> onHitGroundAuthority;
 
         private CharacterBody body;
         private KinematicCharacterController.KinematicCharacterMotor motor;
@@ -131,12 +121,10 @@ namespace RoR2
 
         private void SettleOnGround()
         {
-            bool wasGrounded = isGrounded;
             bool unground = motor && Time.fixedTime < motor.ungroundUntil;
             if (unground || velocity.y > 0.01f)
             {
                 isGrounded = false;
-                netIsGrounded = false;
                 return;
             }
             Vector3 center = transform.position;
@@ -150,22 +138,13 @@ namespace RoR2
             else
             {
                 isGrounded = false;
-                netIsGrounded = false;
                 return;
             }
             transform.position += Vector3.up * (groundY - foot.y);
-            Vector3 landingVelocity = velocity;
             if (velocity.y < 0f) velocity.y = 0f;
             isGrounded = true;
-            netIsGrounded = true;
             jumpCount = 0;
             disableAirControlUntilCollision = false;
-            if (!wasGrounded)
-            {
-                var info = new HitGroundInfo { velocity = landingVelocity, position = transform.position };
-                onHitGroundServer?.Invoke(info);
-                onHitGroundAuthority?.Invoke(info);
-            }
         }
     }
 

@@ -5,11 +5,5 @@ namespace RoR2.Networking
 {
     public class NetworkManagerSystem : MonoBehaviour
     {
-        public static NetworkManagerSystem singleton { get; private set; }
-
-        private void Awake()
-        {
-            singleton = this;
-        }
     }
 }

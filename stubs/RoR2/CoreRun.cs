@@ -437,8 +437,7 @@ namespace RoR2
             var masterObject = new GameObject("PlayerMaster");
             DontDestroyOnLoad(masterObject);
             CharacterMaster master = masterObject.AddComponent<CharacterMaster>();
-            PlayerCharacterMasterController pcmc = masterObject.AddComponent<PlayerCharacterMasterController>();
-            pcmc.networkUser = user.currentNetworkUser;
+            masterObject.AddComponent<PlayerCharacterMasterController>();
             master.bodyPrefab = bodyPrefab;
             master.teamIndex = TeamIndex.Player;
             master.SpawnBody(Vector3.zero, Quaternion.identity);

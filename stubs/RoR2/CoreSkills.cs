@@ -13,7 +13,6 @@ namespace RoR2.Skills
 
     public class SkillDef : ScriptableObject
     {
-        public int skillIndex = -1;
         public string skillName;
         public string skillNameToken;
         public string skillDescriptionToken;
@@ -112,7 +111,6 @@ namespace RoR2.Skills
 
         public Variant[] variants = new Variant[0];
         public uint defaultVariantIndex;
-        public int catalogIndex = -1;
 
         public SkillDef defaultSkillDef =>
             variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
@@ -130,13 +128,11 @@ namespace RoR2.Skills
             foreach (SkillDef def in skillDefs)
             {
                 if (!def || defs.Contains(def)) continue;
-                def.skillIndex = defs.Count;
                 defs.Add(def);
             }
             foreach (SkillFamily family in skillFamilies)
             {
                 if (!family || families.Contains(family)) continue;
-                family.catalogIndex = families.Count;
                 families.Add(family);
             }
         }

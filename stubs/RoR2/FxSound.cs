@@ -110,27 +110,15 @@ namespace RoR2
         public bool destroyComponentOnEnd;
         public bool destroyObjectOnEnd;
         public Material originalMaterial;
-        public Material materialInstance;
-        public CharacterModel targetCharacterModel;
         public GameObject assignedGameObject;
         public float stopwatch;
-        public bool isAssigned;
 
         public void AddToCharacterModel(CharacterModel characterModel)
         {
-            targetCharacterModel = characterModel;
-            if (originalMaterial) materialInstance = new Material(originalMaterial);
-            isAssigned = true;
-        }
-
-        public void RemoveFromCharacterModel()
-        {
-            targetCharacterModel = null;
         }
 
         public void Destroy()
         {
-            RemoveFromCharacterModel();
             TemporaryOverlayManager.Remove(this);
             if (destroyObjectOnEnd && assignedGameObject) Object.Destroy(assignedGameObject);
         }

@@ -47,7 +47,6 @@ namespace RoR2
         public CameraState currentCameraState;
         private GameObject targetObject;
         private ICameraStateProvider overrideCam;
-        public float overrideCamLerpDuration;
 
         public GameObject target
         {
@@ -65,7 +64,6 @@ namespace RoR2
         public void SetOverrideCam(ICameraStateProvider newOverrideCam, float lerpDuration = 1f)
         {
             overrideCam = newOverrideCam;
-            overrideCamLerpDuration = lerpDuration;
         }
 
         private void OnEnable()
@@ -96,7 +94,6 @@ namespace RoR2
                 mainContainer.transform.SetParent(hudObject.transform, false);
                 hud = hudObject.AddComponent<UI.HUD>();
                 hud.mainContainer = mainContainer;
-                hud.cameraRigController = this;
                 hud.targetBodyObject = targetObject;
             }
         }
@@ -144,7 +141,6 @@ namespace RoR2.UI
         public static event Action<HUD> onHudTargetChangedGlobal;
 
         public GameObject mainContainer;
-        public CameraRigController cameraRigController;
         private GameObject targetObject;
 
         public GameObject targetBodyObject

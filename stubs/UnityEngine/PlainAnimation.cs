@@ -68,7 +68,6 @@ namespace UnityEngine
     {
         public int shortNameHash { get; internal set; }
         public float normalizedTime { get; internal set; }
-        public float length { get; internal set; }
     }
 
     public struct AnimatorClipInfo
@@ -170,12 +169,10 @@ namespace UnityEngine
         {
             if (layer < 0) layer = 0;
             string name = runtimeAnimatorController ? runtimeAnimatorController.StateName(layer, hash) : null;
-            AnimationClip clip = name != null ? runtimeAnimatorController.states[layer][name] : null;
             current[layer] = new AnimatorStateInfo
             {
                 shortNameHash = name != null ? StringToHash(name) : hash,
                 normalizedTime = normalizedTime,
-                length = clip ? clip.length : 1f,
             };
             currentNames[layer] = name;
         }

@@ -1,4 +1,4 @@
-// Stand-in for the engine's particle systems: plain data (modules store into the system, Play/Stop kept as state), nothing is emitted, simulated or drawn.
+// Stand-in for the engine's particle systems: plain data (modules store into the system), nothing is emitted, simulated or drawn.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
@@ -42,14 +42,6 @@ namespace UnityEngine
         StopEmitting
     }
 
-    public enum ParticleSystemCurveMode
-    {
-        Constant,
-        Curve,
-        TwoCurves,
-        TwoConstants
-    }
-
     public enum ParticleSystemGradientMode
     {
         Color,
@@ -63,7 +55,6 @@ namespace UnityEngine
     public sealed class ParticleSystem : Component
     {
         private Dictionary<string, object> values = new Dictionary<string, object>();
-        private bool playing = true;
 
         internal T Get<T>(string key, T fallback)
         {
@@ -83,15 +74,6 @@ namespace UnityEngine
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
 
-        private IEnumerable<ParticleSystem> Systems(bool withChildren)
-        {
-            if (!withChildren)
-            {
-                return new[] { this };
-            }
-            return GetComponentsInChildren<ParticleSystem>(true);
-        }
-
         public void Play()
         {
             Play(true);
@@ -99,12 +81,10 @@ namespace UnityEngine
 
         public void Play(bool withChildren)
         {
-            foreach (ParticleSystem ps in Systems(withChildren)) ps.playing = true;
         }
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
-            foreach (ParticleSystem ps in Systems(withChildren)) ps.playing = false;
         }
 
         // Nothing is simulated, so there are no particles to clear.
@@ -133,37 +113,16 @@ namespace UnityEngine
 
         public struct MinMaxCurve
         {
-            public ParticleSystemCurveMode mode { get; set; }
-            public float constantMin { get; set; }
-            public float constantMax { get; set; }
-            public float curveMultiplier { get; set; }
-            public AnimationCurve curve { get; set; }
-
             public MinMaxCurve(float constant)
             {
-                mode = ParticleSystemCurveMode.Constant;
-                constantMin = constant;
-                constantMax = constant;
-                curveMultiplier = 1f;
-                curve = null;
             }
 
             public MinMaxCurve(float min, float max)
             {
-                mode = ParticleSystemCurveMode.TwoConstants;
-                constantMin = min;
-                constantMax = max;
-                curveMultiplier = 1f;
-                curve = null;
             }
 
             public MinMaxCurve(float multiplier, AnimationCurve curve)
             {
-                mode = ParticleSystemCurveMode.Curve;
-                constantMin = 0f;
-                constantMax = 0f;
-                curveMultiplier = multiplier;
-                this.curve = curve;
             }
 
             public static implicit operator MinMaxCurve(float constant)

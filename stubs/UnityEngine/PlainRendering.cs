@@ -490,8 +490,6 @@ namespace UnityEngine
     {
         private Color[] pixels;
 
-        public TextureFormat format { get; private set; }
-
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
         {
         }
@@ -500,7 +498,6 @@ namespace UnityEngine
         {
             this.width = Math.Max(1, width);
             this.height = Math.Max(1, height);
-            format = textureFormat;
             pixels = new Color[this.width * this.height];
         }
 
@@ -554,12 +551,10 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture ? texture.name : "" };
+            return new Sprite { texture = texture, name = texture ? texture.name : "" };
         }
     }
 

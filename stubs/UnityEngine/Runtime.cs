@@ -22,7 +22,6 @@ namespace UnityEngine
         public static float fixedTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float fixedUnscaledTime { get; internal set; }
         public static float realtimeSinceStartup => unscaledTime;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale { get; set; } = 1f;

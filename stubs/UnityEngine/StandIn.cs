@@ -47,7 +47,6 @@ namespace UnityEngine
                 s_FixedAccumulator -= Time.fixedDeltaTime;
                 steps++;
                 Time.fixedTime += Time.fixedDeltaTime;
-                Time.fixedUnscaledTime += Time.fixedDeltaTime;
                 Time.s_InFixed = true;
                 try
                 {
