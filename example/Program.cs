@@ -289,9 +289,12 @@ namespace GohanMod.Example
         {
             var states = string.Join("; ", entered.Where(e => e.Value.Count > 0).Select(e => e.Key + ": " + string.Join(" > ", e.Value)));
             string form = Controller ? def.Form(Controller.CurrentForm).displayName : "-";
-            return string.Format("[{0}] ki {1:0}/{2:0}, form {3}, dummy {4:0}/{5:0}", states,
+            Transform model = body ? body.modelLocator.modelTransform : null;
+            Avatar avatar = model ? model.GetComponent<Animator>().avatar : null;
+            return string.Format("[{0}] ki {1:0}/{2:0}, form {3} on {6}{7}, dummy {4:0}/{5:0}", states,
                 Controller ? Controller.Ki : 0f, body ? GohanKi.GetMax(body) : 0f, form,
-                dummy ? dummy.healthComponent.health : 0f, dummy ? dummy.healthComponent.fullHealth : 0f);
+                dummy ? dummy.healthComponent.health : 0f, dummy ? dummy.healthComponent.fullHealth : 0f,
+                model ? model.name : "-", avatar ? " (" + avatar.name + ")" : "");
         }
     }
 }

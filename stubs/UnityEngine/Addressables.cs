@@ -117,8 +117,12 @@ namespace UnityEngine
 {
     public class AssetBundle : Object
     {
-        // There is no bundle format here: a missing file gives null, and so does an existing one (nothing could be read
-        // from it); the plug-in's callers treat null as "no bundle".
+        // A placeholder bundle is a text file that lists, one a line, the names of the assets it holds. Each loads as a
+        // blank asset of the type asked for (a model GameObject carries an Animator and is kept as a prefab); any other
+        // name gives null. A missing file gives null.
+        private HashSet<string> m_Names;
+        private readonly Dictionary<string, Object> m_Loaded = new Dictionary<string, Object>();
+
         public static AssetBundle LoadFromFile(string path)
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
@@ -126,11 +130,36 @@ namespace UnityEngine
                 Debug.LogError($"Unable to open archive file: {path}");
                 return null;
             }
-            Debug.LogWarning($"AssetBundle.LoadFromFile(\"{path}\"): the stand-in cannot read asset bundles");
-            return null;
+            var names = new HashSet<string>();
+            foreach (string line in File.ReadAllLines(path))
+            {
+                if (line.Trim().Length > 0) names.Add(line.Trim());
+            }
+            return new AssetBundle { name = Path.GetFileName(path), m_Names = names };
         }
 
-        public T LoadAsset<T>(string name) where T : Object => null;
+        public T LoadAsset<T>(string name) where T : Object
+        {
+            if (name == null || !m_Names.Contains(name)) return null;
+            string key = typeof(T).FullName + "/" + name;
+            if (!m_Loaded.TryGetValue(key, out Object asset))
+            {
+                if (typeof(T) == typeof(GameObject))
+                {
+                    var model = new GameObject(name);
+                    model.transform.SetParent(StandIn.PrefabHolder, false);
+                    model.AddComponent<Animator>();
+                    asset = model;
+                }
+                else
+                {
+                    asset = (Object)Activator.CreateInstance(typeof(T));
+                    asset.name = name;
+                }
+                m_Loaded[key] = asset;
+            }
+            return (T)asset;
+        }
 
         public T[] LoadAllAssets<T>() where T : Object => new T[0];
     }

@@ -21,9 +21,11 @@ namespace GohanMod.Tests
     public class InterfaceTests
     {
         /// <summary>Runs the built example in a fresh process with the given environment; returns its output.</summary>
-        private static string RunExample(string root, string args, params (string, string)[] env)
+        private static string RunExample(string root, string args, params (string, string)[] env) => RunExampleFrom(AppContext.BaseDirectory, root, args, env);
+
+        private static string RunExampleFrom(string bin, string root, string args, params (string, string)[] env)
         {
-            string dll = Path.Combine(AppContext.BaseDirectory, "example.dll");
+            string dll = Path.Combine(bin, "example.dll");
             var info = new ProcessStartInfo("dotnet", "\"" + dll + "\" --root \"" + root + "\" " + args)
             {
                 RedirectStandardOutput = true,
@@ -189,11 +191,6 @@ namespace GohanMod.Tests
         public void TitleLineupPosesEachModelledFighterWhenOnAndIsNotBuiltWhenOff()
         {
             Field.Load();
-            // As when each fighter's model bundle is present.
-            foreach (FighterDef def in Fighters.All)
-            {
-                def.hasCustomModel = true;
-            }
             try
             {
                 Host.Title(30);
@@ -207,24 +204,23 @@ namespace GohanMod.Tests
             finally
             {
                 GohanConfig.TitleLineup.Value = true;
-                foreach (FighterDef def in Fighters.All)
-                {
-                    def.hasCustomModel = false;
-                }
             }
         }
 
         [Fact]
-        public void WithoutModelBundlesEachFighterKeepsTheLoaderModelAndDisplay()
+        public void WithoutModelBundlesEachFighterKeepsTheLoaderModelAndLeavesTheLineup()
         {
+            // The built example copied without its placeholder bundles, as when no art is installed.
             Field.Load();
-            foreach (FighterDef def in Fighters.All)
+            string bin = TempRoot();
+            string[] bundles = Fighters.All.Select(f => f.bundleFile).Append("dbzanims").ToArray();
+            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory).Where(f => !bundles.Contains(Path.GetFileName(f))))
             {
-                Assert.False(def.hasCustomModel);
-                Assert.True(def.bodyPrefab.GetComponent<ModelLocator>().modelTransform);
-                Assert.Equal(def.key + "Display", def.displayPrefab.name);
-                Assert.Same(def.displayPrefab, def.survivor.displayPrefab);
+                File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
             }
+            string output = RunExampleFrom(bin, TempRoot(), "title");
+            Assert.All(Fighters.All, f => Assert.Contains($"[{f.key}] Model bundle '{f.bundleFile}' not found; using stand-in body.", output));
+            Assert.Contains("title lineup: \n", output);
         }
 
         [Fact]
@@ -265,7 +261,7 @@ namespace GohanMod.Tests
             Assert.DoesNotContain(vanilla.Split('\n'), l => l.Trim().Length > 0 && !l.StartsWith("["));
 
             string only = RunExample(TempRoot(), "", ("DBZ_VANILLA", "1"), ("DBZ_ONLY", "config,fighters,character Goku,language Goku"));
-            string roster = only.Substring(only.IndexOf("loaded.") + 7);
+            string roster = only.Substring(only.LastIndexOf("loaded.") + 7);
             Assert.Equal(new[] { "Goku" }, roster.Split('\n').Select(l => l.TrimEnd()).Where(l => l.Length > 0 && !l.StartsWith(" ")));
         }
 

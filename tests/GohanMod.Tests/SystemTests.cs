@@ -74,6 +74,8 @@ namespace GohanMod.Tests
                 play.Run("transform");
                 Assert.Contains("TransformState", play.entered["Body"]);
                 Assert.Equal(1, c.CurrentForm);
+                Transform model = play.body.modelLocator.modelTransform;
+                Assert.Equal(("mdlGohan", c.Def.AvatarFor(1)), (model.name, model.GetComponent<Animator>().avatar));
                 Assert.True(play.dummy.healthComponent.health < dummy, "the transform blast missed the dummy");
                 Assert.Equal(damage * 1.5f, play.body.damage, 2);   // Super Saiyan: +50% damage, +50% of base armor
                 Assert.True(play.body.armor > armor);
