@@ -16,7 +16,7 @@ namespace GohanMod.Example
 {
     /// <summary>
     /// The host's part: loads the plug-in as the loader does, runs the game's load, and plays a fighter on the stand-ins.
-    /// Usage: example [--root DIR] [title | FIGHTER [slot=N ...] [command ...]]
+    /// Usage: example [--root DIR] [title[:N] | FIGHTER [slot=N ...] [command ...]]
     /// Commands: primary, secondary, utility, special (optionally :frames held), transform, powerdown, ultimate, fly,
     /// jump, wait:N (or a bare number of frames).
     /// </summary>
@@ -38,9 +38,10 @@ namespace GohanMod.Example
             {
                 return 0;
             }
-            if (list[0] == "title")
+            string[] title = list[0].Split(':');
+            if (title[0] == "title")
             {
-                Host.Title(900);
+                Host.Title(title.Length > 1 && int.TryParse(title[1], out int frames) ? frames : 900);
                 var lineup = UnityEngine.Object.FindObjectOfType<TitleLineup>();
                 System.Console.WriteLine("title lineup: " + (lineup ? lineup.Describe() : "none"));
                 return 0;

@@ -52,6 +52,10 @@ namespace RoR2
             Addressables.Register("RoR2/Base/Loader/LoaderBody.prefab", () => SurvivorBody("LoaderBody", "mdlLoader", "LOADER_BODY_NAME", true));
             Addressables.Register("RoR2/Base/Commando/CommandoBody.prefab", () => SurvivorBody("CommandoBody", "mdlCommandoDualies", "COMMANDO_BODY_NAME", false));
             Addressables.Register("RoR2/Base/Loader/LoaderDisplay.prefab", () => Display("LoaderDisplay", "mdlLoader"));
+            Addressables.Register("RoR2/Base/Lemurian/LemurianBody.prefab", () => SurvivorBody("LemurianBody", "mdlLemurian", "LEMURIAN_BODY_NAME", false));
+            Addressables.Register("RoR2/Base/Golem/GolemBody.prefab", () => SurvivorBody("GolemBody", "mdlGolem", "GOLEM_BODY_NAME", false));
+            Addressables.Register("RoR2/Base/Lemurian/LemurianMaster.prefab", () => Master("LemurianMaster", "RoR2/Base/Lemurian/LemurianBody.prefab"));
+            Addressables.Register("RoR2/Base/Golem/GolemMaster.prefab", () => Master("GolemMaster", "RoR2/Base/Golem/GolemBody.prefab"));
         }
 
         private static T Load<T>(string key) where T : UnityEngine.Object
@@ -333,6 +337,15 @@ namespace RoR2
             targetParams.cameraParams = cameraParams;
             targetParams.cameraPivotTransform = pivot.transform;
             return bodyObject;
+        }
+
+        // A monster's master: the body it spawns and its AI.
+        private static GameObject Master(string name, string bodyKey)
+        {
+            GameObject master = NewPrefab(name);
+            master.AddComponent<CharacterMaster>().bodyPrefab = Load<GameObject>(bodyKey);
+            master.AddComponent<RoR2.CharacterAI.BaseAI>();
+            return master;
         }
 
         // The character-select display: a root holding the posed model.

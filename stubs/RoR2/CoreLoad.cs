@@ -33,6 +33,15 @@ namespace RoR2
         {
             "RoR2/Base/Commando/CommandoBody.prefab",
             "RoR2/Base/Loader/LoaderBody.prefab",
+            "RoR2/Base/Lemurian/LemurianBody.prefab",
+            "RoR2/Base/Golem/GolemBody.prefab",
+        };
+
+        // The game's own asset keys whose masters join the master catalog.
+        private static readonly string[] gameMasterKeys =
+        {
+            "RoR2/Base/Lemurian/LemurianMaster.prefab",
+            "RoR2/Base/Golem/GolemMaster.prefab",
         };
 
         // The game's start before plug-ins load: its assets and its own defs.
@@ -52,15 +61,8 @@ namespace RoR2
         // Builds the catalogs from the content lists plus the game's own entries, then fires onLoad.
         public static void StandInLoad()
         {
-            var bodies = new List<GameObject>();
-            foreach (string key in gameBodyKeys)
-            {
-                GameObject prefab = Addressables.LoadAssetAsync<GameObject>(key).Result;
-                if (prefab) bodies.Add(prefab);
-            }
-            bodies.AddRange(StandInContent.bodyPrefabs);
-            BodyCatalog.StandInBuild(bodies);
-            MasterCatalog.StandInBuild(StandInContent.masterPrefabs);
+            BodyCatalog.StandInBuild(GamePrefabs(gameBodyKeys, StandInContent.bodyPrefabs));
+            MasterCatalog.StandInBuild(GamePrefabs(gameMasterKeys, StandInContent.masterPrefabs));
             SurvivorCatalog.StandInBuild(StandInContent.survivorDefs);
             var buffs = new List<BuffDef>(RoR2Content.Buffs.StandInAll());
             buffs.AddRange(StandInContent.buffDefs);
@@ -73,6 +75,19 @@ namespace RoR2
             RuleCatalog.StandInBuild();
             loadFinished = true;
             onLoad?.Invoke();
+        }
+
+        // The game's own prefabs under the keys, then the content's.
+        private static List<GameObject> GamePrefabs(string[] keys, List<GameObject> content)
+        {
+            var prefabs = new List<GameObject>();
+            foreach (string key in keys)
+            {
+                GameObject prefab = Addressables.LoadAssetAsync<GameObject>(key).Result;
+                if (prefab) prefabs.Add(prefab);
+            }
+            prefabs.AddRange(content);
+            return prefabs;
         }
     }
 

@@ -313,7 +313,17 @@ namespace RoR2
         {
             if (!nextScene) return;
             stageClearCount++;
-            StandIn.EnterScene(nextScene.cachedName);
+            StandInEnterStage(nextScene.cachedName);
+        }
+
+        // Enters a stage: its ground is flat on the world layer, as a stage's open field is.
+        internal static void StandInEnterStage(string scene)
+        {
+            StandIn.EnterScene(scene);
+            var ground = new GameObject("Ground");
+            ground.layer = LayerIndex.world.intVal;
+            ground.transform.position = new Vector3(0f, -0.5f, 0f);
+            ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
         }
     }
 
@@ -402,6 +412,8 @@ namespace RoR2
             {
                 if (PreGameController.instance) Destroy(PreGameController.instance.gameObject);
                 if (Run.instance) Destroy(Run.instance.gameObject);
+                // The session's player masters end with it.
+                foreach (PlayerCharacterMasterController player in PlayerCharacterMasterController.instances) Destroy(player.gameObject);
                 StandIn.EnterScene("title");
             }
         }
@@ -426,7 +438,7 @@ namespace RoR2
         {
             ConVar.BaseConVar sceneOverride = Console.instance.FindConVar("run_scene_override");
             string scene = sceneOverride != null && !string.IsNullOrEmpty(sceneOverride.GetString()) ? sceneOverride.GetString() : "golemplains";
-            StandIn.EnterScene(scene);
+            Run.StandInEnterStage(scene);
             var runObject = new GameObject("Run");
             DontDestroyOnLoad(runObject);
             runObject.AddComponent<Run>();
@@ -434,10 +446,10 @@ namespace RoR2
             LocalUser user = LocalUserManager.GetFirstLocalUser();
             SurvivorDef survivor = user.currentNetworkUser?.survivorPreference ?? user.userProfile.survivorPreference;
             GameObject bodyPrefab = survivor ? survivor.bodyPrefab : BodyCatalog.FindBodyPrefab("CommandoBody");
-            var masterObject = new GameObject("PlayerMaster");
+            // Both parts are there when the master wakes, as on the game's player master prefab.
+            var masterObject = new GameObject("PlayerMaster", typeof(PlayerCharacterMasterController), typeof(CharacterMaster));
             DontDestroyOnLoad(masterObject);
-            CharacterMaster master = masterObject.AddComponent<CharacterMaster>();
-            masterObject.AddComponent<PlayerCharacterMasterController>();
+            CharacterMaster master = masterObject.GetComponent<CharacterMaster>();
             master.bodyPrefab = bodyPrefab;
             master.teamIndex = TeamIndex.Player;
             master.SpawnBody(Vector3.zero, Quaternion.identity);

@@ -32,7 +32,7 @@ namespace GohanMod.Tests
                 RedirectStandardError = true,
                 UseShellExecute = false,
             };
-            foreach (string name in new[] { "DBZ_VANILLA", "DBZ_ONLY", "DBZ_AUTOTEST", "DBZ_TITLEWAIT" })
+            foreach (string name in new[] { "DBZ_VANILLA", "DBZ_ONLY", "DBZ_AUTOTEST", "DBZ_TITLEWAIT", "DBZ_ATTACKLOOPS", "DBZ_REEL" })
             {
                 info.Environment.Remove(name);
             }
@@ -275,6 +275,21 @@ namespace GohanMod.Tests
             Assert.Contains("lineup:", report);
             Assert.EndsWith("DONE\n", report);
             Assert.True(File.Exists(Path.Combine(root, "dbz_autotest", "title_1.jpg")));
+        }
+
+        [Fact]
+        public void AutotestFighterModeRunsFromTheStartToItsReport()
+        {
+            string root = TempRoot();
+            RunExample(root, "title:9000", ("DBZ_AUTOTEST", "Piccolo"), ("DBZ_ATTACKLOOPS", "1"));
+            string report = File.ReadAllText(Path.Combine(root, "dbz_autotest", "report.txt"));
+            Assert.Contains("   arena: 0 m from spawn", report);
+            // Every skill variant and each form's ultimate; all but the charge and the counter hit the dummy.
+            string[] attacks = report.Split('\n').Where(l => l.StartsWith("   attack ")).ToArray();
+            Assert.Equal(14, attacks.Length);
+            var missed = attacks.Where(l => int.Parse(l.Split('[', ']')[1]) <= 0).Select(l => l.Substring(10, l.IndexOf(':') - 10));
+            Assert.Equal(new[] { "PiccoloKiCharge", "PiccoloMysticCounter" }, missed);
+            Assert.EndsWith("DONE\n", report);
         }
 
         [Fact]
