@@ -153,10 +153,7 @@ namespace GohanMod.Example
             Current?.Despawn();
             if (!GameObject.Find("Ground"))
             {
-                var ground = new GameObject("Ground");
-                ground.layer = LayerIndex.world.intVal;
-                ground.transform.position = new Vector3(0f, -0.5f, 0f);
-                ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
+                Run.StandInGround();
             }
             var master = new GameObject("PlayerMaster", typeof(PlayerCharacterMasterController), typeof(CharacterMaster)).GetComponent<CharacterMaster>();
             master.teamIndex = TeamIndex.Player;

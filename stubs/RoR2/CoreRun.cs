@@ -316,10 +316,16 @@ namespace RoR2
             StandInEnterStage(nextScene.cachedName);
         }
 
-        // Enters a stage: its ground is flat on the world layer, as a stage's open field is.
+        // Enters a stage, with its ground.
         internal static void StandInEnterStage(string scene)
         {
             StandIn.EnterScene(scene);
+            StandInGround();
+        }
+
+        // Ground flat on the world layer, as a stage's open field is: 400 m square, its top at height 0.
+        public static void StandInGround()
+        {
             var ground = new GameObject("Ground");
             ground.layer = LayerIndex.world.intVal;
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
