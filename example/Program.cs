@@ -124,8 +124,7 @@ namespace GohanMod.Example
         /// <summary>Enters the title scene and runs the given frames, as the game's menu would.</summary>
         public static void Title(int frames)
         {
-            StandIn.EnterScene("title");
-            new GameObject("Main Camera").AddComponent<Camera>().tag = "MainCamera";
+            RoR2.Console.StandInEnterTitle();
             StandIn.Frames(frames);
         }
 

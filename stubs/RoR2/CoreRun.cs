@@ -399,6 +399,13 @@ namespace RoR2
             convars[convar.name] = convar;
         }
 
+        // Enters the title scene with its Main Camera, as the game's title scene holds one.
+        public static void StandInEnterTitle()
+        {
+            StandIn.EnterScene("title");
+            new GameObject("Main Camera").AddComponent<Camera>().tag = "MainCamera";
+        }
+
         public ConVar.BaseConVar FindConVar(string name)
         {
             if (name == "run_scene_override" && !convars.ContainsKey(name)) StandInRegister(new ConVar.BaseConVar(name, ""));
@@ -420,7 +427,7 @@ namespace RoR2
                 if (Run.instance) Destroy(Run.instance.gameObject);
                 // The session's player masters end with it.
                 foreach (PlayerCharacterMasterController player in PlayerCharacterMasterController.instances) Destroy(player.gameObject);
-                StandIn.EnterScene("title");
+                StandInEnterTitle();
             }
         }
     }

@@ -79,6 +79,7 @@ namespace RoR2
             {
                 members[(int)_teamIndex].Add(this);
                 listedIn = _teamIndex;
+                TeamManager.StandInTakeLevel(this);
             }
         }
 
@@ -114,12 +115,15 @@ namespace RoR2
         {
             if (teamIndex < 0 || teamIndex >= TeamIndex.Count) return;
             teamLevels[(int)teamIndex] = newLevel;
-            foreach (TeamComponent member in TeamComponent.GetTeamMembers(teamIndex))
-            {
-                if (!member.body) continue;
-                member.body.level = newLevel;
-                member.body.MarkAllStatsDirty();
-            }
+            foreach (TeamComponent member in TeamComponent.GetTeamMembers(teamIndex)) StandInTakeLevel(member);
+        }
+
+        // A body takes its team's level, as when it joins the team.
+        internal static void StandInTakeLevel(TeamComponent member)
+        {
+            if (!_instance || !member.body) return;
+            member.body.level = _instance.teamLevels[(int)member.teamIndex];
+            member.body.MarkAllStatsDirty();
         }
     }
 

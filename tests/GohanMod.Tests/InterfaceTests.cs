@@ -281,7 +281,7 @@ namespace GohanMod.Tests
         public void AutotestFighterModeRunsFromTheStartToItsReport()
         {
             string root = TempRoot();
-            RunExample(root, "title:9000", ("DBZ_AUTOTEST", "Piccolo"), ("DBZ_ATTACKLOOPS", "1"));
+            string output = RunExample(root, "title:9000", ("DBZ_AUTOTEST", "Piccolo"), ("DBZ_ATTACKLOOPS", "1"));
             string report = File.ReadAllText(Path.Combine(root, "dbz_autotest", "report.txt"));
             Assert.Contains("   arena: 0 m from spawn", report);
             // Every skill variant and each form's ultimate; all but the charge and the counter hit the dummy.
@@ -289,6 +289,26 @@ namespace GohanMod.Tests
             Assert.Equal(14, attacks.Length);
             var missed = attacks.Where(l => int.Parse(l.Split('[', ']')[1]) <= 0).Select(l => l.Substring(10, l.IndexOf(':') - 10));
             Assert.Equal(new[] { "PiccoloKiCharge", "PiccoloMysticCounter" }, missed);
+            Assert.EndsWith("DONE\n", report);
+            // The run ends back on the title, with a new lineup in front of its camera.
+            Assert.Equal(10, output.Split('\n').Last(l => l.StartsWith("title lineup: ")).Split(", ").Length);
+        }
+
+        [Fact]
+        public void AutotestReelModePlaysEachShotToItsReport()
+        {
+            string root = TempRoot();
+            // Vegeta is reached by the body swap, after the reel has set the team's level.
+            string script = Path.Combine(root, "reel.json");
+            File.WriteAllText(script, @"{ ""fighters"": [
+                { ""key"": ""Goku"", ""shots"": [ { ""id"": ""kame"", ""dur"": 2.4, ""enemies"": [ { ""master"": ""LemurianMaster"", ""count"": 3, ""dist"": 8, ""spread"": 20 } ],
+                    ""act"": [ ""0.1 aim enemy"", ""0.2 skill GokuKamehameha 2.0"" ] } ] },
+                { ""key"": ""Vegeta"", ""shots"": [ { ""id"": ""galick"", ""dur"": 2.4, ""enemies"": [ { ""master"": ""LemurianMaster"", ""count"": 3, ""dist"": 8, ""spread"": 20 } ],
+                    ""act"": [ ""0.1 aim enemy"", ""0.2 skill VegetaGalickGun 2.0"" ] } ] } ] }");
+            RunExample(root, "title:3000", ("DBZ_AUTOTEST", "reel"), ("DBZ_REEL", script));
+            string report = File.ReadAllText(Path.Combine(root, "dbz_autotest", "report.txt"));
+            string[] shots = report.Split('\n').Where(l => l.StartsWith("   shot ")).Select(l => l.Substring(l.IndexOf("enemies"))).ToArray();
+            Assert.Equal(new[] { "enemies 3/3 down", "enemies 3/3 down" }, shots);
             Assert.EndsWith("DONE\n", report);
         }
 
