@@ -153,7 +153,7 @@ namespace GohanMod.Components
             var scrollbar = barObj.GetComponent<Scrollbar>();
             scrollbar.handleRect = handle;
             scrollbar.targetGraphic = handleImage;
-            scrollbar.direction = Scrollbar.Direction.BottomToTop;
+            scrollbar.direction = Scrollbar.Direction.TopToBottom;
             var nav = scrollbar.navigation; // arrow keys must not drag the bar
             nav.mode = Navigation.Mode.None;
             scrollbar.navigation = nav;

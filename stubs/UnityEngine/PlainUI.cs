@@ -136,7 +136,8 @@ namespace UnityEngine.UI
         {
             LeftToRight,
             RightToLeft,
-            BottomToTop
+            BottomToTop,
+            TopToBottom
         }
 
         [Serializable]
