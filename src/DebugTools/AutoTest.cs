@@ -951,6 +951,7 @@ namespace GohanMod.DebugTools
             catch (Exception e)
             {
                 report.AppendLine("   FAIL: reel script " + path + ": " + e.Message);
+                ReelDone();
                 yield break;
             }
             reelOut = Environment.GetEnvironmentVariable("DBZ_REEL_OUT");
@@ -1071,7 +1072,7 @@ namespace GohanMod.DebugTools
                     if (!body)
                     {
                         report.AppendLine("   FAIL: could not become " + def.key);
-                        continue;
+                        break;
                     }
                     yield return Wait(2.5f);
                 }

@@ -310,6 +310,13 @@ namespace GohanMod.Tests
             string[] shots = report.Split('\n').Where(l => l.StartsWith("   shot ")).Select(l => l.Substring(l.IndexOf("enemies"))).ToArray();
             Assert.Equal(new[] { "enemies 3/3 down", "enemies 3/3 down" }, shots);
             Assert.EndsWith("DONE\n", report);
+
+            // An unreadable script still ends the reel with its report.
+            root = TempRoot();
+            RunExample(root, "title:600", ("DBZ_AUTOTEST", "reel"), ("DBZ_REEL", Path.Combine(root, "missing.json")));
+            report = File.ReadAllText(Path.Combine(root, "dbz_autotest", "report.txt"));
+            Assert.Contains("FAIL: reel script", report);
+            Assert.EndsWith("DONE\n", report);
         }
 
         [Fact]
