@@ -9,10 +9,10 @@ namespace GohanMod.States
     {
         public override void ProcessJump()
         {
-            // Jumps count as spent once jumpCount reaches baseJumpCount, with a zero base treated
+            // Jumps count as spent once jumpCount reaches maxJumpCount, with a zero count treated
             // as one.
             if (isAuthority && jumpInputReceived && characterMotor && characterBody && !characterMotor.isGrounded
-                && characterMotor.jumpCount >= Mathf.Max(1, characterBody.baseJumpCount))
+                && characterMotor.jumpCount >= Mathf.Max(1, characterBody.maxJumpCount))
             {
                 // Clearing the input keeps the base state from also jumping this frame.
                 jumpInputReceived = false;
