@@ -267,7 +267,7 @@ namespace GohanMod.States
         public static HoverOrbGroup Join(GameObject ownerObject, HoverOrbProjectile orb, out int slot)
         {
             if (!ownerObject) { slot = 0; return null; }
-            if (!byOwner.TryGetValue(ownerObject, out HoverOrbGroup g))
+            if (!byOwner.TryGetValue(ownerObject, out HoverOrbGroup g) || g.released)
             {
                 // An orb arrived before Begin. It gets a provisional group anchored 15 m ahead of
                 // it until Begin adopts or replaces it.
