@@ -265,7 +265,7 @@ namespace GohanMod.Components
         {
             LegCapsules(out var back, out var height);
             clock += dt;
-            var bind = Vector3.Cross(Vector3.up, -back);   // sideways, relative to the body's facing
+            var side = Vector3.Cross(Vector3.up, -back);   // sideways, relative to the body's facing
             foreach (var c in chains)
             {
                 int count = c.bones.Length;
@@ -292,7 +292,7 @@ namespace GohanMod.Components
                     // negative weight at the tip.
                     float s = gravity * Mathf.Lerp(0.6f, 1.15f, i / (float)(count - 1));
                     float f = i / (float)(count - 1);
-                    var stir = (bind * Mathf.Sin(clock * 1.3f + c.phase) + back * (0.5f + 0.5f * Mathf.Sin(clock * 0.9f + c.phase * 0.7f))) * Stir * f;
+                    var stir = (side * Mathf.Sin(clock * 1.3f + c.phase) + back * (0.5f + 0.5f * Mathf.Sin(clock * 0.9f + c.phase * 0.7f))) * Stir * f;
                     var des = (authored * (1f - s) + Vector3.down * s + back * (0.08f + 0.12f * f)
                                - back * c.wrap * f + stir - rootVel * 0.025f).normalized;
                     // A chain with no history takes the target direction at once.
@@ -328,7 +328,7 @@ namespace GohanMod.Components
                 // Read after the chain was applied, so the authored lean rides along with the
                 // solved last segment.
                 var tipStart = tipBone.TransformDirection(c.tipLocalDir);
-                var stir2 = (bind * Mathf.Sin(clock * 1.3f + c.phase + 0.6f) + back * Mathf.Sin(clock * 0.9f + c.phase)) * Stir * 1.4f;
+                var stir2 = (side * Mathf.Sin(clock * 1.3f + c.phase + 0.6f) + back * Mathf.Sin(clock * 0.9f + c.phase)) * Stir * 1.4f;
                 var wantDir2 = (tipStart * 0.25f + Vector3.down * 0.75f + back * (0.3f - c.wrap * 1.2f) + stir2 - rootVel * 0.02f).normalized;
                 var tipDir = c.live && c.extDir.sqrMagnitude > 0.5f ? Vector3.Slerp(c.extDir, wantDir2, sw) : wantDir2;
                 // Each pass averages four pushed-out sample directions, letting the hem bend

@@ -576,12 +576,12 @@ namespace GohanMod.Components
         void LayOnFloor(Chain c, float height, float length, Vector3 fwd, Vector3 right)
         {
             // 50 degrees in radians.
-            var cos = 0.87266463f;
+            var slope = 0.87266463f;
             // The length of the sloped part reaches the floor, clamped to 10%–80% of the tail.
             // With a height of 0.5 and a length of 1.5: (0.5 − 0.045) / 0.766 ≈ 0.59.
-            var z = Mathf.Clamp((height - 0.03f * length) / Mathf.Sin(cos), 0.1f * length, 0.8f * length);
+            var z = Mathf.Clamp((height - 0.03f * length) / Mathf.Sin(slope), 0.1f * length, 0.8f * length);
             var az = 146f + 8f * Mathf.Sin(clock * 1.4f);
-            var start = (Mathf.Sin(cos) * Vector3.down + Mathf.Cos(cos) * AzEl(az, 0, fwd, right)).normalized;
+            var start = (Mathf.Sin(slope) * Vector3.down + Mathf.Cos(slope) * AzEl(az, 0, fwd, right)).normalized;
             float len = 0;
             for (int i = 0; i < c.segLen.Length; i++)
             {
@@ -745,9 +745,9 @@ namespace GohanMod.Components
             // Thighs 0.2 m apart and 0.45 m long give a clearance of 0.135 + 0.045 = 0.18, and a
             // band from -0.144 ahead up to 0.0675 above.
             float radius = 0.5f * Vector3.Distance(l.position, r.position);
-            float footReach = Vector3.Distance(l.position, lf.position);
-            float clearance = radius * 1.35f + 0.25f * footReach * 0.4f;
-            float bandBelow = -0.32f * footReach, bandAbove = 0.15f * footReach;
+            float thighLength = Vector3.Distance(l.position, lf.position);
+            float clearance = radius * 1.35f + 0.25f * thighLength * 0.4f;
+            float bandBelow = -0.32f * thighLength, bandAbove = 0.15f * thighLength;
 
             Vector3 walk = c.bones[0].position;
             for (int i = 0; i < c.final.Length; i++)

@@ -33,7 +33,7 @@ namespace GohanMod.Components
 
         // The signature pose for each fighter, played on its "Gesture, Override" layer. A fighter whose clip is
         // missing just stands in the idle pose, so no entry ever hard-fails.
-        static readonly Dictionary<string, (string state, int layer)> Poses = new Dictionary<string, (string, int)>
+        static readonly Dictionary<string, (string state, int form)> Poses = new Dictionary<string, (string, int)>
         {
             { "Gohan",   ("T_ChargeMasenko_C",             0) },
             { "Goku",    ("T_GokuChargeKamehameha_C",      0) },
@@ -140,7 +140,7 @@ namespace GohanMod.Components
 
             if (!anim || !Poses.TryGetValue(def.key, out var pose)) { placed.Add(def.key); return; }
 
-            GohanModelSwap.ShowForm(def, anim.transform, pose.layer);
+            GohanModelSwap.ShowForm(def, anim.transform, pose.form);
             anim.SetBool("isGrounded", true);
             var L = anim.GetLayerIndex("Gesture, Override");
             // Without the state, the fighter stays idle and is logged as missing.

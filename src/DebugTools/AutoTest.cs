@@ -193,11 +193,11 @@ namespace GohanMod.DebugTools
             {
                 yield return null;
                 if (!driveBank) continue;
-                CharacterBody diveTarget = DummyBody;
+                CharacterBody target = DummyBody;
                 // The aim source is chosen in this order: a reel aim function first, then the
                 // dummy's core, then the lane direction.
                 Vector3 aim = reelAim != null ? reelAim() - driveBank.aimOrigin
-                    : diveTarget ? diveTarget.corePosition - driveBank.aimOrigin : arenaDir;
+                    : target ? target.corePosition - driveBank.aimOrigin : arenaDir;
                 // A near-zero vector is skipped rather than normalized, which leaves the previous
                 // aim in place.
                 if (aim.sqrMagnitude > 0.01f)
@@ -241,10 +241,10 @@ namespace GohanMod.DebugTools
         private void SetButton(string button, bool down)
         {
             if (!pcmc || ButtonBuffers == null) return;
-            object pc = ButtonBuffers.GetValue(pcmc);
-            FieldInfo bf = pc.GetType().GetField(button);
+            object buffers = ButtonBuffers.GetValue(pcmc);
+            FieldInfo bf = buffers.GetType().GetField(button);
             if (bf == null) return;
-            object buf = bf.GetValue(pc);
+            object buf = bf.GetValue(buffers);
             BindingFlags nonPublic = BindingFlags.Instance | BindingFlags.NonPublic;
             buf.GetType().GetField("bufferedValue", nonPublic)?.SetValue(buf, down);
             if (down)
@@ -252,8 +252,8 @@ namespace GohanMod.DebugTools
             // GetValue hands out a boxed copy. The changed buffer is written into its parent, and
             // the parent back into the controller; otherwise the change would be lost when these
             // fields hold structs.
-            bf.SetValue(pc, buf);
-            ButtonBuffers.SetValue(pcmc, pc);
+            bf.SetValue(buffers, buf);
+            ButtonBuffers.SetValue(pcmc, buffers);
         }
 
         private void OnDamageDealt(DamageReport r)
@@ -279,12 +279,12 @@ namespace GohanMod.DebugTools
                 foreach (var node in graph.FindNodesInRange(start, 0f, 150f, HullMask.Human))
                     if (graph.GetNodePosition(node, out Vector3 p)) candidates.Add(p);
 
-            Vector3 here = body.inputBank
+            Vector3 facing = body.inputBank
                 ? Vector3.ProjectOnPlane(body.inputBank.aimDirection, Vector3.up).normalized
                 : body.transform.forward;
             // The search starts at the fighter's current facing and turns in 30° steps through all
             // 12 directions. A lane straight ahead is therefore preferred.
-            float baseYaw = Mathf.Atan2(here.x, here.z) * Mathf.Rad2Deg;
+            float baseYaw = Mathf.Atan2(facing.x, facing.z) * Mathf.Rad2Deg;
 
             // Candidate spots are tried nearest first, so the arena stays close to where the
             // fighter spawned.
@@ -303,7 +303,7 @@ namespace GohanMod.DebugTools
                 }
             }
             arenaPos = start;
-            arenaDir = here.sqrMagnitude > 0.1f ? here : Vector3.forward;
+            arenaDir = facing.sqrMagnitude > 0.1f ? facing : Vector3.forward;
             report.AppendLine("   arena: NO open lane found, testing at spawn");
         }
 
