@@ -210,7 +210,7 @@ namespace GohanMod.Effects {
                 }
             }
             if (eraseProjectiles) {
-                HitboxDebug.Sphere(origin, radius, HitboxDebug.ProjectileColor, 0.4f);
+                HitboxDebug.Sphere(origin, radius, HitboxDebug.ProjectileColor, HitboxDebug.Life);
                 var seen = new HashSet<ProjectileController>();
                 // Both projectile layers are searched; the collider may sit on a child, hence the
                 // parent lookup.
@@ -373,10 +373,9 @@ namespace GohanMod.Effects {
                 // Clicks pass through to the UI underneath.
                 current.image.raycastTarget = false;
             }
-            var current_alpha = current.Alpha;
             // E.g. a 0.3 hit during a flash still at 0.5 is ignored; a 0.7 one restarts the fade
             // from 0.7.
-            if (alpha >= current_alpha) {                        // a stronger new hit takes over; a weaker one cannot cut it short
+            if (alpha >= current.Alpha) {                        // a stronger new hit takes over; a weaker one cannot cut it short
                 current.peak = alpha;
                 // At least 0.1 s, so a zero duration still shows and never divides by zero.
                 current.life = Mathf.Max(0.1f, duration);

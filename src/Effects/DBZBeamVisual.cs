@@ -60,7 +60,7 @@ namespace GohanMod.Effects
                 helix = Color.Lerp(c, Color.white, 0.6f),
                 wobble = 0.05f, flicker = 0.04f,
                 head = 1f, muzzle = 1.1f, light = 9f, scroll = HelixMaxTurns,
-                extendTime = 0.14f, rings = 3,
+                extendTime = 0.14f, rings = RingCount,
                 ring = Color.Lerp(c, Color.white, 0.45f),
             };
 

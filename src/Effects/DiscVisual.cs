@@ -645,10 +645,10 @@ namespace GohanMod.Effects
                 float step = Mathf.PI * 2f / Teeth;
                 for (int i = 0; i < Teeth; i++)
                 {
-                    float tip = i * step;
-                    float root = tip + step * 0.8f;
-                    outline[i * 2] = new Vector3(Mathf.Cos(tip) * RootRadius, 0f, Mathf.Sin(tip) * RootRadius);
-                    outline[i * 2 + 1] = new Vector3(Mathf.Cos(root) * 0.5f, 0f, Mathf.Sin(root) * 0.5f);
+                    float rootAngle = i * step;
+                    float tipAngle = rootAngle + step * 0.8f;
+                    outline[i * 2] = new Vector3(Mathf.Cos(rootAngle) * RootRadius, 0f, Mathf.Sin(rootAngle) * RootRadius);
+                    outline[i * 2 + 1] = new Vector3(Mathf.Cos(tipAngle) * 0.5f, 0f, Mathf.Sin(tipAngle) * 0.5f);
                 }
                 return outline;
             }
@@ -716,7 +716,7 @@ namespace GohanMod.Effects
                     float s = sign == 0 ? 1f : -1f;
                     var facing = Vector3.up * s;
                     // a fan from a raised white centre out to a slightly translucent edge
-                    int rim = b.V(new Vector3(0f, 0.04f * s, 0f), new Vector2(0.5f, 0.5f), Color.white);
+                    int center = b.V(new Vector3(0f, 0.04f * s, 0f), new Vector2(0.5f, 0.5f), Color.white);
                     int start = b.Count;
                     for (int i = 0; i < 32; i++)
                     {
@@ -725,7 +725,7 @@ namespace GohanMod.Effects
                             new Vector2(0.5f + Mathf.Cos(at) * 0.16f, 0.5f + Mathf.Sin(at) * 0.16f), new Color(1f, 1f, 1f, 0.85f));
                     }
                     for (int i = 0; i < 32; i++)
-                        b.T(rim, start + i, start + (i + 1) % 32, facing);
+                        b.T(center, start + i, start + (i + 1) % 32, facing);
                 }
                 coreMesh = b.Build("DBZDiscCore");
                 return coreMesh;
@@ -762,8 +762,8 @@ namespace GohanMod.Effects
                         var dir = new Vector3(outline[i].x, 0f, outline[i].z).normalized;
                         // Odd entries sit at radius 0.5 and sample further out in the texture than
                         // even ones.
-                        float bright = odd ? 0.12f : 0.04f;
-                        b.V(outline[i] + Vector3.up * 0.010f * s, new Vector2(0.5f + dir.x * bright, 0.5f + dir.z * bright),
+                        float uvRadius = odd ? 0.12f : 0.04f;
+                        b.V(outline[i] + Vector3.up * 0.010f * s, new Vector2(0.5f + dir.x * uvRadius, 0.5f + dir.z * uvRadius),
                             Color.white);
                     }
                     for (int i = 0; i < n; i++)

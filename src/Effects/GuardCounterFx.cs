@@ -89,19 +89,19 @@ namespace GohanMod.Effects
             switch (kind)     // drawn even when owner is null: the cast point is enough to place the beam
             {
                 case Kind.Burst:
-                    Shockwave.PowerBurst(data.start, data.genericFloat, color, 0.5f, (Vector3)data.origin);
+                    Shockwave.PowerBurst(data.start, data.genericFloat, color, 0.5f, data.origin);
                     GohanStateUtil.Shake(data.origin, 0.8f, 0.35f, 25f);
                     Sound("Play_loader_R_activate");
                     break;
                 case Kind.Laser:
-                    Modules.FingerLaserVisual.Spawn(HandPosition(data.origin, data.start), (Vector3)data.origin,
+                    Modules.FingerLaserVisual.Spawn(HandPosition(data.origin, data.start), data.origin,
                         color, data.genericFloat);
                     GohanStateUtil.Shake(data.origin, 0.4f, 0.2f, 25f);
                     Sound("Play_huntress_R_snipe_shoot");
                     break;
                 case Kind.PressureRing:
-                    Modules.PressureRingVisual.Spawn(HandPosition(data.origin, data.start), (Vector3)data.origin,
-                        data.genericFloat, (Color)color);
+                    Modules.PressureRingVisual.Spawn(HandPosition(data.origin, data.start), data.origin,
+                        data.genericFloat, color);
                     GohanStateUtil.Shake(data.origin, 0.4f, 0.2f, 25f);
                     Sound("Play_huntress_R_snipe_shoot");
                     break;

@@ -150,7 +150,7 @@ namespace GohanMod.Effects
             color.a *= BodyAlpha;
             var ps = GohanEffects.CreateParticles(parent, name,
                 GohanEffects.GlowMaterial, color,
-                BodyRate, size, 0.5f, 0f, prewarm: false);
+                BodyRate, size, BodyLifetime, 0f, prewarm: false);
             var main = ps.main;
             main.startSize = size;
             main.startLifetime = BodyLifetime;

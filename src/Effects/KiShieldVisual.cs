@@ -521,7 +521,7 @@ namespace GohanMod.Effects
             cached = GohanAssets.TintedMaterial(
                 path ?? "RoR2/Base/Common/VFX/matGlow1Soft.mat", tint);
             // Wire the rim ramp in ourselves, so the rim reads the same whichever film was picked.
-            if (cached.HasProperty("_RemapTex")) cached.SetTexture("_RemapTex", (Texture)Ramp());
+            if (cached.HasProperty("_RemapTex")) cached.SetTexture("_RemapTex", Ramp());
             shellMaterials[tint] = cached;
             return cached;
         }

@@ -75,8 +75,8 @@ namespace GohanMod.Effects {
             mesh.triangles = tris;
             // The largest shell is radius × 1.025 across each side, well inside this box, so
             // bounds never need recalculating.
-            float b2 = radius * 2.6f + 2f;      // a generous static bound
-            mesh.bounds = new Bounds(Vector3.zero, new Vector3(b2, b2, b2));
+            float boundsSize = radius * 2.6f + 2f;      // a generous static bound
+            mesh.bounds = new Bounds(Vector3.zero, new Vector3(boundsSize, boundsSize, boundsSize));
             mr = Shockwave.MakeRenderer(gameObject, mesh);
         }
 
@@ -118,8 +118,8 @@ namespace GohanMod.Effects {
                 float facing = dist > 0.001f ? Mathf.Abs(Vector3.Dot(d, toCam / dist)) : 1f;
                 float rimF = 1f - facing;
                 rimF *= rimF;
-                float ugly = 0.1f + (1f - Mathf.Abs(d.y)) * 0.12f;   // base glow, slightly brighter toward the equator
-                float bright = Mathf.Min(1f, (ugly + rimF * 0.85f) * pop);
+                float baseGlow = 0.1f + (1f - Mathf.Abs(d.y)) * 0.12f;   // base glow, slightly brighter toward the equator
+                float bright = Mathf.Min(1f, (baseGlow + rimF * 0.85f) * pop);
 
                 // Vertices within 1.5 units of the camera vanish, reaching full alpha at 5.5
                 // units.

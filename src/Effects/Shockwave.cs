@@ -139,9 +139,9 @@ namespace GohanMod.Effects
             flash.transform.localPosition = Vector3.up * (grounded ? 1f : 0f);
             flash.Emit(2);
 
-            var light2 = GohanEffects.CreateLight(root.transform, color, radius * 2.2f + 6f, 8f);
-            light2.transform.localPosition = Vector3.up * (grounded ? radius * 0.4f : 0f);
-            root.AddComponent<LightFade>().Init(light2, 8f, duration);
+            var light = GohanEffects.CreateLight(root.transform, color, radius * 2.2f + 6f, 8f);
+            light.transform.localPosition = Vector3.up * (grounded ? radius * 0.4f : 0f);
+            root.AddComponent<LightFade>().Init(light, 8f, duration);
             Object.Destroy(root, duration + 1f);
         }
 

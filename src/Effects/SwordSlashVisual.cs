@@ -298,7 +298,7 @@ namespace GohanMod.Effects
         private static bool GroundEndDeg(Arc a, out float endDeg)
         {
             endDeg = a.endDeg;
-            Vector3 start = a.rotation * Vector3.right;
+            Vector3 side = a.rotation * Vector3.right;
             Vector3 dir = a.rotation * Vector3.forward;
             // The first probe sits just past the centerline. The second probe starts from the
             // angle the first hit produced.
@@ -309,7 +309,7 @@ namespace GohanMod.Effects
                 float rad = deg * Mathf.Deg2Rad;
                 // This uses the same angle convention as the mesh: 0° is local +Z and positive
                 // angles lean toward local +X.
-                Vector3 p = a.pivot + (dir * Mathf.Cos(rad) + start * Mathf.Sin(rad)) * a.radius;
+                Vector3 p = a.pivot + (dir * Mathf.Cos(rad) + side * Mathf.Sin(rad)) * a.radius;
                 // The ray starts half a radius above pivot height and runs 1.5 radii, so it
                 // reaches ground down to one radius below the pivot.
                 Vector3 from = new Vector3(p.x, a.pivot.y + a.radius * 0.5f, p.z);
@@ -584,7 +584,7 @@ namespace GohanMod.Effects
                 return;
             }
             int perLayer = 2 * (segments + 1);
-            Color white = arc.color;
+            Color bodyColor = arc.color;
             for (int i = 0; i <= segments; i++)
             {
                 float u = i / (float)segments;
@@ -600,7 +600,7 @@ namespace GohanMod.Effects
                 int p = 2 * i;
                 // Three layers: a wide faint halo, the body, and a thin bright edge.
                 Put(p, sin, cos, R - 1.5f * h - 0.05f * th, R + 0.45f * h, haloColor, k * 0.4f);
-                Put(perLayer + p, sin, cos, R - h, R, white, k * 0.85f, 0f, 0.5f);
+                Put(perLayer + p, sin, cos, R - h, R, bodyColor, k * 0.85f, 0f, 0.5f);
                 Put(2 * perLayer + p, sin, cos, R - 0.22f * h - 0.015f * th, R + 0.1f * h + 0.015f * th, edgeColor, k);
             }
             mesh.vertices = verts;
