@@ -267,10 +267,10 @@ public abstract class Barrage : EntityStates.BaseSkillState
 	public override void OnExit()
 	{
 		if (finisherBeam) finisherBeam.FadeOut(0.2f);
-		finisherBeam = null; if (ghosts != null) ghosts.End(); Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", 0.15f);
+		finisherBeam = null; if (ghosts != null) ghosts.End(); Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", Anim.Release);
 		GohanStateUtil.AntiGravity(characterMotor, false);
 		GohanStateUtil.SetGuard(this, 0);
-		if (!string.IsNullOrEmpty(Profile.chargeAnim) || !string.IsNullOrEmpty(Profile.fireAnim)) Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", 0.15f);
+		if (!string.IsNullOrEmpty(Profile.chargeAnim) || !string.IsNullOrEmpty(Profile.fireAnim)) Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", Anim.Release);
 		base.OnExit();
 	}
 

@@ -224,7 +224,7 @@ namespace GohanMod.States
                 attacker = gameObject,
                 inflictor = gameObject,
                 teamIndex = GetTeam(),
-                baseDamage = damageStat * (4f + 2f * (chargeMult - 1f)),
+                baseDamage = damageStat * (DamagePerBurst + 2f * (chargeMult - 1f)),
                 baseForce = 1000f,
                 bonusForce = direction * 500f,
                 position = point,

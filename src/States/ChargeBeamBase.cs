@@ -92,13 +92,13 @@ namespace GohanMod.States
 
             if (!isAuthority)
                 return;
-            bool holding = fixedAge >= Profile.minCharge;
+            bool pastMin = fixedAge >= Profile.minCharge;
             // Running out of ki while a drain is active forces the shot, but only after minCharge.
             bool starved = activatorSkillSlot && (Profile.drainBase > 0f || Profile.drainAdd > 0f)
-                && holding && GohanBuffs.GetKi(characterBody) <= 0;
+                && pastMin && GohanBuffs.GetKi(characterBody) <= 0;
             // A release before minCharge does not cancel. The charge runs to minCharge, then
             // fires, because the key is already up.
-            if ((holding && (Profile.autoFire || !IsKeyDownAuthority())) || starved)
+            if ((pastMin && (Profile.autoFire || !IsKeyDownAuthority())) || starved)
                 outer.SetNextState(CreateFireState(chargeMult));
         }
 
@@ -106,7 +106,7 @@ namespace GohanMod.States
         {
             if (ball)
                 Destroy(ball);
-            Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", 0.15f);
+            Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", Anim.Release);
             this.PlayAnimation("Gesture, Additive", "Empty"); // clear the arms between the two poses
             if (!string.IsNullOrEmpty(Profile.stopChargeSound))
                 Util.PlaySound(Profile.stopChargeSound, gameObject);

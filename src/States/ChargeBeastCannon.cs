@@ -58,7 +58,7 @@ namespace GohanMod.States
         {
             // The ball is destroyed on every exit, whether or not the charge finished.
             if (ball) Destroy(ball);
-            Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", 0.15f);
+            Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", Anim.Release);
             if (characterMotor) characterMotor.walkSpeedPenaltyCoefficient = 1f;
             GohanStateUtil.SetGuard(this, 0);
             base.OnExit();

@@ -127,7 +127,7 @@ namespace GohanMod.States
         public override void OnExit()
         {
             if (this.ball) Destroy(this.ball);
-            Anim.ReleaseLater(base.GetModelAnimator(), "Gesture, Override", 0.15f);
+            Anim.ReleaseLater(base.GetModelAnimator(), "Gesture, Override", Anim.Release);
             if (characterMotor) characterMotor.walkSpeedPenaltyCoefficient = 1f;
             GohanStateUtil.SetGuard(this, 0);
             base.OnExit();
@@ -221,7 +221,7 @@ namespace GohanMod.States
             PlayAnimation("Grapple", "FireHookExit");
             if (!string.IsNullOrEmpty(Profile.chargeAnim) || !string.IsNullOrEmpty(Profile.fireAnim))
             {
-                Anim.ReleaseLater(base.GetModelAnimator(), "Gesture, Override", 0.15f);
+                Anim.ReleaseLater(base.GetModelAnimator(), "Gesture, Override", Anim.Release);
             }
             base.OnExit();
         }

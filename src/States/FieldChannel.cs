@@ -96,7 +96,7 @@ public abstract class FieldChannel : EntityStates.BaseSkillState
 	public override void OnExit()
 	{
 		if (visual) Destroy(visual);
-		Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", 0.15f);
+		Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", Anim.Release);
 		GohanStateUtil.SetGuard(this, 0);
 		base.OnExit();
 	}

@@ -229,7 +229,7 @@ namespace GohanMod.States
                 Util.PlaySound(Profile.stopLoopSound, gameObject);
             this.PlayAnimation("Grapple", "FireHookExit");
             if (!string.IsNullOrEmpty(Profile.fireAnim))
-                Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", 0.15f);
+                Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", Anim.Release);
             GohanStateUtil.SetGuard(this, 0);
             GohanStateUtil.AntiGravity(characterMotor, false);
             base.OnExit();

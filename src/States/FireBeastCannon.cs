@@ -98,7 +98,7 @@ namespace GohanMod.States
         {
             if (beam) beam.FadeOut(0.1f);
             beam = null;
-            Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", 0.15f);
+            Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", Anim.Release);
             base.OnExit();
         }
 

@@ -253,7 +253,7 @@ namespace GohanMod.States
                     characterModel = model.GetComponent<RoR2.CharacterModel>();
                     hurtboxGroup = model.GetComponent<RoR2.HurtBoxGroup>();
                 }
-                if (model) AfterimageGhost.Spawn(model, AfterimageGhost.ColorFor(characterBody), 0.35f);
+                if (model) AfterimageGhost.Spawn(model, AfterimageGhost.ColorFor(characterBody), AfterimageGhost.DefaultLife);
                 // These are counters, not flags, so other sources can stack. Each increment is
                 // matched by a decrement in OnExit.
                 if (characterModel) characterModel.invisibilityCount++;

@@ -405,7 +405,7 @@ namespace GohanMod.States
             shield = null;
             if (handGlow)
                 EntityState.Destroy(handGlow);
-            Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", 0.15f);
+            Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", Anim.Release);
             // Guard armor returns to 0 on every exit, counter or not.
             GohanStateUtil.SetGuard(this, 0);
             base.OnExit();

@@ -28,7 +28,7 @@ namespace GohanMod.States
         {
             // chained states skip the release so the pose carries
             if (!chaining && !string.IsNullOrEmpty(Profile.fireAnim))
-                Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", 0.15f);
+                Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", Anim.Release);
             base.OnExit();
         }
 
@@ -115,15 +115,15 @@ namespace GohanMod.States
 
             var aim = GetAimRay();
             // from the firing hand when the controller is there
-            var hand = GetComponent<GohanController>();
+            var gohan = GetComponent<GohanController>();
             // The controller takes a right-hand flag, hence the negation.
-            Vector3 origin = hand ? hand.GetHandPosition(!leftHand, aim) : aim.origin;
+            Vector3 origin = gohan ? gohan.GetHandPosition(!leftHand, aim) : aim.origin;
             // The profile's own anchor overrides the laser's, and both need the controller to
             // resolve.
             var anchor = p.originAnchor != Anchor.Default ? p.originAnchor
                        : p.laser != null ? p.laser.originAnchor : Anchor.Default;
-            if (anchor != Anchor.Default && hand)
-                origin = Anchors.Position(hand, anchor, aim, right: !leftHand);
+            if (anchor != Anchor.Default && gohan)
+                origin = Anchors.Position(gohan, anchor, aim, right: !leftHand);
 
             // beams spawn their own visuals in Lasers.Fire
             if (p.laser == null)

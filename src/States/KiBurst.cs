@@ -119,7 +119,7 @@ namespace GohanMod.States
             {
                 Destroy(this.growSphere); // ended before firing – just drop the core
             }
-            Anim.ReleaseLater(base.GetModelAnimator(), "Gesture, Override", 0.15f);
+            Anim.ReleaseLater(base.GetModelAnimator(), "Gesture, Override", Anim.Release);
             GohanStateUtil.SetGuard(this, 0);
             base.OnExit();
         }

@@ -282,7 +282,7 @@ namespace GohanMod.States
             GohanStateUtil.Shake(foot, Mathf.Clamp(radius * 0.15f, 0.6f, 2.5f), 0.5f);
             if (owner) Util.PlaySound("Play_loader_R_shock", owner.gameObject);
             // The hit sphere is a vertical capsule spanning the column — it covers every target, standing or flying.
-            HitboxDebug.Capsule(foot, top, radius, HitboxDebug.BlastColor, 0.4f);
+            HitboxDebug.Capsule(foot, top, radius, HitboxDebug.BlastColor, HitboxDebug.Life);
 
             // Damage is dealt only on the server. The visuals, shake and sound above run
             // everywhere.

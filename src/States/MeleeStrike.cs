@@ -73,19 +73,19 @@ namespace GohanMod.States
             }
             // Staff poses use the same timing, with contact 40% into the clip.
             if (heldPose && staff != null)
-                PlayCrossfade("Gesture, Override", animState, "SwingFist.playbackRate", hitTime / 0.40f, 0.05f);
+                PlayCrossfade("Gesture, Override", animState, "SwingFist.playbackRate", hitTime / StaffStep.ImpactFraction, 0.05f);
             else if (heldPose)
                 PlayCrossfade("Gesture, Override", animState, 0.05f);
 
             // Fist swings play over 1.1x the interval, kept within 0.2..0.42 s. A 0.5 s interval
             // gives 0.42 s, and a 0.1 s interval gives 0.2 s.
-            var len2 = Mathf.Clamp(duration * 1.1f, 0.2f, 0.42f);
+            var swingLength = Mathf.Clamp(duration * 1.1f, 0.2f, 0.42f);
             // Plain fist swings go on both the additive and override gesture layers, with no
             // release needed on exit.
             if (!heldPose && !fullBody)
-                PlayCrossfade("Gesture, Additive", animState, "SwingFist.playbackRate", len2, 0.03f);
+                PlayCrossfade("Gesture, Additive", animState, "SwingFist.playbackRate", swingLength, 0.03f);
             if (!heldPose && !fullBody)
-                PlayCrossfade("Gesture, Override", animState, "SwingFist.playbackRate", len2, 0.03f);
+                PlayCrossfade("Gesture, Override", animState, "SwingFist.playbackRate", swingLength, 0.03f);
 
             // authority picks the target and lunges
             if (isAuthority)

@@ -200,8 +200,8 @@ namespace GohanMod.States
             {
                 // Example: a base stock of 1 and a max stock of 3 give 2 extra stocks, so maxShots
                 // 10 becomes a cap of 14.
-                int doubling = Mathf.Max(0, base.activatorSkillSlot.maxStock - base.activatorSkillSlot.skillDef.baseMaxStock);
-                shotCap += VolleyProfile.BonusShotsPerMag * doubling;
+                int extraStocks = Mathf.Max(0, base.activatorSkillSlot.maxStock - base.activatorSkillSlot.skillDef.baseMaxStock);
+                shotCap += VolleyProfile.BonusShotsPerMag * extraStocks;
             }
             KiCost.SpendServer(characterBody, Profile.cost());
             GohanStateUtil.SetGuard(this, Profile.guard);
@@ -259,11 +259,11 @@ namespace GohanMod.States
             if (base.isAuthority)
             {
                 // Running out of ki ends the volley only for moves that drain ki over time.
-                bool killed = charging && Profile.kiPerSecond > 0f && GohanBuffs.GetKi(base.characterBody) <= 0;
+                bool kiOut = charging && Profile.kiPerSecond > 0f && GohanBuffs.GetKi(base.characterBody) <= 0;
                 bool hold = charging ? base.IsKeyDownAuthority() : true;
                 // Only the authority decides the exit. minDuration is honoured even if the key is
                 // released earlier.
-                if ((base.fixedAge >= Profile.minDuration && !hold) || base.fixedAge >= Profile.maxDuration || killed
+                if ((base.fixedAge >= Profile.minDuration && !hold) || base.fixedAge >= Profile.maxDuration || kiOut
                     || (shots >= shotCap && Profile.orbs == null))
                 {
                     outer.SetNextStateToMain();

@@ -229,7 +229,7 @@ namespace GohanMod.States
             this.beam = null;
             PlayAnimation("Grapple", "FireHookExit");
             GohanStateUtil.SetGuard(this, 0);
-            Anim.ReleaseLater(base.GetModelAnimator(), "Gesture, Override", 0.15f);
+            Anim.ReleaseLater(base.GetModelAnimator(), "Gesture, Override", Anim.Release);
             base.OnExit();
         }
 

@@ -151,7 +151,7 @@ namespace GohanMod.States
                 // One ghost spawns on entry and ghostsLeft starts at 2, so the other two fall at
                 // one third and two thirds of the travel time.
                 ghostsLeft--;
-                AfterimageGhost.Spawn(GetModelTransform(), AfterimageGhost.Brighten(Profile.trailColor), 0.35f);
+                AfterimageGhost.Spawn(GetModelTransform(), AfterimageGhost.Brighten(Profile.trailColor), AfterimageGhost.DefaultLife);
             }
             // A multi-hit finisher shows each burst's arc when it lands, not all at once on arrival.
             else if (slashShown && Staggered && arcsShown < HitCount
@@ -314,7 +314,7 @@ namespace GohanMod.States
             bool ghosts = Profile.trailColor.a > 0f;
             if (ghosts)
             {
-                AfterimageGhost.Spawn(GetModelTransform(), AfterimageGhost.Brighten(Profile.trailColor), 0.35f);
+                AfterimageGhost.Spawn(GetModelTransform(), AfterimageGhost.Brighten(Profile.trailColor), AfterimageGhost.DefaultLife);
                 ghostsLeft = 2;
             }
             if (ghosts || Profile.shellColor.a > 0f)

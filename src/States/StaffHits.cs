@@ -59,7 +59,7 @@ namespace GohanMod.States
                 case StaffShape.Slam:
                 {
                     Vector3 tip = origin + dir * s.reach;
-                    HitboxDebug.Capsule(origin, tip, s.width, HitboxDebug.BlastColor, 0.4f);
+                    HitboxDebug.Capsule(origin, tip, s.width, HitboxDebug.BlastColor, HitboxDebug.Life);
                     HitboxDebug.Sphere(tip, s.tipRadius);
                     // This sphere encloses the whole capsule: with reach 4 and width 1, it is
                     // radius 3 around the point 2 m out. The segment filter narrows it. Its base

@@ -110,7 +110,7 @@ namespace GohanMod.States
         public override void OnExit()
         {
             if (hasTargets)
-                Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", 0.15f);
+                Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", Anim.Release);
             // Guard is cleared on every exit, including when it was never set.
             GohanStateUtil.SetGuard(this, 0);
             base.OnExit();

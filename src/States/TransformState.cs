@@ -163,7 +163,7 @@ namespace GohanMod.States
             if (cinematic)
             {
                 PlayAnimation("Gesture, Additive", "Empty");
-                Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", 0.15f);
+                Anim.ReleaseLater(GetModelAnimator(), "Gesture, Override", Anim.Release);
                 GohanStateUtil.AntiGravity(characterMotor, false);
             }
             if (characterMotor) characterMotor.walkSpeedPenaltyCoefficient = 1f;

@@ -133,8 +133,7 @@ namespace GohanMod.States
         {
             // The body is moved back first, so the final blast is centred at the start point.
             TeleportHelper.TeleportBody(characterBody, startPosition);
-            var onRoarFX = GohanEffects.TransformBurst;
-            GohanEffects.Spawn(onRoarFX, startPosition, Quaternion.identity, 20f, transmit: true);
+            GohanEffects.Spawn(GohanEffects.TransformBurst, startPosition, Quaternion.identity, 20f, transmit: true);
             GohanEffects.Spawn(GohanEffects.BigExplosion, characterBody.corePosition, Quaternion.identity, 12f, transmit: true);
             Util.PlaySound("Play_loader_R_shock", gameObject);
             GohanStateUtil.Shake(startPosition, 1.5f, 0.6f, 25f);
