@@ -267,36 +267,36 @@ namespace GohanMod.Modules
             // The melee skills pass no cost entry and carry the prefixed Ki Refill keyword.
             SkillDef stdMelee = FighterFactory.Make<BeerusMelee>(def, "Melee", "Weapon", GohanAssets.IconCombo, InterruptPriority.Any, null, new[] { P + "KEYWORD_KI_REFILL" });
             SkillDef stdHeavy = FighterFactory.Make<BeerusHeavyKick>(def, "HeavyKick", "Weapon", GohanAssets.IconCombo, InterruptPriority.Any, null, new[] { P + "KEYWORD_KI_REFILL" });
-            SkillDef a1 = FighterFactory.Make<BeerusHakaiShot>(def, "HakaiShot", "Weapon", GohanAssets.IconKiVolley, InterruptPriority.Skill, CostHakaiShot);
+            SkillDef hakaiShot = FighterFactory.Make<BeerusHakaiShot>(def, "HakaiShot", "Weapon", GohanAssets.IconKiVolley, InterruptPriority.Skill, CostHakaiShot);
             // The description hardcodes "2 charges", so changing this count means changing the
             // text.
-            FighterFactory.UseCharges(a1, 2, 2.5f);
-            SkillDef a2 = FighterFactory.Make<BeerusHakaiRain>(def, "HakaiRain", "Weapon", GohanAssets.IconMasenko, InterruptPriority.Skill, CostHakaiRain);
-            SkillDef a3 = FighterFactory.Make<BeerusHakaiBurst>(def, "HakaiBurst", "Weapon", GohanAssets.IconDemonWave,
+            FighterFactory.UseCharges(hakaiShot, 2, 2.5f);
+            SkillDef hakaiRain = FighterFactory.Make<BeerusHakaiRain>(def, "HakaiRain", "Weapon", GohanAssets.IconMasenko, InterruptPriority.Skill, CostHakaiRain);
+            SkillDef hakaiBurst = FighterFactory.Make<BeerusHakaiBurst>(def, "HakaiBurst", "Weapon", GohanAssets.IconDemonWave,
                 InterruptPriority.Skill, CostHakaiBurst, new[] { "KEYWORD_STUNNING" });
             // The shared KiCharge state with no cost, marked non-combat below.
-            SkillDef u1 = FighterFactory.Make<KiCharge>(def, "KiCharge", "Body", GohanAssets.IconPassive, InterruptPriority.Skill);
-            u1.isCombatSkill = false;
-            SkillDef u2 = FighterFactory.Make<BeerusDivineStep>(def, "DivineStep", "Body", GohanAssets.IconAfterimage, InterruptPriority.PrioritySkill, CostDivineStep, new[] { "KEYWORD_STUNNING" });
-            u2.isCombatSkill = false;
+            SkillDef kiCharge = FighterFactory.Make<KiCharge>(def, "KiCharge", "Body", GohanAssets.IconPassive, InterruptPriority.Skill);
+            kiCharge.isCombatSkill = false;
+            SkillDef divineStep = FighterFactory.Make<BeerusDivineStep>(def, "DivineStep", "Body", GohanAssets.IconAfterimage, InterruptPriority.PrioritySkill, CostDivineStep, new[] { "KEYWORD_STUNNING" });
+            divineStep.isCombatSkill = false;
             // Needs a fresh key press each use and does not cancel sprinting.
-            u2.mustKeyPress = true;
-            u2.cancelSprintingOnActivation = false;
-            SkillDef u3 = FighterFactory.Make<BeerusDivineGuard>(def, "DivineGuard", "Body", GohanAssets.IconAfterimage, InterruptPriority.PrioritySkill, CostDivineGuard);
+            divineStep.mustKeyPress = true;
+            divineStep.cancelSprintingOnActivation = false;
+            SkillDef divineGuard = FighterFactory.Make<BeerusDivineGuard>(def, "DivineGuard", "Body", GohanAssets.IconAfterimage, InterruptPriority.PrioritySkill, CostDivineGuard);
             // These skill names are the token keys that Tokens fills in. "HakaiBeam" runs Hakai
             // and "HakaiRay" runs Judgment, so rename both places together.
-            SkillDef s1 = FighterFactory.Make<BeerusHakai>(def, "HakaiBeam", "Weapon", GohanAssets.IconDemonWave, InterruptPriority.Skill, CostHakai);
-            s1.mustKeyPress = true;
-            SkillDef s2 = FighterFactory.Make<BeerusChargeSphere>(def, "Sphere", "Weapon", GohanAssets.IconBeamCannon,
+            SkillDef hakai = FighterFactory.Make<BeerusHakai>(def, "HakaiBeam", "Weapon", GohanAssets.IconDemonWave, InterruptPriority.Skill, CostHakai);
+            hakai.mustKeyPress = true;
+            SkillDef sphere = FighterFactory.Make<BeerusChargeSphere>(def, "Sphere", "Weapon", GohanAssets.IconBeamCannon,
                 InterruptPriority.Skill, CostSphere, new[] { "KEYWORD_STUNNING" });
-            SkillDef s3 = FighterFactory.Make<BeerusChargeJudgment>(def, "HakaiRay", "Weapon", GohanAssets.IconBeamCannon,
+            SkillDef judgment = FighterFactory.Make<BeerusChargeJudgment>(def, "HakaiRay", "Weapon", GohanAssets.IconBeamCannon,
                 InterruptPriority.Skill, CostJudgment, new[] { "KEYWORD_STUNNING" });
             // Each call binds one locator slot to its family. The skills are listed in the order
             // they are passed.
             FighterFactory.AssignFamily(def, prefab, loc.primary, "Primary", stdMelee, stdHeavy);
-            FighterFactory.AssignFamily(def, prefab, loc.secondary, "Secondary", a1, a2, a3);
-            FighterFactory.AssignFamily(def, prefab, loc.utility, "Utility", u1, u2, u3);
-            FighterFactory.AssignFamily(def, prefab, loc.special, "Special", s1, s2, s3);
+            FighterFactory.AssignFamily(def, prefab, loc.secondary, "Secondary", hakaiShot, hakaiRain, hakaiBurst);
+            FighterFactory.AssignFamily(def, prefab, loc.utility, "Utility", kiCharge, divineStep, divineGuard);
+            FighterFactory.AssignFamily(def, prefab, loc.special, "Special", hakai, sphere, judgment);
         }
 
         /// <summary>

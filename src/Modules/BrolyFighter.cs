@@ -29,9 +29,6 @@ namespace GohanMod.Modules {
         /// </summary>
         private const int LegendaryForm = 2;
         private static readonly Color BrolyGreen = new Color(0.49f, 1f, 0.29f);
-        /// <summary>
-        /// LegendGreen repeats the Legendary form colour and the buff colour literal.
-        /// </summary>
         private static readonly Color LegendGreen = new Color(0.36f, 1f, 0.23f);
         private const float BlasterShellRadius = 5f;
 
@@ -171,18 +168,18 @@ namespace GohanMod.Modules {
             // returning early while it is unset. canStack false keeps the count at 0 or 1.
             BerserkBuff = UnityEngine.ScriptableObject.CreateInstance<BuffDef>();
             BerserkBuff.name = "bdBrolyBerserkerRage"; BerserkBuff.iconSprite = GohanAssets.IconBuffBeast;
-            BerserkBuff.buffColor = new Color(0.36f, 1f, 0.23f); BerserkBuff.canStack = false; ContentAddition.AddBuffDef(BerserkBuff);
+            BerserkBuff.buffColor = LegendGreen; BerserkBuff.canStack = false; ContentAddition.AddBuffDef(BerserkBuff);
             // Index order matters: 0 is Base, 1 is SSJ and 2 is Legendary. The lightning, beam and
             // ultimate assignments below and LegendaryForm all address forms by these indices.
             def.forms = new[] {
                 GohanConfig.BaseForm("Base", new Color(0.8f, 0.88f, 1f), "Form_Base", 0.8f),
                 FighterKit.Form(Key, 1, "Super Saiyan", "Form_SSJ", new Color(1f, 0.82f, 0.18f), new Color(1f, 0.9f, 0.4f), false, 1f, 10f, 0.6f, 0.4f, 0.1f, 0.05f, 0f, 8, 1.5f, 1.5f),
-                FighterKit.Form(Key, 2, "Legendary Super Saiyan", "Form_LSSJ", new Color(0.36f, 1f, 0.23f), new Color(0.85f, 1f, 0.75f), true, 1.3f, 14f,
+                FighterKit.Form(Key, LegendaryForm, "Legendary Super Saiyan", "Form_LSSJ", LegendGreen, new Color(0.85f, 1f, 0.75f), true, 1.3f, 14f,
                     2.8f, 1.5f, 0.25f, 0.1f, 0.2f, 30, 2f, 3.6f) };
             // Legendary lightning: 25% per connecting hit; the bolt is a 0.45 x damage burst that can arc to 3 more foes.
-            def.forms[2].lightningChance = 25f; def.forms[2].lightningDamage = 0.45f; def.forms[2].lightningBounces = 3;
+            def.forms[LegendaryForm].lightningChance = 25f; def.forms[LegendaryForm].lightningDamage = 0.45f; def.forms[LegendaryForm].lightningBounces = 3;
             // Aura beam: scaled by form.
-            def.forms[2].beamScale = 1.3f; def.forms[1].beamScale = 1.1f;
+            def.forms[LegendaryForm].beamScale = 1.3f; def.forms[1].beamScale = 1.1f;
 
             // ---- Ultimates: tiered with the transformation. ------------------
 
@@ -194,7 +191,7 @@ namespace GohanMod.Modules {
             def.forms[1].ultimate = new UltimateDef {
                 name = Rampage.name, cost = CostUltStrike, create = () => new BrolyRampage()
             };
-            def.forms[2].ultimate = new UltimateDef {
+            def.forms[LegendaryForm].ultimate = new UltimateDef {
                 name = Omega.name, cost = CostUltOmega, create = () => new BrolyChargeOmega()
             };
             // Throw states never appear in a skill def, because charge states reach them through
@@ -266,12 +263,12 @@ namespace GohanMod.Modules {
             FighterKit.Skill(def, "KiBlast", "Blaster Shell",
                 string.Format("Hurl a crackling green Blaster Shell for {0} that bursts in a <style=cIsDamage>{1:0} m</style> blast. Holds <style=cIsUtility>2 charges</style>.",
                     FighterKit.Dmg(Blast.damage), BlasterShellRadius) + FighterKit.Ki(CostKiBlast));
-            // The Backup Magazine bonus is the literal 2 in the arguments, not read from Flurry,
-            // while the 14-shot cap and the 9 Ki per second come from the profile.
+            // The Backup Magazine bonus is not read from Flurry, while the 14-shot cap and the 9
+            // Ki per second come from the profile.
             FighterKit.Skill(def, "Flurry", "Trap Shooter",
                 string.Format("Hold to scatter a storm of green ki blasts across the area for {0} each, consuming <style=cIsUtility>{1:0} Ki per second</style>. " +
                     "Up to <style=cIsUtility>{2} shots</style> per use (+{3} per Backup Magazine).",
-                    FighterKit.Dmg(Flurry.damagePerShot), Flurry.kiPerSecond, Flurry.maxShots, 2) + FighterKit.Ki(CostFlurry));
+                    FighterKit.Dmg(Flurry.damagePerShot), Flurry.kiPerSecond, Flurry.maxShots, VolleyProfile.BonusShotsPerMag) + FighterKit.Ki(CostFlurry));
             // KiChargePercent.Value is read once when the text is built, so later config edits do
             // not change this tooltip.
             FighterKit.Skill(def, "KiCharge", "Ki Charge",

@@ -223,18 +223,15 @@ namespace GohanMod.Modules
         static void SetupSkills(FighterDef def, GameObject prefab)
         {
             // The second Make argument is the token key and must match the key used in Tokens.
-            // Several local names differ from their skills: kick is Death Beam, swap is Tail
-            // Absorption, fuse is Kamehameha, relocate is Self-Destruct, burn is Special Beam
-            // Cannon, cast is Death Saucer.
             var skills = prefab.GetComponent<SkillLocator>();
             string p = def.tokenPrefix;
             // A null cost makes the combo free. Fighter-specific keywords carry the prefix p;
             // KEYWORD_STUNNING is used without it.
             var melee = FighterFactory.Make<CellMelee>(def, "Melee", "Weapon", GohanAssets.IconCombo, InterruptPriority.Any, null, new[] { p + "KEYWORD_KI_REFILL" });
-            var kick = FighterFactory.Make<CellKiBlast>(def, "KiBlast", "Weapon", GohanAssets.IconKiVolley, InterruptPriority.Skill, CostDeathBeam);
+            var deathBeam = FighterFactory.Make<CellKiBlast>(def, "KiBlast", "Weapon", GohanAssets.IconKiVolley, InterruptPriority.Skill, CostDeathBeam);
             // Death Beam's tooltip says "3 charges" by hand; change it together with the first
             // count here.
-            FighterFactory.UseCharges(kick, 3, 3f);
+            FighterFactory.UseCharges(deathBeam, 3, 3f);
             var shot = FighterFactory.Make<CellChargePerfectShot>(def, "KiStorm", "Weapon", GohanAssets.IconMasenko, InterruptPriority.Skill, CostPerfectShot, new[] { "KEYWORD_STUNNING" });
             var transmit = FighterFactory.Make<CellInstantTransmission>(def, "InstantTransmission", "Body", GohanAssets.IconAfterimage, InterruptPriority.PrioritySkill, CostInstantTransmission);
             transmit.isCombatSkill = false;      // a movement technique — usable outside combat
@@ -242,19 +239,19 @@ namespace GohanMod.Modules
             transmit.mustKeyPress = true;
             // Sprinting continues through the teleport and the tail lunge.
             transmit.cancelSprintingOnActivation = false;
-            var swap = FighterFactory.Make<CellTailAbsorption>(def, "SuperSpeed", "Body", GohanAssets.IconRush, InterruptPriority.PrioritySkill, CostTailAbsorption, new[] { "KEYWORD_STUNNING" });
-            swap.mustKeyPress = true;
-            swap.cancelSprintingOnActivation = false;
-            var fuse = FighterFactory.Make<CellChargeKamehameha>(def, "SolarKamehameha", "Weapon", GohanAssets.IconKamehameha, InterruptPriority.Skill, CostKamehameha, new[] { p + "KEYWORD_BEAM", "KEYWORD_STUNNING" });
-            var relocate = FighterFactory.Make<CellSelfDestruct>(def, "SelfDestruct", "Weapon", GohanAssets.IconDemonWave, InterruptPriority.Skill, CostSelfDestruct, new[] { "KEYWORD_STUNNING" });
+            var tailAbsorption = FighterFactory.Make<CellTailAbsorption>(def, "SuperSpeed", "Body", GohanAssets.IconRush, InterruptPriority.PrioritySkill, CostTailAbsorption, new[] { "KEYWORD_STUNNING" });
+            tailAbsorption.mustKeyPress = true;
+            tailAbsorption.cancelSprintingOnActivation = false;
+            var kamehameha = FighterFactory.Make<CellChargeKamehameha>(def, "SolarKamehameha", "Weapon", GohanAssets.IconKamehameha, InterruptPriority.Skill, CostKamehameha, new[] { p + "KEYWORD_BEAM", "KEYWORD_STUNNING" });
+            var selfDestruct = FighterFactory.Make<CellSelfDestruct>(def, "SelfDestruct", "Weapon", GohanAssets.IconDemonWave, InterruptPriority.Skill, CostSelfDestruct, new[] { "KEYWORD_STUNNING" });
             var second = FighterFactory.Make<CellHeavyKicks>(def, "HeavyKicks", "Weapon", GohanAssets.IconCombo, InterruptPriority.Any, null, new[] { p + "KEYWORD_KI_REFILL" });
-            var cast = FighterFactory.Make<CellDeathSaucer>(def, "DeathSaucer", "Weapon", GohanAssets.IconKiVolley, InterruptPriority.Skill, CostDeathSaucer);
+            var deathSaucer = FighterFactory.Make<CellDeathSaucer>(def, "DeathSaucer", "Weapon", GohanAssets.IconKiVolley, InterruptPriority.Skill, CostDeathSaucer);
             var counter = FighterFactory.Make<CellPerfectBarrier>(def, "PerfectCounter", "Body", GohanAssets.IconPassive, InterruptPriority.PrioritySkill, CostPerfectBarrier);
-            var burn = FighterFactory.Make<CellSpecialBeamCannon>(def, "SpecialBeamCannon", "Weapon", GohanAssets.IconBeamCannon, InterruptPriority.Skill, CostSpecialBeamCannon);
+            var beamCannon = FighterFactory.Make<CellSpecialBeamCannon>(def, "SpecialBeamCannon", "Weapon", GohanAssets.IconBeamCannon, InterruptPriority.Skill, CostSpecialBeamCannon);
             FighterFactory.AssignFamily(def, prefab, skills.primary, "Primary", melee, second);
-            FighterFactory.AssignFamily(def, prefab, skills.secondary, "Secondary", kick, shot, cast);
-            FighterFactory.AssignFamily(def, prefab, skills.utility, "Utility", transmit, swap, counter);
-            FighterFactory.AssignFamily(def, prefab, skills.special, "Special", fuse, relocate, burn);
+            FighterFactory.AssignFamily(def, prefab, skills.secondary, "Secondary", deathBeam, shot, deathSaucer);
+            FighterFactory.AssignFamily(def, prefab, skills.utility, "Utility", transmit, tailAbsorption, counter);
+            FighterFactory.AssignFamily(def, prefab, skills.special, "Special", kamehameha, selfDestruct, beamCannon);
         }
 
         /// <summary>

@@ -16,7 +16,7 @@ namespace GohanMod.Modules
         public override void OnEnter()
         {
             base.OnEnter();
-            held = DiscVisual.Hold(characterBody, DiscColors.Cell, 1.2f, 0.2f); // saucer flares before it flies
+            held = DiscVisual.Hold(characterBody, DiscColors.Cell, CellFighter.SaucerDiameter, 0.2f); // saucer flares before it flies
         }
 
         public override void FixedUpdate()
@@ -77,7 +77,7 @@ namespace GohanMod.Modules
         public override void OnEnter()
         {
             base.OnEnter();
-            Lifesteal.Open(characterBody, 0.3f, 0f);
+            Lifesteal.Open(characterBody, CellFighter.AbsorptionHealFraction, 0f);
             // The tail idles in a long drain stab for the whole channel.
             TailSway.Strike(GetModelTransform(), TailSway.Move.Stab, 0.5f, CellFighter.MassAbsorption.duration);
         }

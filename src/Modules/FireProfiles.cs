@@ -36,15 +36,15 @@ namespace GohanMod.Modules
             erupted = true;
 
             // Detonate where the beam path meets the world, or at its full reach.
-            Ray mouth = GetAimRay();
+            Ray aim = GetAimRay();
             // Swap in the stored direction so the hands position and the ray follow where the beam
             // was first aimed, not where the camera points at detonation time. The ray origin
             // stays the current one.
-            mouth.direction = aimDirection;
+            aim.direction = aimDirection;
             GohanController ctrl = GetComponent<GohanController>();
             // Without a GohanController, the ray starts one unit ahead of the aim origin along the
             // stored direction, because Ray keeps its direction normalized.
-            Vector3 origin = ctrl ? ctrl.GetHandsPosition(mouth) : mouth.origin + aimDirection;
+            Vector3 origin = ctrl ? ctrl.GetHandsPosition(aim) : aim.origin + aimDirection;
 
             // Charging adds 30 units of reach per whole point of chargeMult above 1. For example,
             // range 50 with chargeMult 1.5 gives 50 + 15 = 65. A chargeMult below 1 shortens the
@@ -67,7 +67,7 @@ namespace GohanMod.Modules
             // Only the position comes from the beam path. Every other argument is fixed or taken
             // from the profile, so the blast itself doesn't grow with chargeMult; only its
             // placement does.
-            Moves.Blast(this, characterBody, end, 8f, 8f, 2000f, Profile.source, true, default, 1f,
+            Moves.Blast(this, characterBody, end, PiccoloFighter.DemonWaveBlastRadius, PiccoloFighter.DemonWaveBlast, 2000f, Profile.source, true, default, 1f,
                 GohanEffects.BigExplosion, 8f);
         }
     }

@@ -62,7 +62,7 @@ namespace GohanMod.Modules
             // which the floor raises to 0.06s. Attack speed counts only up to 8, which sets how
             // short the disc hold can get.
             float fireTime = Profile.baseDuration / Mathf.Min(8f, attackSpeedStat) * 0.21f;
-            DiscVisual.Hold(characterBody, DiscColors.Frieza, 1.3f, 0f, Mathf.Max(0.06f, fireTime));
+            DiscVisual.Hold(characterBody, DiscColors.Frieza, FriezaFighter.SaucerDiameter, 0f, Mathf.Max(0.06f, fireTime));
         }
     }
 
@@ -80,7 +80,7 @@ namespace GohanMod.Modules
             base.FixedUpdate();
             // Fires on its own after 1.2s of charging, with whatever chargeMult has built up by
             // then. Only the authority moves to the next state.
-            if (isAuthority && fixedAge >= 1.2f) outer.SetNextState(CreateFireState(chargeMult));
+            if (isAuthority && fixedAge >= FriezaFighter.DeathWaveMaxCharge) outer.SetNextState(CreateFireState(chargeMult));
         }
     }
 

@@ -216,10 +216,10 @@ namespace GohanMod.Modules
             // Energy particles gathering toward the centre.
             var gather = CreateParticles(root.transform, "Gather", GlowMaterial, color,
                 40f, size * 0.35f, 0.35f, -size * 6f, size * 2.5f, world: false);
-            var transform = gather.main;
+            var gatherMain = gather.main;
             // This replaces the random 60–100% range with one constant speed, so every particle
             // reaches the centre together. For example, size 0.5 gives -3 for all of them.
-            transform.startSpeed = -size * 6f;
+            gatherMain.startSpeed = -size * 6f;
             // Range grows with ball size. For example, size 0.5 gives 6 × 0.5 + 4 = 7 units.
             CreateLight(root.transform, color, 6f * size + 4f, 6f);
             return root;

@@ -30,7 +30,7 @@ namespace GohanMod.Modules
         public static FighterDef Def;
 
         /// <summary>
-        /// Used only by GohanSuperKameRush: damage per strike, how many bodies it picks, and its
+        /// Used by GohanSuperKameRush: damage per strike, how many bodies it picks, and its
         /// search radius.
         /// </summary>
         public const float SuperKameStrikeDamage = 6f;
@@ -341,7 +341,7 @@ namespace GohanMod.Modules
             if (!isAuthority)
                 return;
 
-            var results = new BullseyeSearch
+            var search = new BullseyeSearch
             {
                 searchOrigin = characterBody.corePosition,
                 maxDistanceFilter = GohanFighter.SuperKameRange,
@@ -349,14 +349,14 @@ namespace GohanMod.Modules
                 filterByLoS = false,
                 sortMode = BullseyeSearch.SortMode.Distance,
             };
-            results.RefreshCandidates();
-            results.FilterOutGameObject(gameObject);
+            search.RefreshCandidates();
+            search.FilterOutGameObject(gameObject);
 
             // Grouping by healthComponent counts a body with several hurtboxes only once. GroupBy
             // keeps the order in which each body first appears, so the distance sort holds and the
             // nearest 8 are kept. If nothing is found, the list stays empty and the rush hands off
             // after 0.4s.
-            targets.AddRange(results.GetResults()
+            targets.AddRange(search.GetResults()
                 .Where(h => h && h.healthComponent)
                 .GroupBy(h => h.healthComponent)
                 .Select(g => g.First())
@@ -412,11 +412,10 @@ namespace GohanMod.Modules
             if (!target || !target.healthComponent || !target.healthComponent.alive)
                 return;
 
-            var to = target.transform.position;
             // Lands 2 units short of the target, on the line from the character's current
             // position. Example: with a target 10 units straight ahead, the character lands 8
             // units ahead.
-            var approach = to - (target.transform.position - characterBody.corePosition).normalized * 2f;
+            var approach = target.transform.position - (target.transform.position - characterBody.corePosition).normalized * 2f;
 
             GohanEffects.Spawn(GohanEffects.DashEffect, characterBody.corePosition, Quaternion.identity, 1f, true);
             TeleportHelper.TeleportBody(characterBody, approach, false);

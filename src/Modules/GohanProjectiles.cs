@@ -97,16 +97,16 @@ namespace GohanMod.Modules
             // Holds the target that the finder sets and the steering reads.
             if (!projectile.GetComponent<ProjectileTargetComponent>())
                 projectile.AddComponent<ProjectileTargetComponent>();
-            var finder2 = projectile.GetComponent<ProjectileDirectionalTargetFinder>()
+            var targetFinder = projectile.GetComponent<ProjectileDirectionalTargetFinder>()
                 ?? projectile.AddComponent<ProjectileDirectionalTargetFinder>();
-            finder2.lookRange = range;
-            finder2.lookCone = cone;
+            targetFinder.lookRange = range;
+            targetFinder.lookCone = cone;
             // Ten searches per second, but only while there is no target; the target may be
             // dropped, and line of sight is required.
-            finder2.targetSearchInterval = 0.1f;
-            finder2.onlySearchIfNoTarget = true;
-            finder2.allowTargetLoss = true;
-            finder2.testLoS = true;
+            targetFinder.targetSearchInterval = 0.1f;
+            targetFinder.onlySearchIfNoTarget = true;
+            targetFinder.allowTargetLoss = true;
+            targetFinder.testLoS = true;
             {
                 var steer = projectile.GetComponent<ProjectileSteerTowardTarget>()
                     ?? projectile.AddComponent<ProjectileSteerTowardTarget>();

@@ -87,11 +87,11 @@ namespace GohanMod.Modules
             // These coefficients are fixed in the text: 280% per hit and 420% on the finisher.
             LanguageAPI.Add(p + "MELEE_DESCRIPTION",
                 "<style=cIsUtility>Ki Refill.</style> Hold to close in and pound enemies with a 6-hit combo (faster with attack speed), " +
-                "dealing <style=cIsDamage>" + Pct(2.8f) + " damage</style> per hit and <style=cIsDamage>" + Pct(4.2f) + "</style> on the finisher. Works in the air.");
+                "dealing <style=cIsDamage>" + Pct(GohanMod.States.MeleeStrike.Damage) + " damage</style> per hit and <style=cIsDamage>" + Pct(GohanMod.States.MeleeStrike.FinisherDamage) + "</style> on the finisher. Works in the air.");
 
             LanguageAPI.Add(p + "KIBLAST_NAME", "Ki Blast");
             LanguageAPI.Add(p + "KIBLAST_DESCRIPTION",
-                "Fire a ki blast for <style=cIsDamage>" + Pct(2.5f) + " damage</style>. Hold to keep firing with alternating " +
+                "Fire a ki blast for <style=cIsDamage>" + Pct(GohanMod.States.KiBlast.Damage) + " damage</style>. Hold to keep firing with alternating " +
                 "hands. Holds <style=cIsUtility>" + GohanConfig.KiBlastCharges.Value + " charges</style>." + Ki(GohanConfig.CostKiBlast));
 
             LanguageAPI.Add(p + "MASENKO_NAME", "Masenko");

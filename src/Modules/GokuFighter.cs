@@ -501,13 +501,13 @@ namespace GohanMod.Modules
             // The description reads steps 0, 2 and 3 by index and assumes step 1 matches step 0
             // ("two wide sweeps"). Reordering or resizing staffSteps requires changing this text
             // too.
-            var ps0 = PowerPole.staffSteps[0];
-            var psX = PowerPole.staffSteps[2];
-            var psE = PowerPole.staffSteps[3];
+            var sweep = PowerPole.staffSteps[0];
+            var slam = PowerPole.staffSteps[2];
+            var thrust = PowerPole.staffSteps[3];
             FighterKit.Skill(def, "PowerPole", "Power Pole",
-                $"<style=cIsUtility>Ki Refill.</style> A four-hit staff combo: two wide sweeps reaching <style=cIsUtility>{ps0.reach:0} m</style> for {FighterKit.Dmg(ps0.damage)} each, " +
-                $"an overhead slam reaching <style=cIsUtility>{psX.reach:0.#} m</style> for {FighterKit.Dmg(psX.damage)}, then <style=cIsDamage>\"Extend, Nyoibo!\"</style>: the pole shoots out " +
-                $"<style=cIsUtility>{psE.reach:0} m</style>, piercing every enemy in line for {FighterKit.Dmg(psE.damage)} and knocking them back.");
+                $"<style=cIsUtility>Ki Refill.</style> A four-hit staff combo: two wide sweeps reaching <style=cIsUtility>{sweep.reach:0} m</style> for {FighterKit.Dmg(sweep.damage)} each, " +
+                $"an overhead slam reaching <style=cIsUtility>{slam.reach:0.#} m</style> for {FighterKit.Dmg(slam.damage)}, then <style=cIsDamage>\"Extend, Nyoibo!\"</style>: the pole shoots out " +
+                $"<style=cIsUtility>{thrust.reach:0} m</style>, piercing every enemy in line for {FighterKit.Dmg(thrust.damage)} and knocking them back.");
             FighterKit.Skill(def, "SolarFlare", "Solar Flare",
                 $"<style=cIsDamage>Stunning.</style> Put your hands to your face and unleash a blinding flash. Every enemy within <style=cIsUtility>{SolarFlare.radius:0} m</style> that can see you is stunned for <style=cIsUtility>{SolarFlare.blind.stun:0.#} seconds</style> (bosses {SolarFlare.blind.bossStun:0.#}), then <style=cIsDamage>Weakened</style> for {SolarFlare.blind.weakened:0} more and loses track of you, while you <style=cIsUtility>cloak</style> for {SolarFlare.blind.casterCloak:0.#} seconds."
                 + FighterKit.Ki(CostSolarFlare));

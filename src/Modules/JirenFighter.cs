@@ -322,7 +322,7 @@ namespace GohanMod.Modules
             FighterKit.Skill(d, "KiBlast", "Invisible Pressure Punch",
                 $"Throw a punch too fast to see. A ring of air pressure strikes the first enemy within {PressurePunch.laser.range:0} m for {FighterKit.Dmg(PressurePunch.damage)} and knocks it back. Holds <style=cIsUtility>2 charges</style>, recharging every 3 seconds." + FighterKit.Ki(CostPressurePunch));
             FighterKit.Skill(d, "GravityVolley", "Pressure Punch Barrage",
-                $"Hold to unleash a flurry of invisible punches, each ring of air pressure hitting the first enemy in its path for {FighterKit.Dmg(PressureBarrage.damagePerShot)}. <style=cIsUtility>Costs {CostPressureBarrage.Value:0} Ki to start, then {PressureBarrage.kiPerSecond:0} Ki per second.</style> Up to <style=cIsUtility>{PressureBarrage.maxShots} shots</style> per use (+{2} per Backup Magazine).");
+                $"Hold to unleash a flurry of invisible punches, each ring of air pressure hitting the first enemy in its path for {FighterKit.Dmg(PressureBarrage.damagePerShot)}. <style=cIsUtility>Costs {CostPressureBarrage.Value:0} Ki to start, then {PressureBarrage.kiPerSecond:0} Ki per second.</style> Up to <style=cIsUtility>{PressureBarrage.maxShots} shots</style> per use (+{VolleyProfile.BonusShotsPerMag} per Backup Magazine).");
             FighterKit.Skill(d, "KiCharge", "Ki Charge",
                 $"Hold to gather Ki, restoring <style=cIsUtility>{GohanConfig.KiChargePercent.Value:0}% of your max Ki</style> per second. Gain <style=cIsUtility>+100 armor</style> while charging (+50 in the air).");
             FighterKit.Skill(d, "GravityStep", "Blinding Speed",

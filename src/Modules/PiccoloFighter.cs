@@ -124,9 +124,6 @@ namespace GohanMod.Modules
         /// <summary>Ten orbs that gather around the target and converge on it; the
         /// Ki is paid once for the whole volley.</summary>
         public const int HellzoneShots = 10;
-        /// <summary>
-        /// The description quotes this value, while the orbs use their own blastRadius. Both are 3.
-        /// </summary>
         public const float HellzoneBlastRadius = 3f;
         public static readonly OrbSpec HellzoneOrbs = new OrbSpec
         {
@@ -139,7 +136,7 @@ namespace GohanMod.Modules
             converge = true,
             maxLife = 6f,
             size = 0.9f,
-            blastRadius = 3f,
+            blastRadius = HellzoneBlastRadius,
             finalBlast = 4f,
             finalRadius = 8f
         };
@@ -202,9 +199,6 @@ namespace GohanMod.Modules
 
         /// <summary>A charged 120 m beam that erupts at its end.</summary>
         public const float DemonWaveBlast = 8f;
-        /// <summary>
-        /// These two values appear only in the Explosive Demon Wave description text.
-        /// </summary>
         public const float DemonWaveBlastRadius = 8f;
         public static readonly BeamProfile DemonWave = new BeamProfile
         {
@@ -423,7 +417,7 @@ namespace GohanMod.Modules
             // Primary
             var melee = FighterFactory.Make<PiccoloMelee>(def, "Melee", "Weapon", GohanAssets.IconCombo, EntityStates.InterruptPriority.Any,
                 null, new[] { p + "KEYWORD_KI_REFILL" });
-            var heavyKick = FighterFactory.Make<PiccoloMysticAttack>(def, "HeavyKick", "Weapon", GohanAssets.IconCombo, EntityStates.InterruptPriority.Any,
+            var mysticAttack = FighterFactory.Make<PiccoloMysticAttack>(def, "HeavyKick", "Weapon", GohanAssets.IconCombo, EntityStates.InterruptPriority.Any,
                 null, new[] { p + "KEYWORD_KI_REFILL" });
 
             // Secondary
@@ -435,7 +429,7 @@ namespace GohanMod.Modules
             var mouthWave = FighterFactory.Make<PiccoloMouthWave>(def, "KiRain", "Weapon", GohanAssets.IconMasenko, EntityStates.InterruptPriority.Skill,
                 CostMouthWave, new[] { "KEYWORD_STUNNING" });
             // One charge with a 5 s recharge, matching MouthWaveCooldown.
-            FighterFactory.UseCharges(mouthWave, 1, 5f);
+            FighterFactory.UseCharges(mouthWave, 1, MouthWaveCooldown);
             var eyeLaser = FighterFactory.Make<PiccoloEyeLaser>(def, "FingerBeam", "Weapon", GohanAssets.IconMasenko, EntityStates.InterruptPriority.Skill,
                 CostEyeLaser, null);
             // Three charges with a 2 s recharge. The "3 charges" in the Eye Laser text is written
@@ -467,7 +461,7 @@ namespace GohanMod.Modules
             // The second argument given to each Make call is the skill key that Tokens passes to
             // FighterKit.Skill. Renaming one side breaks the pairing. The order of each array is
             // the order of the variants.
-            FighterFactory.AssignFamily(def, prefab, locator.primary, "Primary", new[] { melee, heavyKick });
+            FighterFactory.AssignFamily(def, prefab, locator.primary, "Primary", new[] { melee, mysticAttack });
             FighterFactory.AssignFamily(def, prefab, locator.secondary, "Secondary", new[] { grenade, mouthWave, eyeLaser });
             FighterFactory.AssignFamily(def, prefab, locator.utility, "Utility", new[] { meditation, demonHand, afterimage });
             FighterFactory.AssignFamily(def, prefab, locator.special, "Special", new[] { beamCannon, hellzone, demonWave });

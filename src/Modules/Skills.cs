@@ -147,7 +147,7 @@ namespace GohanMod.Modules
             {
                 GohanEffects.Spawn(GohanEffects.DashEffect, characterBody.corePosition, Quaternion.identity, 1f, true);
                 // Buffs are added on the server only; 0.4 s covers the blink.
-                if (NetworkServer.active) characterBody.AddTimedBuff(RoR2Content.Buffs.HiddenInvincibility, 0.4f);
+                if (NetworkServer.active) characterBody.AddTimedBuff(RoR2Content.Buffs.HiddenInvincibility, GokuFighter.InstantKameIframes);
             }
             // Reappear runs before base.OnEnter, so the fire state starts from the moved body and
             // the new aim. Only the authority moves the body and writes the aim.
@@ -157,7 +157,7 @@ namespace GohanMod.Modules
 
         private void Reappear()
         {
-            HurtBox target = Moves.FindTarget(this, characterBody, 50f, 45f);
+            HurtBox target = Moves.FindTarget(this, characterBody, GokuFighter.InstantKameReach, 45f);
             // With no target the teleport is skipped, but base.OnEnter still runs and the beam
             // fires from where the fighter stands.
             if (!target) return;
@@ -172,7 +172,7 @@ namespace GohanMod.Modules
                 : (characterDirection ? characterDirection.forward : transform.forward);
             // Lands 3.5 units short of the target's feet along the level line from the fighter.
             // Target 20 units east puts the fighter 3.5 units west of its feet.
-            Vector3 dest = targetFoot - facing * 3.5f;
+            Vector3 dest = targetFoot - facing * GokuFighter.InstantKameStandOff;
             // Muzzle offset from the feet is taken before the teleport, while footPosition still
             // describes the old spot; it is reused to estimate where the aim origin lands.
             Vector3 muzzle = inputBank.aimOrigin - characterBody.footPosition;

@@ -85,14 +85,12 @@ namespace GohanMod.Modules
                 $"Raise both palms overhead and fire a golden Super Masenko for {FighterKit.Dmg(SuperMasenko.dps)} per second over {S(SuperMasenko.duration)}, reaching {M(SuperMasenko.range)}.");
             Add("Gohan", "Father-Son Kamehameha", Stun +
                 $"With your father's spirit at your side, fire a one-handed Kamehameha for {FighterKit.Dmg(FatherSon.dps)} per second over {S(FatherSon.duration)}, reaching {M(FatherSon.range)}.");
-            // The blink count, range and strike damage here are literals rather than tuning
-            // fields, so they must be edited by hand whenever the ability changes. Both this and
-            // Goku's entry are named "Super Kamehameha"; the outer fighter key keeps them apart.
+            // Both this and Goku's entry are named "Super Kamehameha"; the outer fighter key keeps
+            // them apart.
             Add("Gohan", "Super Kamehameha", Stun +
-                $"Blink between up to {8} enemies within {M(50f)}, striking each for {FighterKit.Dmg(6f)}, then return to where you started and fire a Super Kamehameha for {FighterKit.Dmg(GohanFighter.SuperKamehameha.dps)} per second. <style=cIsUtility>Invulnerable</style> while blinking.");
-            // Both damage figures are literals and do not follow any tuning field.
+                $"Blink between up to {GohanFighter.SuperKameMaxTargets} enemies within {M(GohanFighter.SuperKameRange)}, striking each for {FighterKit.Dmg(GohanFighter.SuperKameStrikeDamage)}, then return to where you started and fire a Super Kamehameha for {FighterKit.Dmg(GohanFighter.SuperKamehameha.dps)} per second. <style=cIsUtility>Invulnerable</style> while blinking.");
             Add("Gohan", "Special Beam Cannon", Stun +
-                $"Focus for a moment, then drill a spiralling Special Beam Cannon through everything in a line for {FighterKit.Dmg(60f)}, <style=cIsDamage>ignoring armor</style>, and explode for {FighterKit.Dmg(20f)} where it stops.");
+                $"Focus for a moment, then drill a spiralling Special Beam Cannon through everything in a line for {FighterKit.Dmg(GohanMod.States.FireBeastCannon.Damage)}, <style=cIsDamage>ignoring armor</style>, and explode for {FighterKit.Dmg(GohanMod.States.FireBeastCannon.ExplosionDamage)} where it stops.");
 
             // -------------------------------------------------------- GOKU
             Add("Goku", "Super Kamehameha", Stun +
